@@ -1,0 +1,13 @@
+namespace sootvetstvie
+{
+    /// <summary>
+    /// The default value of this enum is AllRooms, its first member.
+    /// </summary>
+    public enum RoomSelectionScope
+    {
+        AllRooms,
+        ActiveView,
+        SelectedRooms,
+        RoomsOnLevel
+    }
+}

@@ -1,0 +1,39 @@
+using Autodesk.Revit.DB;
+
+namespace razvertki
+{
+    public class MainClasses
+    {
+        public class TitleProp
+        {
+            public string Name { get; set; }
+            public ElementId Elid { get; set; }
+        }
+
+        public class DetailProp
+        {
+            public string Name { get; set; }
+            public ViewDetailLevel vdl { get; set; }
+            public int Num { get; set; }
+        }
+
+        public class DisplayStyleProp
+        {
+            public string Name { get; set; }
+            public DisplayStyle dstl { get; set; }
+            public int Num { get; set; }
+        }
+
+        /// <summary>
+        /// count is the wall number used for ordering and labels. x1 and x2 are the section ends,
+        /// and the end point of curv places the plan mark.
+        /// </summary>
+        public class granitzy
+        {
+            public int count { get; set; }
+            public Curve curv { get; set; }
+            public XYZ x1 { get; set; }
+            public XYZ x2 { get; set; }
+        }
+    }
+}
