@@ -14,6 +14,8 @@ public sealed class UpdaterService
     private readonly ReleasePaths _paths = new();
     private readonly HttpClient _httpClient = new();
 
+    public bool SelfUpdateStarted { get; private set; }
+
     public InstallState GetInstalledState() => InstallStateDetector.LoadOrDetect(_paths);
 
     public async Task<ReleaseManifest> CheckAsync(CancellationToken cancellationToken = default)
@@ -56,11 +58,14 @@ public sealed class UpdaterService
             DownloadDirectory = updateDirectory
         }, cancellationToken);
 
-        return new PackageInstaller().Install(new UpdateInstallOptions
+        var installer = new PackageInstaller();
+        var state = installer.Install(new UpdateInstallOptions
         {
             ManifestPath = downloaded.ManifestPath,
             PackagePath = downloaded.PackagePath
         });
+        SelfUpdateStarted = installer.SelfUpdateStarted;
+        return state;
     }
 
     public static bool IsNewerVersion(string installedVersion, string availableVersion)

@@ -162,6 +162,12 @@ public sealed class UpdaterViewModel : ObservableObject
                 "Обновление Техник-Архитектор",
                 MessageBoxButton.OK,
                 MessageBoxImage.Information);
+
+            if (_service.SelfUpdateStarted)
+            {
+                // The runner replaces the updater files only after this process has exited.
+                Application.Current.Shutdown();
+            }
         });
     }
 

@@ -26,7 +26,7 @@ internal class Program
             if (!string.IsNullOrWhiteSpace(text2))
             {
                 // A null directory name falls back to the application folder.
-                Directory.CreateDirectory(Path.GetDirectoryName(text2) ?? AppContext.BaseDirectory);
+                Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(text2)) ?? AppContext.BaseDirectory);
                 File.AppendAllText(text2, text + Environment.NewLine);
             }
             return 1;

@@ -111,7 +111,7 @@ internal static class UpdaterFileReplacer
     {
         if (!string.IsNullOrWhiteSpace(logPath))
         {
-            Directory.CreateDirectory(Path.GetDirectoryName(logPath) ?? AppContext.BaseDirectory);
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(logPath)) ?? AppContext.BaseDirectory);
             File.AppendAllText(logPath, $"{DateTime.Now:yyyy-MM-dd HH:mm:ss} {message}{Environment.NewLine}");
         }
     }

@@ -5,6 +5,11 @@ namespace Zalvovik.Release.Core.Updater;
 
 public sealed class PackageInstaller
 {
+    /// <summary>
+    /// True when the last Install started the self-update runner, which waits for this process to exit.
+    /// </summary>
+    public bool SelfUpdateStarted { get; private set; }
+
     public InstallState Install(UpdateInstallOptions options)
     {
         if (string.IsNullOrWhiteSpace(options.ManifestPath))
@@ -54,7 +59,7 @@ public sealed class PackageInstaller
         Directory.CreateDirectory(paths.PluginRoot);
         File.Copy(options.ManifestPath, paths.ReleaseManifestPath, overwrite: true);
         ManifestJson.Save(paths.InstallStatePath, state);
-        SelfUpdateLauncher.TryLaunch(Path.Combine(extractDir, "updater"), paths, manifest.Version);
+        SelfUpdateStarted = SelfUpdateLauncher.TryLaunch(Path.Combine(extractDir, "updater"), paths, manifest.Version);
         return state;
     }
 
