@@ -75,7 +75,7 @@ namespace Doors
                 // Every door must have this integer parameter; 1 excludes the door.
                 if (door.LookupParameter("Th_Не включать в спецификацию дверей").AsInteger() == 1) continue;
                 // The phase is compared by its display name with the saved phase name.
-                if (door.get_Parameter(BuiltInParameter.ALL_MODEL_PHASE_CREATED).AsValueString() != Zalvovik.Settings.Default.phasename) continue;
+                if (door.get_Parameter(BuiltInParameter.PHASE_CREATED).AsValueString() != Zalvovik.Settings.Default.phasename) continue;
                 // Hostless doors are dropped because the analysis reads the host wall's geometry
                 // and width.
                 if (door.Host == null) continue;
@@ -200,8 +200,8 @@ namespace Doors
             }
             // Keywords are separated by "|" and tested with Contains against lower-cased room
             // names, so a keyword containing capitals never matches.
-            var stringarrzazaglushki = Zalvovik.Settings.Default.vlagost.Split(stringSeparators, StringSplitOptions.None).ToList();
-            var stringstekl = Zalvovik.Settings.Default.stekl.Split(stringSeparators, StringSplitOptions.None).ToList();
+            var stringarrzazaglushki = Zalvovik.Settings.Default.vlagost.Split(stringSeparators, StringSplitOptions.RemoveEmptyEntries).ToList();
+            var stringstekl = Zalvovik.Settings.Default.stekl.Split(stringSeparators, StringSplitOptions.RemoveEmptyEntries).ToList();
             foreach (Level element in new FilteredElementCollector(doc).OfCategory(BuiltInCategory.OST_Levels).OfClass(typeof(Level)))
             {
                 LevelsNames.Add(element.Name);
@@ -321,7 +321,7 @@ namespace Doors
                                     Line line = geo as Line;
                                     if (line != null)
                                     {
-                                        if (line.Length > prox) leinia = line;
+                                        if (line.Length > prox) { leinia = line; prox = line.Length; }
                                     }
                                 }
                             }
@@ -421,10 +421,11 @@ namespace Doors
                     doorInfo.ProemWidth = maxlin;
                     // FromRoom and ToRoom report rooms in the last phase of the project. For that
                     // reason, room-based analysis only runs when the chosen phase is the last one
-                    // in doc.Phases; otherwise only size and orientation are written.
+                    // in doc.Phases; otherwise the door is left as it is.
                     if (Zalvovik.Settings.Default.phasename != doc.Phases[doc.Phases.Size - 1].Name)
                     {
                         doorInfo.Problems += "Дверь не принадлежит к последней в перечне стадии. Получится определить только размер и ориентацию двери";
+                        trans1.Commit();
                     }
                     else
                     {
@@ -577,7 +578,7 @@ namespace Doors
                                 {
                                     if (Core.Utils.GetValueOfID(doc.GetElement(element).Category.Id) == -2000011)
                                     {
-                                        if (doc.GetElement(element).get_Parameter(BuiltInParameter.DOOR_LEVEL_OFFSET_PARAM)
+                                        if (doc.GetElement(element).get_Parameter(BuiltInParameter.WALL_ATTR_ROOM_BOUNDING)
                                             .AsInteger() != 0)
                                             allelements.Add(element);
                                     }

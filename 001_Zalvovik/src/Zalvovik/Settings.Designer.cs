@@ -171,7 +171,7 @@ namespace Zalvovik {
         
         [global::System.Configuration.UserScopedSettingAttribute()]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
-        [global::System.Configuration.DefaultSettingValueAttribute("")]
+        [global::System.Configuration.DefaultSettingValueAttribute("деревянный")]
         public string dvmat {
             get {
                 return ((string)(this["dvmat"]));
@@ -183,7 +183,7 @@ namespace Zalvovik {
         
         [global::System.Configuration.UserScopedSettingAttribute()]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
-        [global::System.Configuration.DefaultSettingValueAttribute("")]
+        [global::System.Configuration.DefaultSettingValueAttribute("Наличник МДФ")]
         public string dv_nalichnik {
             get {
                 return ((string)(this["dv_nalichnik"]));
@@ -195,7 +195,7 @@ namespace Zalvovik {
         
         [global::System.Configuration.UserScopedSettingAttribute()]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
-        [global::System.Configuration.DefaultSettingValueAttribute("")]
+        [global::System.Configuration.DefaultSettingValueAttribute("Добор МДФ")]
         public string dv_dobor {
             get {
                 return ((string)(this["dv_dobor"]));
@@ -207,7 +207,7 @@ namespace Zalvovik {
         
         [global::System.Configuration.UserScopedSettingAttribute()]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
-        [global::System.Configuration.DefaultSettingValueAttribute("")]
+        [global::System.Configuration.DefaultSettingValueAttribute("Замок врезной")]
         public string dv_mechanism {
             get {
                 return ((string)(this["dv_mechanism"]));
@@ -219,7 +219,7 @@ namespace Zalvovik {
         
         [global::System.Configuration.UserScopedSettingAttribute()]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
-        [global::System.Configuration.DefaultSettingValueAttribute("")]
+        [global::System.Configuration.DefaultSettingValueAttribute("Цилиндровый механизм")]
         public string dv_cilinder {
             get {
                 return ((string)(this["dv_cilinder"]));
@@ -231,7 +231,7 @@ namespace Zalvovik {
         
         [global::System.Configuration.UserScopedSettingAttribute()]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
-        [global::System.Configuration.DefaultSettingValueAttribute("")]
+        [global::System.Configuration.DefaultSettingValueAttribute("Петли накладные")]
         public string dv_petli {
             get {
                 return ((string)(this["dv_petli"]));
@@ -243,7 +243,7 @@ namespace Zalvovik {
         
         [global::System.Configuration.UserScopedSettingAttribute()]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
-        [global::System.Configuration.DefaultSettingValueAttribute("")]
+        [global::System.Configuration.DefaultSettingValueAttribute("сануз|душ|ванн|туалет|уборн")]
         public string vlagost {
             get {
                 return ((string)(this["vlagost"]));

@@ -45,18 +45,17 @@ namespace select_door
                 return Result.Cancelled;
             }
 
-            bool retry;
+            bool retry = false;
             do
             {
-                retry = false;
                 // A new service on each pass reads the current selection, so each reopen works on
                 // the door selected at that moment.
                 SelectedDoorService service = new SelectedDoorService(commandData);
                 if (!service.HasSelectedDoor)
                 {
-                    // If no door is selected, the loop ends with Cancelled, even after earlier
-                    // passes ran.
-                    return Result.Cancelled;
+                    // No door picked: the command is cancelled, unless an earlier pass was applied
+                    // or skipped, whose changes must stay.
+                    return retry ? Result.Succeeded : Result.Cancelled;
                 }
 
                 SelectedDoorViewModel viewModel = new SelectedDoorViewModel(service);

@@ -121,8 +121,8 @@ namespace select_door
             comboBox_ei.SelectedItem = "30";
             // Keywords are split on '|' and matched with Contains against room names lowered with
             // ToLower, so only lowercase keywords can match.
-            List<string> vlagost = Zalvovik.Settings.Default.vlagost.Split('|').ToList();
-            List<string> stekl = Zalvovik.Settings.Default.stekl.Split('|').ToList();
+            List<string> vlagost = Zalvovik.Settings.Default.vlagost.Split(new[] { '|' }, StringSplitOptions.RemoveEmptyEntries).ToList();
+            List<string> stekl = Zalvovik.Settings.Default.stekl.Split(new[] { '|' }, StringSplitOptions.RemoveEmptyEntries).ToList();
             // The fallback is the first view family type of any kind. The loop replaces it with
             // the first floor-plan type that has no default template, so ViewPlan.Create applies
             // no template over the view range set later.
@@ -314,12 +314,11 @@ namespace select_door
                         new_plan.Name = doc.GetElement(elid).LevelId?.ToString() + " " + doc.GetElement(elid).Id?.ToString();
                         //с помощью этой записи получаем плоскости видов
                         PlanViewRange viewRange = new_plan.GetViewRange();
-                        //на этой записи получаем смещение левого края двери. Нам необходим этот элемент, чтобы в случае, если левый край двери сдвинут относительно точки обозначения,
-                        //получалось корректно его анализировать. Мы смещаем все плоскости вида на смещение этой записи
-                        viewRange.SetOffset(PlanViewPlane.CutPlane, viewRange.GetOffset(PlanViewPlane.CutPlane) + doc.GetElement(elid).get_Parameter(BuiltInParameter.DOOR_FRAME_ADJACENT_Z_OFFSET).AsDouble());
-                        viewRange.SetOffset(PlanViewPlane.TopClipPlane, viewRange.GetOffset(PlanViewPlane.TopClipPlane) + doc.GetElement(elid).get_Parameter(BuiltInParameter.DOOR_FRAME_ADJACENT_Z_OFFSET).AsDouble());
-                        viewRange.SetOffset(PlanViewPlane.BottomClipPlane, viewRange.GetOffset(PlanViewPlane.BottomClipPlane) + doc.GetElement(elid).get_Parameter(BuiltInParameter.DOOR_FRAME_ADJACENT_Z_OFFSET).AsDouble());
-                        viewRange.SetOffset(PlanViewPlane.ViewDepthPlane, viewRange.GetOffset(PlanViewPlane.ViewDepthPlane) + doc.GetElement(elid).get_Parameter(BuiltInParameter.DOOR_FRAME_ADJACENT_Z_OFFSET).AsDouble());
+                        //все плоскости вида поднимаем на высоту двери, как и при анализе всех дверей, чтобы в виде осталось обозначение полотна
+                        viewRange.SetOffset(PlanViewPlane.CutPlane, viewRange.GetOffset(PlanViewPlane.CutPlane) + doc.GetElement(elid).get_Parameter(BuiltInParameter.DOOR_HEIGHT).AsDouble());
+                        viewRange.SetOffset(PlanViewPlane.TopClipPlane, viewRange.GetOffset(PlanViewPlane.TopClipPlane) + doc.GetElement(elid).get_Parameter(BuiltInParameter.DOOR_HEIGHT).AsDouble());
+                        viewRange.SetOffset(PlanViewPlane.BottomClipPlane, viewRange.GetOffset(PlanViewPlane.BottomClipPlane) + doc.GetElement(elid).get_Parameter(BuiltInParameter.DOOR_HEIGHT).AsDouble());
+                        viewRange.SetOffset(PlanViewPlane.ViewDepthPlane, viewRange.GetOffset(PlanViewPlane.ViewDepthPlane) + doc.GetElement(elid).get_Parameter(BuiltInParameter.DOOR_HEIGHT).AsDouble());
                         // GetViewRange hands back a copy, so the shifted offsets only take effect
                         // through SetViewRange.
                         new_plan.SetViewRange(viewRange);
@@ -461,7 +460,7 @@ namespace select_door
                             // A wall created in an earlier phase than the door is moved to the
                             // door's phase for this measurement. Any failure in this block is
                             // ignored, and the geometry is read as the wall stands.
-                            if ((doc.GetElement(wall_element.CreatedPhaseId) as Phase).get_Parameter(BuiltInParameter.PHASE_SEQ_NUMBER).AsInteger() < (doc.GetElement(doc.GetElement(elid).CreatedPhaseId) as Phase).get_Parameter(BuiltInParameter.PHASE_SEQ_NUMBER).AsInteger())
+                            if ((doc.GetElement(wall_element.CreatedPhaseId) as Phase).get_Parameter(BuiltInParameter.PHASE_SEQUENCE_NUMBER).AsInteger() < (doc.GetElement(doc.GetElement(elid).CreatedPhaseId) as Phase).get_Parameter(BuiltInParameter.PHASE_SEQUENCE_NUMBER).AsInteger())
                             {
                                 wall_element.CreatedPhaseId = doc.GetElement(elid).CreatedPhaseId;
                             }

@@ -86,6 +86,8 @@ namespace Autodesk.Revit.DB
 
         private void DeleteWithDependents(Element element, List<ElementId> deleted)
         {
+            if (element == ActiveView)
+                throw new Exceptions.ArgumentException("The active view cannot be deleted.");
             if (!_elements.ContainsKey(element.Id.Value))
                 return;
             _elements.Remove(element.Id.Value);

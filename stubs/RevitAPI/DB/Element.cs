@@ -66,6 +66,12 @@ namespace Autodesk.Revit.DB
         /// <summary>Stand-in: what get_Geometry returns, as a test sets it.</summary>
         public List<GeometryObject> Geometry { get; private set; } = new List<GeometryObject>();
 
+        /// <summary>Stand-in: geometry that depends on the model (a wall cut by the doors it hosts), as a test describes it.</summary>
+        public Func<IEnumerable<GeometryObject>> GeometryProvider { get; set; }
+
+        /// <summary>Stand-in: the elements whose geometry is joined with this one.</summary>
+        public List<ElementId> JoinedElementIds { get; } = new List<ElementId>();
+
         /// <summary>Stand-in: what get_BoundingBox returns, as a test sets it.</summary>
         public BoundingBoxXYZ BoundingBox { get; set; }
 
@@ -137,7 +143,11 @@ namespace Autodesk.Revit.DB
             _parameters.RemoveAll(p => p.IsShared && p.GUID == guid);
         }
 
-        public GeometryElement get_Geometry(Options options) => Geometry.Count == 0 ? null : new GeometryElement(Geometry);
+        public GeometryElement get_Geometry(Options options)
+        {
+            var objects = GeometryProvider?.Invoke() ?? Geometry;
+            return objects.Any() ? new GeometryElement(objects) : null;
+        }
 
         public BoundingBoxXYZ get_BoundingBox(View view) => BoundingBox;
 

@@ -182,20 +182,23 @@ namespace Autodesk.Revit.DB
     public class Family : Element
     {
         private readonly List<ElementId> _symbolIds = new List<ElementId>();
+        private readonly BuiltInCategory _familyCategory;
 
-        public Family(BuiltInCategory category, string name) : base(category)
+        /// <summary>Stand-in: a loaded family of a category. Like Revit's, the family element itself has no category.</summary>
+        public Family(BuiltInCategory category, string name)
         {
+            _familyCategory = category;
             base.Name = name;
-            FamilyCategory = null;
         }
 
         public Category FamilyCategory
         {
-            get => Document?.Settings.Categories.get_Item(BuiltInCategory);
+            get => Document?.Settings.Categories.get_Item(_familyCategory);
             set { }
         }
 
-        public ElementId FamilyCategoryId => new ElementId(BuiltInCategory);
+        public ElementId FamilyCategoryId => new ElementId(_familyCategory);
+        internal BuiltInCategory FamilyBuiltInCategory => _familyCategory;
         public bool IsEditable { get; set; } = true;
         public bool IsInPlace { get; set; }
 
@@ -206,7 +209,7 @@ namespace Autodesk.Revit.DB
 
     public class FamilySymbol : ElementType
     {
-        public FamilySymbol(Family family, string name) : base(family.BuiltInCategory, name)
+        public FamilySymbol(Family family, string name) : base(family.FamilyBuiltInCategory, name)
         {
             Family = family;
             if (family.Document != null)
@@ -264,15 +267,12 @@ namespace Autodesk.Revit.DB
         public bool HandFlipped { get; set; }
         public bool Mirrored { get; set; }
 
-        /// <summary>Stand-in: the rooms on either side, per phase, as Revit works them out and a test sets them.</summary>
-        public Architecture.Room FromRoomAll { get; set; }
-        public Architecture.Room ToRoomAll { get; set; }
+        /// <summary>The rooms on either side, as Revit works them out (in the last phase); a test sets them.</summary>
+        public Architecture.Room FromRoom { get; set; }
+        public Architecture.Room ToRoom { get; set; }
 
-        public Architecture.Room FromRoom => FromRoomAll;
-        public Architecture.Room ToRoom => ToRoomAll;
-
-        public Architecture.Room get_FromRoom(Phase phase) => FromRoomAll;
-        public Architecture.Room get_ToRoom(Phase phase) => ToRoomAll;
+        public Architecture.Room get_FromRoom(Phase phase) => FromRoom;
+        public Architecture.Room get_ToRoom(Phase phase) => ToRoom;
 
         public ICollection<ElementId> GetSubComponentIds()
             => Document.Elements.OfType<FamilyInstance>().Where(i => i.SuperComponent == this).Select(i => i.Id).ToList();

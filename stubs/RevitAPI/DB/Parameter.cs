@@ -184,6 +184,8 @@ namespace Autodesk.Revit.DB
             switch (StorageType)
             {
                 case StorageType.ElementId:
+                    if ((ElementId)_value == ElementId.InvalidElementId && Definition is InternalDefinition top && top.BuiltInParameter == BuiltInParameter.WALL_HEIGHT_TYPE)
+                        return "Неприсоединенная";
                     return Element.Document.GetElement((ElementId)_value)?.Name;
                 case StorageType.Integer:
                     return Definition.GetDataType() == SpecTypeId.Boolean.YesNo

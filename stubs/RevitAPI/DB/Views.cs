@@ -50,6 +50,27 @@ namespace Autodesk.Revit.DB
         public XYZ Origin { get; set; } = XYZ.Zero;
         public SketchPlane SketchPlane { get; set; }
 
+        /// <summary>View names are unique in a document.</summary>
+        public override string Name
+        {
+            get => base.Name;
+            set
+            {
+                if (Document != null && Document.Elements.OfType<View>().Any(v => v != this && v.Name == value))
+                    throw new Exceptions.ArgumentException("The name \"" + value + "\" is already in use.");
+                base.Name = value;
+            }
+        }
+
+        internal static string UniqueName(Document document, string name)
+        {
+            var names = new HashSet<string>(document.Elements.OfType<View>().Select(v => v.Name));
+            var unique = name;
+            for (var i = 1; names.Contains(unique); i++)
+                unique = name + " (" + i + ")";
+            return unique;
+        }
+
         public int Scale
         {
             get => get_Parameter(BuiltInParameter.VIEW_SCALE)?.AsInteger() ?? 100;
@@ -58,6 +79,82 @@ namespace Autodesk.Revit.DB
                 Remember(Scale, old => get_Parameter(BuiltInParameter.VIEW_SCALE).Init(old));
                 get_Parameter(BuiltInParameter.VIEW_SCALE).Init(value);
             }
+        }
+    }
+}
+
+namespace Autodesk.Revit.DB
+{
+    public class ViewFamilyType : ElementType
+    {
+        /// <summary>Stand-in: a view type of a family.</summary>
+        public ViewFamilyType(ViewFamily viewFamily, string name) : base(BuiltInCategory.INVALID, name)
+        {
+            ViewFamily = viewFamily;
+        }
+
+        public ViewFamily ViewFamily { get; }
+        public ElementId DefaultTemplateId { get; set; } = ElementId.InvalidElementId;
+    }
+
+    public enum PlanViewPlane { TopClipPlane, CutPlane, BottomClipPlane, UnderlayBottom, ViewDepthPlane }
+
+    public class PlanViewRange
+    {
+        private readonly Dictionary<PlanViewPlane, double> _offsets;
+        private readonly Dictionary<PlanViewPlane, ElementId> _levels;
+
+        internal PlanViewRange(ElementId levelId)
+        {
+            _offsets = new Dictionary<PlanViewPlane, double>
+            {
+                [PlanViewPlane.TopClipPlane] = 7.5, [PlanViewPlane.CutPlane] = 4, [PlanViewPlane.BottomClipPlane] = 0,
+                [PlanViewPlane.ViewDepthPlane] = 0, [PlanViewPlane.UnderlayBottom] = 0
+            };
+            _levels = _offsets.Keys.ToDictionary(p => p, p => levelId);
+        }
+
+        private PlanViewRange(PlanViewRange source)
+        {
+            _offsets = new Dictionary<PlanViewPlane, double>(source._offsets);
+            _levels = new Dictionary<PlanViewPlane, ElementId>(source._levels);
+        }
+
+        internal PlanViewRange Copy() => new PlanViewRange(this);
+
+        public double GetOffset(PlanViewPlane plane) => _offsets[plane];
+        public void SetOffset(PlanViewPlane plane, double offset) => _offsets[plane] = offset;
+        public ElementId GetLevelId(PlanViewPlane plane) => _levels[plane];
+        public void SetLevelId(PlanViewPlane plane, ElementId levelId) => _levels[plane] = levelId;
+    }
+
+    public class ViewPlan : View
+    {
+        private PlanViewRange _viewRange;
+
+        /// <summary>Stand-in: a plan of a level (a floor or ceiling plan).</summary>
+        public ViewPlan(ViewType viewType, string name, Level level) : base(viewType, name, level)
+        {
+            _viewRange = new PlanViewRange(level?.Id ?? ElementId.InvalidElementId);
+        }
+
+        public PlanViewRange GetViewRange() => _viewRange.Copy();
+
+        public void SetViewRange(PlanViewRange viewRange)
+        {
+            Remember(_viewRange, old => _viewRange = old);
+            _viewRange = viewRange.Copy();
+        }
+
+        public static ViewPlan Create(Document document, ElementId viewFamilyTypeId, ElementId levelId)
+        {
+            var family = (document.GetElement(viewFamilyTypeId) as ViewFamilyType)?.ViewFamily;
+            if (family != ViewFamily.FloorPlan && family != ViewFamily.CeilingPlan && family != ViewFamily.StructuralPlan && family != ViewFamily.AreaPlan)
+                throw new Exceptions.ArgumentException("The view family type is not a plan type.");
+            var level = document.GetElement(levelId) as Level ?? throw new Exceptions.ArgumentException("The level does not exist.");
+            var plan = new ViewPlan(family == ViewFamily.CeilingPlan ? ViewType.CeilingPlan : ViewType.FloorPlan, View.UniqueName(document, level.Name), level);
+            plan.SetTypeId(viewFamilyTypeId);
+            return document.Created(plan);
         }
     }
 }

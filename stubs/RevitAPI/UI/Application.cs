@@ -70,10 +70,16 @@ namespace Autodesk.Revit.UI
 
         public Document Document { get; }
 
+        /// <summary>Revit does not switch views while a transaction is open.</summary>
         public View ActiveView
         {
             get => Document.ActiveView;
-            set => Document.ActiveView = value;
+            set
+            {
+                if (Document.IsModifiable)
+                    throw new Exceptions.InvalidOperationException("Cannot change the active view of a modifiable document.");
+                Document.ActiveView = value;
+            }
         }
 
         public Selection.Selection Selection { get; }
