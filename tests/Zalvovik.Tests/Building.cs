@@ -52,32 +52,54 @@ internal sealed class Building
     public FamilySymbol DoorType(string familyName, string typeName)
         => new FamilySymbol(S.Add(new Family(BuiltInCategory.OST_Doors, familyName)), typeName);
 
+    public FamilySymbol WindowType(string familyName, string typeName)
+        => new FamilySymbol(S.Add(new Family(BuiltInCategory.OST_Windows, familyName)), typeName);
+
     /// <summary>
     /// A door in a wall at a distance along it (mm), with its plan symbol: the leaf drawn open
     /// from the hinge on the wall's start side, and a shorter frame line on the other side.
     /// </summary>
     public FamilyInstance Door(FamilySymbol type, Wall wall, double alongMm, double widthMm = 900, double heightMm = 2100, Phase phase = null)
     {
+        var door = Opening(type, wall, alongMm, widthMm, heightMm, 0, phase);
         var line = (Line)((LocationCurve)wall.Location).Curve;
-        var level = (Level)Doc.GetElement(wall.LevelId);
-        var door = S.Add(new FamilyInstance(type, wall, level));
-        var centre = line.GetEndPoint(0) + line.Direction * Mm(alongMm);
-        door.Location = new LocationPoint(centre);
-        door.get_Parameter(BuiltInParameter.PHASE_CREATED).Init((phase ?? New).Id);
-        door.AddParameter(BuiltInParameter.DOOR_HEIGHT, Mm(heightMm));
-        door.AddParameter(BuiltInParameter.FAMILY_ROUGH_WIDTH_PARAM, Mm(widthMm));
         var across = XYZ.BasisZ.CrossProduct(line.Direction);
-        var half = line.Direction * Mm(widthMm / 2);
-        var depth = across * (wall.Width / 2);
-        var a = centre - half - depth;
-        var b = centre + half + depth + new XYZ(0, 0, Mm(heightMm));
-        door.BoundingBox = new BoundingBoxXYZ(new XYZ(Math.Min(a.X, b.X), Math.Min(a.Y, b.Y), a.Z), new XYZ(Math.Max(a.X, b.X), Math.Max(a.Y, b.Y), b.Z));
-        var hinge = centre - half;
+        var centre = ((LocationPoint)door.Location).Point;
+        var hinge = centre - line.Direction * Mm(widthMm / 2);
         var leaf = Line.CreateBound(hinge, hinge - across * Mm(widthMm));
-        var frame = Line.CreateBound(centre + half, centre + half - across * Mm(widthMm / 3));
+        var frameStart = centre + line.Direction * Mm(widthMm / 2);
+        var frame = Line.CreateBound(frameStart, frameStart - across * Mm(widthMm / 3));
         door.Geometry.Add(new GeometryInstance(new GeometryObject[] { leaf, frame }, Transform.Identity));
         return door;
     }
+
+    /// <summary>A window in a wall at a distance along it, of a width and height, at a sill height (mm).</summary>
+    public FamilyInstance Window(FamilySymbol type, Wall wall, double alongMm, double widthMm, double heightMm, double sillMm, Phase phase = null)
+    {
+        var window = Opening(type, wall, alongMm, widthMm, heightMm, sillMm, phase);
+        window.AddParameter(BuiltInParameter.INSTANCE_SILL_HEIGHT_PARAM, Mm(sillMm));
+        return window;
+    }
+
+    private FamilyInstance Opening(FamilySymbol type, Wall wall, double alongMm, double widthMm, double heightMm, double sillMm, Phase phase)
+    {
+        var line = (Line)((LocationCurve)wall.Location).Curve;
+        var level = (Level)Doc.GetElement(wall.LevelId);
+        var opening = S.Add(new FamilyInstance(type, wall, level));
+        var centre = line.GetEndPoint(0) + line.Direction * Mm(alongMm);
+        opening.Location = new LocationPoint(centre);
+        opening.get_Parameter(BuiltInParameter.PHASE_CREATED).Init((phase ?? New).Id);
+        opening.AddParameter(BuiltInParameter.DOOR_HEIGHT, Mm(heightMm));
+        opening.AddParameter(BuiltInParameter.FAMILY_ROUGH_WIDTH_PARAM, Mm(widthMm));
+        var across = XYZ.BasisZ.CrossProduct(line.Direction);
+        var a = centre - line.Direction * Mm(widthMm / 2) - across * (wall.Width / 2) + new XYZ(0, 0, Mm(sillMm));
+        var b = centre + line.Direction * Mm(widthMm / 2) + across * (wall.Width / 2) + new XYZ(0, 0, Mm(sillMm + heightMm));
+        opening.BoundingBox = new BoundingBoxXYZ(new XYZ(Math.Min(a.X, b.X), Math.Min(a.Y, b.Y), a.Z), new XYZ(Math.Max(a.X, b.X), Math.Max(a.Y, b.Y), b.Z));
+        Cuts[opening] = (alongMm, widthMm, heightMm, sillMm);
+        return opening;
+    }
+
+    private Dictionary<FamilyInstance, (double Along, double Width, double Height, double Sill)> Cuts { get; } = new();
 
     public Room Room(string name, string number, Level level = null, Phase phase = null)
     {
@@ -88,8 +110,8 @@ internal sealed class Building
     }
 
     /// <summary>
-    /// The wall's solid: its elevation outline, notched by every hosted door still in the model,
-    /// extruded through the wall's thickness.
+    /// The wall's solid: its elevation outline, notched by every hosted door and holed by every
+    /// hosted window still in the model, extruded through the wall's thickness.
     /// </summary>
     private Solid WallSolid(Wall wall)
     {
@@ -97,26 +119,22 @@ internal sealed class Building
         var across = XYZ.BasisZ.CrossProduct(line.Direction);
         var origin = line.GetEndPoint(0) - across * (wall.Width / 2);
         var height = wall.get_Parameter(BuiltInParameter.WALL_USER_HEIGHT_PARAM).AsDouble();
+        var cuts = Cuts.Where(c => c.Key.Host == wall && Doc.GetElement(c.Key.Id) == c.Key)
+            .Select(c => (Left: Mm(c.Value.Along - c.Value.Width / 2), Right: Mm(c.Value.Along + c.Value.Width / 2), Bottom: Mm(c.Value.Sill), Top: Mm(c.Value.Sill + c.Value.Height)))
+            .OrderBy(c => c.Left).ToList();
         var outline = new List<(double Along, double Up)> { (0, 0) };
-        var doors = new FilteredElementCollector(Doc).OfClass(typeof(FamilyInstance)).Cast<FamilyInstance>()
-            .Where(d => d.Host == wall)
-            .Select(d => (Centre: (((LocationPoint)d.Location).Point - line.GetEndPoint(0)).DotProduct(line.Direction),
-                Width: d.get_Parameter(BuiltInParameter.FAMILY_ROUGH_WIDTH_PARAM).AsDouble(),
-                Height: d.get_Parameter(BuiltInParameter.DOOR_HEIGHT).AsDouble()))
-            .OrderBy(d => d.Centre);
-        foreach (var door in doors)
-        {
-            outline.Add((door.Centre - door.Width / 2, 0));
-            outline.Add((door.Centre - door.Width / 2, door.Height));
-            outline.Add((door.Centre + door.Width / 2, door.Height));
-            outline.Add((door.Centre + door.Width / 2, 0));
-        }
+        foreach (var door in cuts.Where(c => c.Bottom == 0))
+            outline.AddRange(new[] { (door.Left, 0.0), (door.Left, door.Top), (door.Right, door.Top), (door.Right, 0.0) });
+        outline.AddRange(new[] { (line.Length, 0.0), (line.Length, height), (0.0, height) });
+        var loops = new List<CurveLoop> { Loop(outline) };
+        foreach (var window in cuts.Where(c => c.Bottom > 0))
+            loops.Add(Loop(new[] { (window.Left, window.Bottom), (window.Right, window.Bottom), (window.Right, window.Top), (window.Left, window.Top) }));
+        return GeometryCreationUtilities.CreateExtrusionGeometry(loops, across, wall.Width).On(wall);
 
-        outline.Add((line.Length, 0));
-        outline.Add((line.Length, height));
-        outline.Add((0, height));
-        var points = outline.Select(p => origin + line.Direction * p.Along + XYZ.BasisZ * p.Up).ToList();
-        var curves = points.Select((p, i) => (Curve)Autodesk.Revit.DB.Line.CreateBound(p, points[(i + 1) % points.Count])).ToList();
-        return GeometryCreationUtilities.CreateExtrusionGeometry(new[] { CurveLoop.Create(curves) }, across, wall.Width).On(wall);
+        CurveLoop Loop(IList<(double Along, double Up)> points)
+        {
+            var corners = points.Select(p => origin + line.Direction * p.Along + XYZ.BasisZ * p.Up).ToList();
+            return CurveLoop.Create(corners.Select((p, i) => (Curve)Line.CreateBound(p, corners[(i + 1) % corners.Count])).ToList());
+        }
     }
 }

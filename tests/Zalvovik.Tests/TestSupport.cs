@@ -93,5 +93,20 @@ internal sealed class Session
     }
 
     public T Add<T>(T element) where T : Element => Doc.Add(element);
+
+    /// <summary>
+    /// Revit idles: the raised external events run, and what their handlers queue on the UI
+    /// dispatcher (such as raising themselves again) runs too, until nothing is left.
+    /// </summary>
+    public void Idle()
+    {
+        while (ExternalEvent.RunPending(UiApp) > 0)
+        {
+            var frame = new System.Windows.Threading.DispatcherFrame();
+            System.Windows.Threading.Dispatcher.CurrentDispatcher.BeginInvoke(
+                System.Windows.Threading.DispatcherPriority.ContextIdle, new Action(() => frame.Continue = false));
+            System.Windows.Threading.Dispatcher.PushFrame(frame);
+        }
+    }
 }
 }

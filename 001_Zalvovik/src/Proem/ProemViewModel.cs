@@ -10,6 +10,7 @@ using System.ComponentModel;
 using System.Linq;
 using System.Windows.Input;
 using Zalvovik;
+using Settings = Zalvovik.Settings;
 
 namespace Proem
 {

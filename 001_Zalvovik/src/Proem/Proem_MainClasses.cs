@@ -2,10 +2,8 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Structure;
 using Autodesk.Revit.UI;
 
-namespace Proem;
+namespace Proem_MainClasses;
 
-public class Proem_MainClasses
-{
     /// <summary>
     /// Each property reads and writes the add-in's user settings directly. No value is cached here.
     /// </summary>
@@ -74,4 +72,3 @@ public class Proem_MainClasses
             }
         }
     }
-}

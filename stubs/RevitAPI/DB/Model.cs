@@ -432,3 +432,8 @@ namespace Autodesk.Revit.DB
         public IEnumerator GetEnumerator() => _elements.GetEnumerator();
     }
 }
+
+namespace Autodesk.Revit.DB.Structure
+{
+    public enum StructuralType { NonStructural, Beam, Brace, Column, Footing, UnknownFraming }
+}
