@@ -91,6 +91,7 @@ internal sealed class Building
         opening.get_Parameter(BuiltInParameter.PHASE_CREATED).Init((phase ?? New).Id);
         opening.AddParameter(BuiltInParameter.DOOR_HEIGHT, Mm(heightMm));
         opening.AddParameter(BuiltInParameter.FAMILY_ROUGH_WIDTH_PARAM, Mm(widthMm));
+        opening.AddParameter(BuiltInParameter.FAMILY_LEVEL_OFFSET_PARAM, Mm(sillMm));
         var across = XYZ.BasisZ.CrossProduct(line.Direction);
         var a = centre - line.Direction * Mm(widthMm / 2) - across * (wall.Width / 2) + new XYZ(0, 0, Mm(sillMm));
         var b = centre + line.Direction * Mm(widthMm / 2) + across * (wall.Width / 2) + new XYZ(0, 0, Mm(sillMm + heightMm));
@@ -110,25 +111,64 @@ internal sealed class Building
     }
 
     /// <summary>
-    /// The wall's solid: its elevation outline, notched by every hosted door and holed by every
-    /// hosted window still in the model, extruded through the wall's thickness.
+    /// A room placed in a rectangle (mm corners), bounded as Revit bounds it: the outer loop
+    /// counter-clockwise, then a clockwise loop for each column (mm corners) standing in it.
+    /// </summary>
+    public Room PlacedRoom(string name, string number, XYZ min, XYZ max, Level level = null, params (XYZ Min, XYZ Max)[] columns)
+    {
+        var room = Room(name, number, level);
+        Bound(room, min, max, columns);
+        room.UnboundedHeight = Mm(3000);
+        return room;
+    }
+
+    /// <summary>Sets (or changes) where Revit finds the room's boundary, its location and its area.</summary>
+    public void Bound(Room room, XYZ min, XYZ max, params (XYZ Min, XYZ Max)[] columns)
+    {
+        var z = ((Level)Doc.GetElement(room.LevelId)).Elevation;
+        room.Location = new LocationPoint(new XYZ((min.X + max.X) / 2, (min.Y + max.Y) / 2, z));
+        room.Boundary.Clear();
+        room.Boundary.Add(Rectangle(min, max, z, clockwise: false));
+        foreach (var column in columns)
+            room.Boundary.Add(Rectangle(column.Min, column.Max, z, clockwise: true));
+        room.Area = (max.X - min.X) * (max.Y - min.Y) - columns.Sum(c => (c.Max.X - c.Min.X) * (c.Max.Y - c.Min.Y));
+    }
+
+    private static List<BoundarySegment> Rectangle(XYZ min, XYZ max, double z, bool clockwise)
+    {
+        var corners = new List<XYZ> { new(min.X, min.Y, z), new(max.X, min.Y, z), new(max.X, max.Y, z), new(min.X, max.Y, z) };
+        if (clockwise)
+            corners.Reverse();
+        return corners.Select((p, i) => new BoundarySegment(Line.CreateBound(p, corners[(i + 1) % 4]), ElementId.InvalidElementId)).ToList();
+    }
+
+    public Material Material(string name) => S.Add(new Material(name));
+
+    public FloorType FloorType(string name, string materialName, double thicknessMm = 50)
+        => S.Add(new FloorType(name, new CompoundStructureLayer(Mm(thicknessMm), MaterialFunctionAssignment.Finish1, Material(materialName).Id)));
+
+    /// <summary>
+    /// The wall's solid: its elevation outline from its base offset up its unconnected height,
+    /// cut by every hosted door and window still in the model (a notch where the cut reaches the
+    /// wall's base, a hole otherwise), extruded through the wall's thickness.
     /// </summary>
     private Solid WallSolid(Wall wall)
     {
         var line = (Line)((LocationCurve)wall.Location).Curve;
         var across = XYZ.BasisZ.CrossProduct(line.Direction);
         var origin = line.GetEndPoint(0) - across * (wall.Width / 2);
-        var height = wall.get_Parameter(BuiltInParameter.WALL_USER_HEIGHT_PARAM).AsDouble();
+        var bottom = wall.get_Parameter(BuiltInParameter.WALL_BASE_OFFSET).AsDouble();
+        var top = bottom + wall.get_Parameter(BuiltInParameter.WALL_USER_HEIGHT_PARAM).AsDouble();
         var cuts = Cuts.Where(c => c.Key.Host == wall && Doc.GetElement(c.Key.Id) == c.Key)
             .Select(c => (Left: Mm(c.Value.Along - c.Value.Width / 2), Right: Mm(c.Value.Along + c.Value.Width / 2), Bottom: Mm(c.Value.Sill), Top: Mm(c.Value.Sill + c.Value.Height)))
             .OrderBy(c => c.Left).ToList();
-        var outline = new List<(double Along, double Up)> { (0, 0) };
-        foreach (var door in cuts.Where(c => c.Bottom == 0))
-            outline.AddRange(new[] { (door.Left, 0.0), (door.Left, door.Top), (door.Right, door.Top), (door.Right, 0.0) });
-        outline.AddRange(new[] { (line.Length, 0.0), (line.Length, height), (0.0, height) });
+        var outline = new List<(double Along, double Up)> { (0, bottom) };
+        foreach (var notch in cuts.Where(c => c.Bottom <= bottom))
+            outline.AddRange(new[] { (notch.Left, bottom), (notch.Left, notch.Top), (notch.Right, notch.Top), (notch.Right, bottom) });
+        outline.AddRange(new[] { (line.Length, bottom), (line.Length, top), (0.0, top) });
         var loops = new List<CurveLoop> { Loop(outline) };
-        foreach (var window in cuts.Where(c => c.Bottom > 0))
-            loops.Add(Loop(new[] { (window.Left, window.Bottom), (window.Right, window.Bottom), (window.Right, window.Top), (window.Left, window.Top) }));
+        foreach (var hole in cuts.Where(c => c.Bottom > bottom))
+            loops.Add(Loop(new[] { (hole.Left, hole.Bottom), (hole.Right, hole.Bottom), (hole.Right, hole.Top), (hole.Left, hole.Top) }));
         return GeometryCreationUtilities.CreateExtrusionGeometry(loops, across, wall.Width).On(wall);
 
         CurveLoop Loop(IList<(double Along, double Up)> points)

@@ -11,8 +11,8 @@ public class StartupTests
     private static readonly string[] NotYetJoined =
     {
         "DeleteShP.Command", "RevitServerFileProcessor.Command", "ExportFamilies.Command", "Dimensions.Command",
-"sootvetstvie.Command",
-        "refresh.Command", "drafting.Command", "porozhki.Command", "roofs_drafting.Command", "CeilingCreator.Command",
+
+        "drafting.Command", "porozhki.Command", "roofs_drafting.Command", "CeilingCreator.Command",
         "RebuildCeiling.Command", "podschet_otdelki.Command", "wall_finish.Command", "stair.Command", "plintus.Command",
         "assign.Assign", "WallsInRoom.Command", "Zalvovik.WindowsMaker.WindowMakerCommand", "razvertki.Command"
     };

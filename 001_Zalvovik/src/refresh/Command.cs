@@ -37,6 +37,17 @@ namespace refresh
                 Zalvovik.Core.TNStatistics.Default.Save();
             }
 
+            return UpdateFloorOutlines(uiDoc);
+        }
+
+        /// <summary>
+        /// The command's work once the licence check has passed: the floors of the selected rooms
+        /// whose outline, doors or floor changed since the floor was made are built anew.
+        /// </summary>
+        internal Result UpdateFloorOutlines(UIDocument uiDoc)
+        {
+            Document doc = uiDoc.Document;
+
             // Список всех полов
             List<Floor> all_floor = new FilteredElementCollector(doc)
                 .OfCategory(BuiltInCategory.OST_Floors)
@@ -301,10 +312,9 @@ namespace refresh
                                 {
                                     doc.GetElement(wallid).get_Parameter(BuiltInParameter.WALL_BASE_OFFSET).DissociateFromGlobalParameter();
                                 }
-                                // Integer division: every value from Next(1000, 2000) divided by
-                                // 1000 is 1, so the base offset is set to -1 in internal length
-                                // units.
-                                doc.GetElement(wallid).get_Parameter(BuiltInParameter.WALL_BASE_OFFSET).Set(rand.Next(1000, 2000) / 1000 * -1);
+                                // The base offset is set between -1.000 and -1.999 internal length
+                                // units, for example -1.5 when Next returns 1500.
+                                doc.GetElement(wallid).get_Parameter(BuiltInParameter.WALL_BASE_OFFSET).Set(rand.Next(1000, 2000) / 1000.0 * -1);
                             }
                             catch { }
                         }
@@ -491,9 +501,9 @@ namespace refresh
                     {
                         ouputline += (el.Location as LocationPoint).Point?.ToString() + "|";
 
-                        // Only doors whose sill height equals the room's upper offset, to 5
+                        // Only doors whose level offset equals the room's base offset, to 5
                         // decimals, get the slab extended under them.
-                        if (Math.Round(d.get_Parameter(BuiltInParameter.INSTANCE_SILL_HEIGHT_PARAM).AsDouble(), 5) == Math.Round(selroom.get_Parameter(BuiltInParameter.ROOM_UPPER_OFFSET).AsDouble(), 5))
+                        if (Math.Round(d.get_Parameter(BuiltInParameter.FAMILY_LEVEL_OFFSET_PARAM).AsDouble(), 5) == Math.Round(selroom.get_Parameter(BuiltInParameter.ROOM_LOWER_OFFSET).AsDouble(), 5))
                         {
                             foreach (walls_curves wc in wallcurvespairs)
                             {
@@ -634,9 +644,9 @@ namespace refresh
                     // cut into the new floor as an opening.
                     if (unsortedSegments.Count > 1)
                     {
-                        CurveArray crvArr2 = new CurveArray();
                         for (int i = 1; i < unsortedSegments.Count; i++)
                         {
+                            CurveArray crvArr2 = new CurveArray();
                             foreach (BoundarySegment bSeg in unsortedSegments[i])
                             {
                                 crvArr2.Append(bSeg.GetCurve());

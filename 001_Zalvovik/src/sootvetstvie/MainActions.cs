@@ -386,7 +386,7 @@ namespace sootvetstvie
                         error += roomDoors.RoomWithDoor.Name + " " + ex.Message + Environment.NewLine;
                     }
 
-                    UpdateProgress(progress, progress.Progress + 1, roomsAndDoorsFromIt.Count, "Создание", $"Создано/обработано помещений: {progress.Progress}");
+                    UpdateProgress(progress, (progress?.Progress ?? 0) + 1, roomsAndDoorsFromIt.Count, "Создание", $"Создано/обработано помещений: {progress?.Progress}");
                 }
 
                 trans.Commit();
@@ -479,8 +479,9 @@ namespace sootvetstvie
                 if (wall.WallType.Kind == WallKind.Basic)
                 {
                     storagePayload += ((door.Location as LocationPoint).Point)?.ToString() + "|";
-                    if (Math.Round(door.get_Parameter(BuiltInParameter.FAMILY_ROUGH_WIDTH_PARAM).AsDouble(), 5)
-                        == Math.Round(selectedRoom.get_Parameter(BuiltInParameter.ROOM_FINISH_FLOOR_PARAM).AsDouble(), 5))
+                    // The floor extends under doors whose level offset equals the room's base offset.
+                    if (Math.Round(door.get_Parameter(BuiltInParameter.FAMILY_LEVEL_OFFSET_PARAM).AsDouble(), 5)
+                        == Math.Round(selectedRoom.get_Parameter(BuiltInParameter.ROOM_LOWER_OFFSET).AsDouble(), 5))
                         AddDoorOpeningSolids(doc, doorId, wallsCurvesList, roomDoors.RoomWithDoor, wallsSolidList);
                 }
                 else if (wall.WallType.Kind == WallKind.Curtain)

@@ -9,6 +9,7 @@ using Autodesk.Revit.DB.ExtensibleStorage;
 using Autodesk.Revit.UI;
 using Zalvovik.Core;
 using Zalvovik;
+using Settings = Zalvovik.Settings;
 using System.ComponentModel;
 using Core;
 using FuzzyStrings;

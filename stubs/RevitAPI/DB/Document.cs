@@ -102,7 +102,8 @@ namespace Autodesk.Revit.DB
         /// <summary>Elements that go when this one goes: what it hosts and what its view owns.</summary>
         internal IEnumerable<Element> DependentsOf(Element element)
             => _elements.Values.Where(e => e != element && (e.OwnerViewId == element.Id
-                                                           || (e is FamilyInstance instance && instance.Host == element)));
+                                                           || (e is FamilyInstance instance && instance.Host == element)
+                                                           || (e is Opening opening && opening.Host == element)));
 
         internal ElementId SharedParameterIdOf(Guid guid)
             => _elements.Values.OfType<SharedParameterElement>().FirstOrDefault(e => e.GuidValue == guid)?.Id

@@ -261,6 +261,7 @@ namespace Autodesk.Revit.DB
         public FamilySymbol Symbol => Document.GetElement(GetTypeId()) as FamilySymbol;
         public Element Host { get; set; }
         public Element SuperComponent { get; set; }
+        public double HostParameter { get; set; }
         public XYZ FacingOrientation { get; set; } = XYZ.BasisY;
         public XYZ HandOrientation { get; set; } = XYZ.BasisX;
         public bool FacingFlipped { get; set; }
@@ -407,6 +408,13 @@ namespace Autodesk.Revit.Creation
 
         /// <summary>An unplaced room in the phase.</summary>
         public Room NewRoom(Phase phase) => _document.Created(new Room(phase));
+
+        public Opening NewOpening(Element hostElement, CurveArray profile, bool bPerpendicularFace)
+        {
+            var opening = _document.Created(new Opening(hostElement, Opening.LoopOf(profile)));
+            (hostElement as Floor)?.Update();
+            return opening;
+        }
     }
 }
 
@@ -436,4 +444,9 @@ namespace Autodesk.Revit.DB
 namespace Autodesk.Revit.DB.Structure
 {
     public enum StructuralType { NonStructural, Beam, Brace, Column, Footing, UnknownFraming }
+}
+
+namespace Autodesk.Revit.DB.Analysis
+{
+    public enum AnalysisDisplayStyleDeformedShapeTextLabelType { ShowNone }
 }

@@ -94,10 +94,10 @@ namespace Autodesk.Revit.DB
         private readonly List<List<XYZ>> _loops;
 
         /// <summary>A planar face bounded by loops of curves (the first one outer), on an element.</summary>
-        public PlanarFace(IList<CurveLoop> loops, ElementId elementId = null)
+        public PlanarFace(IList<CurveLoop> loops, ElementId elementId = null, XYZ normal = null)
         {
             var plane = loops[0].GetPlane();
-            FaceNormal = plane.Normal;
+            FaceNormal = normal ?? plane.Normal;
             Origin = loops[0].First().GetEndPoint(0);
             XVector = (loops[0].First().GetEndPoint(1) - Origin).Normalize();
             if (Math.Abs(XVector.DotProduct(FaceNormal)) > 1e-6 || XVector.IsZeroLength())
@@ -235,43 +235,54 @@ namespace Autodesk.Revit.DB
         private readonly double _distance;
         private readonly ElementId _elementId;
 
+        /// <summary>A prism: planar loops (the first outer) extruded along a direction; faces point outward.</summary>
         internal Solid(List<CurveLoop> profile, XYZ direction, double distance, ElementId elementId)
         {
-            _profile = profile;
             _direction = direction.Normalize();
+            _profile = profile.Select((loop, i) => Oriented(loop, i == 0 ? _direction : _direction.Negate())).ToList();
             _distance = distance;
             _elementId = elementId;
-            var bottom = profile;
-            var top = profile.Select(l => CurveLoop.CreateViaTransform(l, Transform.CreateTranslation(_direction * distance))).ToList();
-            var faces = new List<Face> { new PlanarFace(bottom, elementId), new PlanarFace(top, elementId) };
-            foreach (var curve in profile.SelectMany(l => l))
+            var up = _direction * distance;
+            var top = _profile.Select(l => CurveLoop.CreateViaTransform(l, Transform.CreateTranslation(up))).ToList();
+            var bottom = _profile.Select(l => { var flipped = CurveLoop.CreateViaCopy(l); flipped.Flip(); return flipped; }).ToList();
+            var faces = new List<Face> { new PlanarFace(bottom, elementId, _direction.Negate()), new PlanarFace(top, elementId, _direction) };
+            foreach (var curve in _profile.SelectMany(l => l).Where(c => c is Line))
             {
-                if (curve is Line)
+                var p0 = curve.GetEndPoint(0);
+                var p1 = curve.GetEndPoint(1);
+                faces.Add(new PlanarFace(new List<CurveLoop> { CurveLoop.Create(new List<Curve>
                 {
-                    var p0 = curve.GetEndPoint(0);
-                    var p1 = curve.GetEndPoint(1);
-                    var up = _direction * distance;
-                    faces.Add(new PlanarFace(new List<CurveLoop> { CurveLoop.Create(new List<Curve>
-                    {
-                        Line.CreateBound(p0, p1), Line.CreateBound(p1, p1 + up), Line.CreateBound(p1 + up, p0 + up), Line.CreateBound(p0 + up, p0)
-                    }) }, elementId));
-                }
+                    Line.CreateBound(p0, p1), Line.CreateBound(p1, p1 + up), Line.CreateBound(p1 + up, p0 + up), Line.CreateBound(p0 + up, p0)
+                }) }, elementId, (p1 - p0).CrossProduct(_direction).Normalize()));
             }
 
             Faces = new FaceArray(faces);
-            var edges = bottom.SelectMany(l => l).Concat(top.SelectMany(l => l))
-                .Concat(profile.SelectMany(l => l).Select(c => (Curve)Line.CreateBound(c.GetEndPoint(0), c.GetEndPoint(0) + _direction * distance)));
+            var edges = _profile.SelectMany(l => l).Concat(top.SelectMany(l => l))
+                .Concat(_profile.SelectMany(l => l).Select(c => (Curve)Line.CreateBound(c.GetEndPoint(0), c.GetEndPoint(0) + up)));
             Edges = new EdgeArray(edges.Select(c => new Edge(c, elementId)));
+        }
+
+        private static CurveLoop Oriented(CurveLoop loop, XYZ normal)
+        {
+            if (loop.IsCounterclockwise(normal))
+                return loop;
+            var flipped = CurveLoop.CreateViaCopy(loop);
+            flipped.Flip();
+            return flipped;
         }
 
         /// <summary>Stand-in: the same solid as a geometry object of an element, so that its faces and edges carry references.</summary>
         public Solid On(Element element) => new Solid(_profile, _direction, _distance, element.Id);
 
+        internal IList<CurveLoop> Profile => _profile;
+        internal XYZ Direction => _direction;
+        internal double Distance => _distance;
+
         public FaceArray Faces { get; }
         public EdgeArray Edges { get; }
         public double SurfaceArea => Faces.Sum(f => f.Area);
 
-        public double Volume => Math.Abs(((PlanarFace)Faces[0]).Area * _distance * _direction.DotProduct(((PlanarFace)Faces[0]).FaceNormal));
+        public double Volume => Math.Abs(((PlanarFace)Faces[0]).Area * _distance);
 
         public XYZ ComputeCentroid()
         {
@@ -302,6 +313,178 @@ namespace Autodesk.Revit.DB
 
         internal Solid Transformed(Transform transform)
             => new Solid(_profile.Select(l => CurveLoop.CreateViaTransform(l, transform)).ToList(), transform.OfVector(_direction), _distance, _elementId);
+    }
+
+    public enum BooleanOperationsType { Union, Difference, Intersect }
+
+    public static class BooleanOperationsUtils
+    {
+        /// <summary>
+        /// The union of two prisms standing on one plane and extruded the same way: the union of
+        /// their outlines, extruded by the longer of the two.
+        /// </summary>
+        public static Solid ExecuteBooleanOperation(Solid solid0, Solid solid1, BooleanOperationsType booleanType)
+        {
+            if (booleanType != BooleanOperationsType.Union || !solid0.Direction.IsAlmostEqualTo(solid1.Direction, 1e-9)
+                || Math.Abs((solid1.Profile[0].First().GetEndPoint(0) - solid0.Profile[0].First().GetEndPoint(0)).DotProduct(solid0.Direction)) > 1e-6)
+                throw new Exceptions.InvalidOperationException("Stand-in: only the union of prisms on one base plane is supported.");
+            var loops = PolygonUnion.Union(solid0.Profile, solid1.Profile, solid0.Direction);
+            return new Solid(loops, solid0.Direction, Math.Max(solid0.Distance, solid1.Distance), null);
+        }
+    }
+
+    /// <summary>Union of planar polygon regions (outer loop first, holes after), by splitting and keeping the outer boundary.</summary>
+    internal static class PolygonUnion
+    {
+        private const double Tolerance = 1e-6;
+
+        public static List<CurveLoop> Union(IList<CurveLoop> a, IList<CurveLoop> b, XYZ normal)
+        {
+            var plane = Plane.CreateByNormalAndOrigin(normal, a[0].First().GetEndPoint(0));
+            var ringsA = a.Select(l => Ring(l, plane)).ToList();
+            var ringsB = b.Select(l => Ring(l, plane)).ToList();
+            var kept = new List<(UV From, UV To)>();
+            kept.AddRange(Keep(Split(ringsA, ringsB), ringsA, ringsB, keepSharedSameDirection: true));
+            kept.AddRange(Keep(Split(ringsB, ringsA), ringsB, ringsA, keepSharedSameDirection: false));
+            var loops = Chain(kept).Select(MergeCollinear).ToList();
+            loops = loops.OrderByDescending(l => Math.Abs(Area(l))).ToList();
+            return loops.Select(l => CurveLoop.Create(l.Select((p, i) => (Curve)Line.CreateBound(At(plane, p), At(plane, l[(i + 1) % l.Count]))).ToList())).ToList();
+        }
+
+        private static List<UV> Ring(CurveLoop loop, Plane plane)
+            => loop.SelectMany(c => c.Tessellate().Take(c.Tessellate().Count - 1))
+                .Select(p => new UV((p - plane.Origin).DotProduct(plane.XVec), (p - plane.Origin).DotProduct(plane.YVec))).ToList();
+
+        private static XYZ At(Plane plane, UV p) => plane.Origin + plane.XVec * p.U + plane.YVec * p.V;
+
+        private static IEnumerable<(UV From, UV To)> Segments(List<UV> ring) => ring.Select((p, i) => (p, ring[(i + 1) % ring.Count]));
+
+        /// <summary>The rings' edges cut at every point where the other region's edges cross or touch them.</summary>
+        private static List<(UV From, UV To)> Split(List<List<UV>> rings, List<List<UV>> others)
+        {
+            var result = new List<(UV, UV)>();
+            var otherSegments = others.SelectMany(Segments).ToList();
+            foreach (var (from, to) in rings.SelectMany(Segments))
+            {
+                var d = to - from;
+                var length2 = d.U * d.U + d.V * d.V;
+                var cuts = new List<double> { 0, 1 };
+                foreach (var (p, q) in otherSegments)
+                {
+                    foreach (var point in new[] { p, q })
+                        if (DistanceToSegment(point, from, to) < Tolerance)
+                            cuts.Add(((point.U - from.U) * d.U + (point.V - from.V) * d.V) / length2);
+                    var e = q - p;
+                    var denominator = d.U * e.V - d.V * e.U;
+                    if (Math.Abs(denominator) < 1e-12)
+                        continue;
+                    var t = ((p.U - from.U) * e.V - (p.V - from.V) * e.U) / denominator;
+                    var s = ((p.U - from.U) * d.V - (p.V - from.V) * d.U) / denominator;
+                    if (t > 0 && t < 1 && s >= -1e-9 && s <= 1 + 1e-9)
+                        cuts.Add(t);
+                }
+
+                var sorted = cuts.Where(t => t >= 0 && t <= 1).OrderBy(t => t).ToList();
+                for (var i = 0; i + 1 < sorted.Count; i++)
+                {
+                    if ((sorted[i + 1] - sorted[i]) * Math.Sqrt(length2) > Tolerance)
+                        result.Add((from + d * sorted[i], from + d * sorted[i + 1]));
+                }
+            }
+
+            return result;
+        }
+
+        private static IEnumerable<(UV From, UV To)> Keep(List<(UV From, UV To)> pieces, List<List<UV>> own, List<List<UV>> other, bool keepSharedSameDirection)
+        {
+            var otherSegments = other.SelectMany(Segments).ToList();
+            foreach (var piece in pieces)
+            {
+                var mid = (piece.From + piece.To) * 0.5;
+                var onBoundary = otherSegments.FirstOrDefault(s => DistanceToSegment(mid, s.From, s.To) < Tolerance);
+                if (onBoundary != default)
+                {
+                    var same = (piece.To - piece.From).U * (onBoundary.To - onBoundary.From).U + (piece.To - piece.From).V * (onBoundary.To - onBoundary.From).V > 0;
+                    if (same && keepSharedSameDirection)
+                        yield return piece;
+                    continue;
+                }
+
+                if (!Inside(other, mid))
+                    yield return piece;
+            }
+        }
+
+        private static bool Inside(List<List<UV>> rings, UV point)
+            => Contains(rings[0], point) && !rings.Skip(1).Any(hole => Contains(hole, point));
+
+        private static bool Contains(List<UV> ring, UV point)
+        {
+            var inside = false;
+            for (int i = 0, j = ring.Count - 1; i < ring.Count; j = i++)
+            {
+                if ((ring[i].V > point.V) != (ring[j].V > point.V)
+                    && point.U < (ring[j].U - ring[i].U) * (point.V - ring[i].V) / (ring[j].V - ring[i].V) + ring[i].U)
+                    inside = !inside;
+            }
+
+            return inside;
+        }
+
+        private static List<List<UV>> Chain(List<(UV From, UV To)> segments)
+        {
+            var loops = new List<List<UV>>();
+            var left = new List<(UV From, UV To)>(segments);
+            while (left.Count > 0)
+            {
+                var loop = new List<UV> { left[0].From };
+                var current = left[0];
+                left.RemoveAt(0);
+                while (current.To.DistanceTo(loop[0]) > Tolerance)
+                {
+                    loop.Add(current.To);
+                    var next = left.FindIndex(s => s.From.DistanceTo(current.To) < Tolerance);
+                    if (next < 0)
+                        break;
+                    current = left[next];
+                    left.RemoveAt(next);
+                }
+
+                if (loop.Count >= 3)
+                    loops.Add(loop);
+            }
+
+            return loops;
+        }
+
+        private static List<UV> MergeCollinear(List<UV> loop)
+        {
+            var result = new List<UV>(loop);
+            for (var i = 0; i < result.Count && result.Count > 3;)
+            {
+                var previous = result[(i + result.Count - 1) % result.Count];
+                var next = result[(i + 1) % result.Count];
+                var a = result[i] - previous;
+                var b = next - result[i];
+                if (Math.Abs(a.U * b.V - a.V * b.U) < 1e-9 && a.U * b.U + a.V * b.V > 0)
+                    result.RemoveAt(i);
+                else
+                    i++;
+            }
+
+            return result;
+        }
+
+        private static double Area(List<UV> ring)
+            => ring.Select((p, i) => p.U * ring[(i + 1) % ring.Count].V - ring[(i + 1) % ring.Count].U * p.V).Sum() / 2;
+
+        private static double DistanceToSegment(UV p, UV a, UV b)
+        {
+            var ab = b - a;
+            var length = ab.U * ab.U + ab.V * ab.V;
+            var t = length < 1e-18 ? 0 : Math.Max(0, Math.Min(1, ((p.U - a.U) * ab.U + (p.V - a.V) * ab.V) / length));
+            return p.DistanceTo(a + ab * t);
+        }
     }
 
     public static class GeometryCreationUtilities

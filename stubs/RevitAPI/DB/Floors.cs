@@ -1,0 +1,268 @@
+// Stand-in for the Revit API (the host program): floors, their types and layers, openings cut in
+// them, 3D views and rays cast at element geometry. A floor's solid is its sketch extruded down by
+// its type's thickness from the level; its area is the sketch's, less the openings.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace Autodesk.Revit.DB
+{
+    public enum MaterialFunctionAssignment { None, Structure, Substrate, Insulation, Finish1, Finish2, Membrane, StructuralDeck }
+
+    public class CompoundStructureLayer
+    {
+        public CompoundStructureLayer() { }
+
+        public CompoundStructureLayer(double width, MaterialFunctionAssignment function, ElementId materialId)
+        {
+            Width = width;
+            Function = function;
+            MaterialId = materialId;
+        }
+
+        public double Width { get; set; }
+        public MaterialFunctionAssignment Function { get; set; }
+        public ElementId MaterialId { get; set; } = ElementId.InvalidElementId;
+        public int LayerId { get; internal set; }
+    }
+
+    public class CompoundStructure
+    {
+        private readonly List<CompoundStructureLayer> _layers;
+
+        internal CompoundStructure(IEnumerable<CompoundStructureLayer> layers)
+        {
+            _layers = layers.ToList();
+            for (var i = 0; i < _layers.Count; i++)
+                _layers[i].LayerId = i;
+        }
+
+        public static CompoundStructure CreateSimpleCompoundStructure(IList<CompoundStructureLayer> layers) => new CompoundStructure(layers);
+
+        public int LayerCount => _layers.Count;
+        public IList<CompoundStructureLayer> GetLayers() => _layers.ToList();
+        public double GetLayerWidth(int layerIdx) => _layers[layerIdx].Width;
+        public ElementId GetMaterialId(int layerIdx) => _layers[layerIdx].MaterialId;
+        public MaterialFunctionAssignment GetLayerFunction(int layerIdx) => _layers[layerIdx].Function;
+        public double GetWidth() => _layers.Sum(l => l.Width);
+        public bool IsVerticallyCompound => false;
+    }
+
+    public class FloorType : HostObjAttributes
+    {
+        private CompoundStructure _structure;
+
+        /// <summary>Stand-in: a floor type with its layers, top to bottom.</summary>
+        public FloorType(string name, params CompoundStructureLayer[] layers) : base(BuiltInCategory.OST_Floors, name)
+        {
+            _structure = new CompoundStructure(layers);
+        }
+
+        public bool IsFoundationSlab { get; set; }
+
+        public CompoundStructure GetCompoundStructure() => _structure;
+
+        public void SetCompoundStructure(CompoundStructure structure)
+        {
+            Remember(_structure, old => _structure = old);
+            _structure = structure;
+        }
+    }
+
+    public class CeilingAndFloor : HostObject
+    {
+        protected CeilingAndFloor(BuiltInCategory category) : base(category) { }
+    }
+
+    public class Floor : CeilingAndFloor
+    {
+        private readonly List<CurveLoop> _sketch;
+
+        /// <summary>Stand-in: a floor of a type from sketch loops (the first outer) on a level.</summary>
+        public Floor(FloorType type, IList<CurveLoop> sketch, Level level) : base(BuiltInCategory.OST_Floors)
+        {
+            SetTypeId(type.Id);
+            LevelId = level.Id;
+            _sketch = sketch.ToList();
+            base.Name = type.Name;
+            AddParameter(BuiltInParameter.FLOOR_HEIGHTABOVELEVEL_PARAM, 0.0);
+            AddParameter(BuiltInParameter.FLOOR_PARAM_IS_STRUCTURAL, 0);
+            AddParameter(BuiltInParameter.PHASE_CREATED, ElementId.InvalidElementId);
+            AddParameter(BuiltInParameter.LEVEL_PARAM, level.Id).IsReadOnly = true;
+            AddParameter(BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS, null);
+            AddParameter(BuiltInParameter.HOST_AREA_COMPUTED, 0.0).IsReadOnly = true;
+            GeometryProvider = () => new GeometryObject[] { Body() };
+        }
+
+        public FloorType FloorType
+        {
+            get => Document.GetElement(GetTypeId()) as FloorType;
+            set => ChangeTypeId(value.Id);
+        }
+
+        /// <summary>The sketch loops, with the openings cut in the floor.</summary>
+        internal IList<CurveLoop> Sketch => _sketch.Concat(Document.Elements.OfType<Opening>().Where(o => o.Host == this).Select(o => o.Loop)).ToList();
+
+        internal Solid Body()
+        {
+            var level = (Level)Document.GetElement(LevelId);
+            var top = level.Elevation + get_Parameter(BuiltInParameter.FLOOR_HEIGHTABOVELEVEL_PARAM).AsDouble();
+            var thickness = FloorType?.GetCompoundStructure().GetWidth() ?? 0;
+            thickness = thickness > 0 ? thickness : 0.1;
+            var loops = Sketch.Select(l => CurveLoop.Create(l.Select(c => (Curve)Line.CreateBound(Flat(c.GetEndPoint(0), top), Flat(c.GetEndPoint(1), top))).ToList())).ToList();
+            return new Solid(loops, XYZ.BasisZ.Negate(), thickness, Id);
+
+            XYZ Flat(XYZ p, double z) => new XYZ(p.X, p.Y, z);
+        }
+
+        /// <summary>Works out what Revit shows as the floor's area and extent after a change.</summary>
+        internal void Update()
+        {
+            var area = get_Parameter(BuiltInParameter.HOST_AREA_COMPUTED);
+            var (oldArea, oldBox) = (area.AsDouble(), BoundingBox);
+            Document.Record(() => { area.Init(oldArea); BoundingBox = oldBox; });
+            var body = Body();
+            get_Parameter(BuiltInParameter.HOST_AREA_COMPUTED).Init(body.Faces[1].Area);
+            BoundingBox = body.GetBoundingBox();
+        }
+
+        public static Floor Create(Document document, IList<CurveLoop> profile, ElementId floorTypeId, ElementId levelId)
+            => Create(document, profile, floorTypeId, levelId, false, null, 0);
+
+        public static Floor Create(Document document, IList<CurveLoop> profile, ElementId floorTypeId, ElementId levelId, bool isStructural, Line slopeArrow, double slope)
+        {
+            if (profile.Count == 0 || profile.Any(l => l.IsOpen()))
+                throw new Exceptions.ArgumentException("The floor sketch must be made of closed loops.");
+            var type = document.GetElement(floorTypeId) as FloorType ?? throw new Exceptions.ArgumentException("This is not a floor type.");
+            var level = document.GetElement(levelId) as Level ?? throw new Exceptions.ArgumentException("This is not a level.");
+            var floor = document.Created(new Floor(type, profile, level));
+            floor.get_Parameter(BuiltInParameter.PHASE_CREATED).Set(document.Phases.Cast<Phase>().LastOrDefault()?.Id ?? ElementId.InvalidElementId);
+            floor.get_Parameter(BuiltInParameter.FLOOR_PARAM_IS_STRUCTURAL).Set(isStructural ? 1 : 0);
+            floor.Update();
+            return floor;
+        }
+    }
+
+    public class Opening : Element
+    {
+        internal Opening(Element host, CurveLoop loop)
+        {
+            Host = host;
+            Loop = loop;
+        }
+
+        public Element Host { get; }
+        internal CurveLoop Loop { get; }
+
+        public CurveArray BoundaryCurves
+        {
+            get
+            {
+                var curves = new CurveArray();
+                foreach (var curve in Loop)
+                    curves.Append(curve);
+                return curves;
+            }
+        }
+
+        /// <summary>The curves in the order given must close one loop, as Revit requires of an opening's sketch.</summary>
+        internal static CurveLoop LoopOf(CurveArray profile)
+        {
+            var curves = profile.Cast<Curve>().ToList();
+            try
+            {
+                var loop = CurveLoop.Create(curves);
+                if (!loop.IsOpen())
+                    return loop;
+            }
+            catch (Exceptions.ArgumentException)
+            {
+            }
+
+            throw new Exceptions.InvalidOperationException("The opening's curves do not form one closed loop.");
+        }
+    }
+
+    public class View3D : View
+    {
+        private View3D(bool perspective) : base(ViewType.ThreeD, "{3D}") { IsPerspective = perspective; }
+
+        public bool IsPerspective { get; }
+
+        public static View3D CreatePerspective(Document document, ElementId viewFamilyTypeId)
+            => Create(document, viewFamilyTypeId, true);
+
+        public static View3D CreateIsometric(Document document, ElementId viewFamilyTypeId)
+            => Create(document, viewFamilyTypeId, false);
+
+        private static View3D Create(Document document, ElementId viewFamilyTypeId, bool perspective)
+        {
+            var view = new View3D(perspective);
+            view.SetTypeId(viewFamilyTypeId);
+            view.Name = UniqueName(document, "{3D}");
+            return document.Created(view);
+        }
+    }
+
+    public enum FindReferenceTarget { Element, Mesh, Edge, Curve, Face, All }
+
+    public class ReferenceWithContext
+    {
+        private readonly Reference _reference;
+
+        internal ReferenceWithContext(Reference reference, double proximity)
+        {
+            _reference = reference;
+            Proximity = proximity;
+        }
+
+        public double Proximity { get; }
+        public Reference GetReference() => _reference;
+        public Transform GetInstanceTransform() => Transform.Identity;
+    }
+
+    /// <summary>Casts rays at the faces of the geometry of the elements that pass the filter.</summary>
+    public class ReferenceIntersector
+    {
+        private readonly ElementFilter _filter;
+        private readonly View3D _view;
+
+        public ReferenceIntersector(ElementFilter filter, FindReferenceTarget targetType, View3D view3d)
+        {
+            _filter = filter;
+            _view = view3d;
+            TargetType = targetType;
+        }
+
+        public FindReferenceTarget TargetType { get; set; }
+        public bool FindReferencesInRevitLinks { get; set; }
+
+        public IList<ReferenceWithContext> Find(XYZ origin, XYZ direction)
+        {
+            var ray = direction.Normalize();
+            var hits = new List<ReferenceWithContext>();
+            foreach (var element in _view.Document.Elements.Where(e => !(e is ElementType) && _filter.PassesElement(e)))
+            {
+                var geometry = element.get_Geometry(new Options());
+                if (geometry == null)
+                    continue;
+                foreach (var face in geometry.OfType<Solid>().SelectMany(s => s.Faces).OfType<PlanarFace>())
+                {
+                    var along = ray.DotProduct(face.FaceNormal);
+                    if (Math.Abs(along) < 1e-12)
+                        continue;
+                    var distance = (face.Origin - origin).DotProduct(face.FaceNormal) / along;
+                    if (distance < 0)
+                        continue;
+                    var point = origin + ray * distance;
+                    if (face.IsInside(face.ToUV(point)))
+                        hits.Add(new ReferenceWithContext(new Reference(element.Id, face, point), distance));
+                }
+            }
+
+            return hits.OrderBy(h => h.Proximity).ToList();
+        }
+
+        public ReferenceWithContext FindNearest(XYZ origin, XYZ direction) => Find(origin, direction).FirstOrDefault();
+    }
+}
