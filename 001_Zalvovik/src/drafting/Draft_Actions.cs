@@ -342,6 +342,7 @@ namespace drafting
                 // ray down to the one floor beneath it.
                 if (Draft_MainClasses.GetAllFloors) inRoomsNew(doc, Draft_MainClasses, progress);
                 else inRooms(doc, Draft_MainClasses, progress);
+                exp += this.exp;
                 // Assimilate merges every transaction above into a single undo step.
                 tg.Assimilate();
                 sw.Stop();
@@ -385,7 +386,7 @@ namespace drafting
             StartFloorRoomTrace(doc, Draft_MainClasses, listFilterValues);
 
             // With filtering off, or with no floor carrying a value, a single pass runs with index
-            // 0. The searches apply no value check at index 0.
+            // 0. The searches apply no value check when there are no values.
             if (listFilterValues.Any())
             {
                 for (int i = 0; i < listFilterValues.Count(); i++)
@@ -451,7 +452,7 @@ namespace drafting
                         if (floor.get_Parameter(BuiltInParameter.PHASE_CREATED).AsValueString() != Zalvovik.Settings.Default.phasename) continue;
                         if (Draft_MainClasses.FilterFloors)
                         {
-                            if (f != 0)
+                            if (listFilterValues.Any())
                             {
                                 if (floor.LookupParameter(Draft_MainClasses.selectedFilterParameter) == null) continue;
                                 if (floor.LookupParameter(Draft_MainClasses.selectedFilterParameter).AsString() == null) continue;
@@ -828,7 +829,7 @@ namespace drafting
                         //перебор средтсвами фильтра по выбранному параметру
                         if (Draft_MainClasses.FilterFloors)
                         {
-                            if (f != 0)
+                            if (listFilterValues.Any())
                             {
                                 if (floor.LookupParameter(Draft_MainClasses.selectedFilterParameter) == null) continue;
                                 if (floor.LookupParameter(Draft_MainClasses.selectedFilterParameter).AsString() == null) continue;
@@ -883,7 +884,7 @@ namespace drafting
                 {
                     if (Draft_MainClasses.FilterFloors)
                     {
-                        if (f != 0)
+                        if (listFilterValues.Any())
                         {
                             if (floor.LookupParameter(Draft_MainClasses.selectedFilterParameter) == null) continue;
                             if (floor.LookupParameter(Draft_MainClasses.selectedFilterParameter).AsString() == null) continue;

@@ -19,7 +19,7 @@ namespace drafting
         private const string FloorScheduleNumberParameterName = "Th_Номер пола для экспликации";
         private const string FloorScheduleCompositionParameterName = "Th_Состав пола для экспликации";
         private const string StairFinishFlagParameterName = "Th_Служит отделкой лестницы";
-        private const string StairRiserDirectShapeApplicationId = "TechnicArchitect.StairRiserFinish";
+        private const string StairRiserDirectShapeApplicationId = "FensaTor.StairRiserFinish";
         private const string YesValue = "Да";
 
         /// <summary>

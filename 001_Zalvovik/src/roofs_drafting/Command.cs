@@ -8,6 +8,7 @@ using Autodesk.Revit.ApplicationServices;
 using System;
 using Core;
 using Zalvovik;
+using Settings = Zalvovik.Settings;
 
 namespace roofs_drafting
 {

@@ -1,7 +1,7 @@
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Architecture;
 using Core.Mvvm;
-using Draft_Clases;
+using static drafting.Draft_Clases;
 using System.Collections.Generic;
 using System.Linq;
 

@@ -111,6 +111,13 @@ namespace Autodesk.Revit.DB
 
         public void Regenerate() { }
 
+        /// <summary>Keeps an image of the active view in the project, as an image type named after options.ViewName and an image view.</summary>
+        public ElementId SaveToProjectAsImage(ImageExportOptions options)
+        {
+            var image = Created(new ImageType(options.ViewName, ActiveView.Id, options.PixelSize));
+            return Created(new ImageView(options.ViewName, image)).Id;
+        }
+
         public bool Close() => Close(true);
 
         public bool Close(bool saveModified) => true;
@@ -204,6 +211,15 @@ namespace Autodesk.Revit.DB
         public bool IsCuttable => true;
         public Material Material { get; set; }
         public Color LineColor { get; set; } = new Color(0, 0, 0);
+
+        private readonly Dictionary<GraphicsStyleType, GraphicsStyle> _styles = new Dictionary<GraphicsStyleType, GraphicsStyle>();
+
+        public GraphicsStyle GetGraphicsStyle(GraphicsStyleType graphicsStyleType)
+        {
+            if (!_styles.TryGetValue(graphicsStyleType, out var style))
+                _styles[graphicsStyleType] = style = new GraphicsStyle(this, graphicsStyleType);
+            return style;
+        }
 
         public static Category GetCategory(Document document, BuiltInCategory categoryId) => document.Settings.Categories.get_Item(categoryId);
 

@@ -50,22 +50,53 @@ namespace Autodesk.Revit.DB
 
     public class FloorType : HostObjAttributes
     {
-        private CompoundStructure _structure;
-
         /// <summary>Stand-in: a floor type with its layers, top to bottom.</summary>
-        public FloorType(string name, params CompoundStructureLayer[] layers) : base(BuiltInCategory.OST_Floors, name)
-        {
-            _structure = new CompoundStructure(layers);
-        }
+        public FloorType(string name, params CompoundStructureLayer[] layers) : base(BuiltInCategory.OST_Floors, name, layers) { }
 
         public bool IsFoundationSlab { get; set; }
+    }
 
-        public CompoundStructure GetCompoundStructure() => _structure;
-
-        public void SetCompoundStructure(CompoundStructure structure)
+    public class RoofType : HostObjAttributes
+    {
+        /// <summary>Stand-in: a roof type with its layers, top to bottom.</summary>
+        public RoofType(string name, params CompoundStructureLayer[] layers) : base(BuiltInCategory.OST_Roofs, name, layers)
         {
-            Remember(_structure, old => _structure = old);
-            _structure = structure;
+            AddParameter(BuiltInParameter.ALL_MODEL_MANUFACTURER, null);
+        }
+    }
+
+    public class RoofBase : HostObject
+    {
+        /// <summary>Stand-in: a roof of a type on a level.</summary>
+        public RoofBase(RoofType type, Level level) : base(BuiltInCategory.OST_Roofs)
+        {
+            SetTypeId(type.Id);
+            LevelId = level.Id;
+            base.Name = type.Name;
+            AddParameter(BuiltInParameter.HOST_AREA_COMPUTED, 0.0).IsReadOnly = true;
+        }
+
+        public RoofType RoofType
+        {
+            get => Document.GetElement(GetTypeId()) as RoofType;
+            set => ChangeTypeId(value.Id);
+        }
+    }
+
+    public class DirectShape : Element
+    {
+        private DirectShape(BuiltInCategory category) : base(category) { }
+
+        public string ApplicationId { get; set; } = string.Empty;
+        public string ApplicationDataId { get; set; } = string.Empty;
+
+        public static DirectShape CreateElement(Document document, ElementId categoryId)
+            => document.Created(new DirectShape((BuiltInCategory)categoryId.Value));
+
+        public void SetShape(IList<GeometryObject> shape)
+        {
+            Geometry.Clear();
+            Geometry.AddRange(shape);
         }
     }
 
@@ -91,6 +122,7 @@ namespace Autodesk.Revit.DB
             AddParameter(BuiltInParameter.LEVEL_PARAM, level.Id).IsReadOnly = true;
             AddParameter(BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS, null);
             AddParameter(BuiltInParameter.HOST_AREA_COMPUTED, 0.0).IsReadOnly = true;
+            AddParameter(BuiltInParameter.SLAB_SHAPE_EDIT_SCHEDULE, null).IsReadOnly = true;
             GeometryProvider = () => new GeometryObject[] { Body() };
         }
 

@@ -102,12 +102,14 @@ namespace Autodesk.Revit.DB
         public UV Add(UV source) => new UV(U + source.U, V + source.V);
         public UV Subtract(UV source) => new UV(U - source.U, V - source.V);
         public UV Multiply(double value) => new UV(U * value, V * value);
+        public UV Divide(double value) => new UV(U / value, V / value);
         public double DistanceTo(UV source) => Math.Sqrt((U - source.U) * (U - source.U) + (V - source.V) * (V - source.V));
         public bool IsAlmostEqualTo(UV source) => DistanceTo(source) < 1e-9;
 
         public static UV operator +(UV left, UV right) => left.Add(right);
         public static UV operator -(UV left, UV right) => left.Subtract(right);
         public static UV operator *(UV left, double value) => left.Multiply(value);
+        public static UV operator /(UV left, double value) => left.Divide(value);
 
         public override string ToString() => string.Format(CultureInfo.InvariantCulture, "({0}, {1})", U, V);
     }

@@ -12,6 +12,22 @@ namespace Autodesk.Revit.DB
         protected HostObjAttributes() { }
 
         public HostObjAttributes(BuiltInCategory category, string name) : base(category, name) { }
+
+        private CompoundStructure _structure;
+
+        /// <summary>Stand-in: a type of layers, top to bottom (or exterior to interior).</summary>
+        protected HostObjAttributes(BuiltInCategory category, string name, CompoundStructureLayer[] layers) : base(category, name)
+        {
+            _structure = new CompoundStructure(layers);
+        }
+
+        public CompoundStructure GetCompoundStructure() => _structure;
+
+        public void SetCompoundStructure(CompoundStructure structure)
+        {
+            Remember(_structure, old => _structure = old);
+            _structure = structure;
+        }
     }
 
     public class HostObject : Element

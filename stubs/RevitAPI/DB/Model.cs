@@ -378,6 +378,34 @@ namespace Autodesk.Revit.DB
         public bool StoreFreeBoundaryFaces { get; set; }
     }
 
+    /// <summary>A room's volume: its boundary loops at its base, extruded by its unbounded height.</summary>
+    public class SpatialElementGeometryCalculator
+    {
+        public SpatialElementGeometryCalculator(Document document) { }
+
+        public SpatialElementGeometryResults CalculateSpatialElementGeometry(SpatialElement spatialElement)
+        {
+            var room = (Architecture.Room)spatialElement;
+            var baseZ = (room.Level?.Elevation ?? 0) + room.BaseOffset;
+            var loops = room.Boundary.Select(loop => CurveLoop.Create(loop.Select(segment =>
+            {
+                var curve = segment.GetCurve();
+                var lift = Transform.CreateTranslation(new XYZ(0, 0, baseZ - curve.GetEndPoint(0).Z));
+                return curve.CreateTransformed(lift);
+            }).ToList())).ToList();
+            return new SpatialElementGeometryResults(GeometryCreationUtilities.CreateExtrusionGeometry(loops, XYZ.BasisZ, room.UnboundedHeight));
+        }
+    }
+
+    public class SpatialElementGeometryResults
+    {
+        private readonly Solid _solid;
+
+        internal SpatialElementGeometryResults(Solid solid) { _solid = solid; }
+
+        public Solid GetGeometry() => _solid;
+    }
+
     public class BoundarySegment
     {
         private readonly Curve _curve;
@@ -415,6 +443,22 @@ namespace Autodesk.Revit.Creation
             (hostElement as Floor)?.Update();
             return opening;
         }
+
+        public DetailCurve NewDetailCurve(View view, Curve geometryCurve)
+        {
+            var curve = _document.Created<DetailCurve>(geometryCurve is Line ? new DetailLine(view, geometryCurve) : new DetailCurve(view, geometryCurve));
+            curve.Placed();
+            return curve;
+        }
+
+        public Dimension NewDimension(View view, Line line, ReferenceArray references) => NewDimension(view, line, references, null);
+
+        public Dimension NewDimension(View view, Line line, ReferenceArray references, DimensionType dimensionType)
+        {
+            if (references.Size < 2)
+                throw new Exceptions.ArgumentException("A dimension needs at least two references.");
+            return _document.Created(new Dimension(view, line, references, dimensionType, _document));
+        }
     }
 }
 
@@ -444,6 +488,16 @@ namespace Autodesk.Revit.DB
 namespace Autodesk.Revit.DB.Structure
 {
     public enum StructuralType { NonStructural, Beam, Brace, Column, Footing, UnknownFraming }
+}
+
+namespace Autodesk.Revit.DB.Visual
+{
+    public static class Generic { }
+}
+
+namespace Autodesk.Revit.DB.Mechanical
+{
+    public enum DuctSystemType { UndefinedSystemType }
 }
 
 namespace Autodesk.Revit.DB.Analysis

@@ -297,6 +297,7 @@ namespace Autodesk.Revit.DB
                 [BuiltInParameter.MATERIAL_ID_PARAM] = ("Материал", SpecTypeId.Reference.Material),
                 [BuiltInParameter.ELEM_TYPE_PARAM] = ("Тип", SpecTypeId.ElementReference),
                 [BuiltInParameter.VIEW_SCALE] = ("Масштаб вида", SpecTypeId.Int.Integer),
+                [BuiltInParameter.SLAB_SHAPE_EDIT_SCHEDULE] = ("Изменение формы", SpecTypeId.String.Text),
             };
 
         public static InternalDefinition Definition(BuiltInParameter parameter)

@@ -311,8 +311,48 @@ namespace Autodesk.Revit.DB
                 new XYZ(points.Max(p => p.X), points.Max(p => p.Y), points.Max(p => p.Z)));
         }
 
+        /// <summary>The parts of the curve inside the prism, found by walking it in small steps.</summary>
+        public SolidCurveIntersection IntersectWithCurve(Curve curve, SolidCurveIntersectionOptions options)
+        {
+            var bottom = (PlanarFace)Faces[0];
+            var segments = new List<Curve>();
+            XYZ first = null, last = null;
+            for (var i = 0; i <= 200; i++)
+            {
+                var point = curve.Evaluate(i / 200.0, true);
+                var height = (point - bottom.Origin).DotProduct(_direction);
+                var inside = height > -1e-9 && height < _distance + 1e-9 && bottom.IsInside(bottom.ToUV(point));
+                if (inside)
+                {
+                    first = first ?? point;
+                    last = point;
+                }
+
+                if ((!inside || i == 200) && first != null)
+                {
+                    if (first.DistanceTo(last) > 1e-9)
+                        segments.Add(Line.CreateBound(first, last));
+                    first = null;
+                }
+            }
+
+            return new SolidCurveIntersection(segments);
+        }
+
         internal Solid Transformed(Transform transform)
             => new Solid(_profile.Select(l => CurveLoop.CreateViaTransform(l, transform)).ToList(), transform.OfVector(_direction), _distance, _elementId);
+    }
+
+    public class SolidCurveIntersectionOptions { }
+
+    public class SolidCurveIntersection
+    {
+        private readonly List<Curve> _segments;
+
+        internal SolidCurveIntersection(List<Curve> segments) { _segments = segments; }
+
+        public int SegmentCount => _segments.Count;
+        public Curve GetCurveSegment(int index) => _segments[index];
     }
 
     public enum BooleanOperationsType { Union, Difference, Intersect }

@@ -71,6 +71,17 @@ namespace Autodesk.Revit.DB
             return unique;
         }
 
+        private readonly Dictionary<ElementId, OverrideGraphicSettings> _overrides = new Dictionary<ElementId, OverrideGraphicSettings>();
+
+        public void SetElementOverrides(ElementId elementId, OverrideGraphicSettings overrideGraphicSettings)
+        {
+            Document.EnsureModifiable();
+            _overrides[elementId] = overrideGraphicSettings;
+        }
+
+        public OverrideGraphicSettings GetElementOverrides(ElementId elementId)
+            => _overrides.TryGetValue(elementId, out var settings) ? settings : new OverrideGraphicSettings();
+
         public int Scale
         {
             get => get_Parameter(BuiltInParameter.VIEW_SCALE)?.AsInteger() ?? 100;
