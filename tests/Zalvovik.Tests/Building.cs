@@ -60,9 +60,9 @@ internal sealed class Building
     /// A door in a wall at a distance along it (mm), with its plan symbol: the leaf drawn open
     /// from the hinge on the wall's start side, and a shorter frame line on the other side.
     /// </summary>
-    public FamilyInstance Door(FamilySymbol type, Wall wall, double alongMm, double widthMm = 900, double heightMm = 2100, Phase phase = null)
+    public FamilyInstance Door(FamilySymbol type, Wall wall, double alongMm, double widthMm = 900, double heightMm = 2100, Phase phase = null, double offsetMm = 0)
     {
-        var door = Opening(type, wall, alongMm, widthMm, heightMm, 0, phase);
+        var door = Opening(type, wall, alongMm, widthMm, heightMm, offsetMm, phase);
         var line = (Line)((LocationCurve)wall.Location).Curve;
         var across = XYZ.BasisZ.CrossProduct(line.Direction);
         var centre = ((LocationPoint)door.Location).Point;

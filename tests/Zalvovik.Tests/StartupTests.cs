@@ -12,7 +12,7 @@ public class StartupTests
     {
         "DeleteShP.Command", "RevitServerFileProcessor.Command", "ExportFamilies.Command", "Dimensions.Command",
 
-        "porozhki.Command", "CeilingCreator.Command",
+        "CeilingCreator.Command",
         "RebuildCeiling.Command", "podschet_otdelki.Command", "wall_finish.Command", "stair.Command", "plintus.Command",
         "assign.Assign", "WallsInRoom.Command", "Zalvovik.WindowsMaker.WindowMakerCommand", "razvertki.Command"
     };

@@ -2,6 +2,7 @@ using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using Zalvovik;
+using Settings = Zalvovik.Settings;
 
 namespace porozhki
 {

@@ -15,6 +15,7 @@ using System.Text;
 using System.Windows;
 using System.Windows.Input;
 using Zalvovik;
+using Settings = Zalvovik.Settings;
 using Zalvovik.Otdelka;
 
 namespace porozhki
@@ -116,10 +117,10 @@ namespace porozhki
             CreateThresholds(doorParameters, prefix ?? string.Empty, progress);
             if (createSchedule)
             {
-                UpdateProgress(progress, progress.Progress + 1, "Создание спецификации", "Формирование ведомости дверных порожков");
+                UpdateProgress(progress, (progress?.Progress ?? 0) + 1, "Создание спецификации", "Формирование ведомости дверных порожков");
                 CreateSchedule(prefix ?? string.Empty);
             }
-            UpdateProgress(progress, progress.ProgressMax, "Завершение", "Готово");
+            UpdateProgress(progress, progress?.ProgressMax ?? 0, "Завершение", "Готово");
             stopwatch.Stop();
             return new PorozhkiRunResult(doorIds.Count, stopwatch.Elapsed);
         }
@@ -173,7 +174,7 @@ namespace porozhki
                 }
 
                 var doorLevelOffset = Math.Round(door.get_Parameter(BuiltInParameter.FAMILY_LEVEL_OFFSET_PARAM).AsDouble(), 5);
-                var fromRoomLevelOffset = Math.Round(door.FromRoom.get_Parameter(BuiltInParameter.ROOM_FINISH_CEILING).AsDouble(), 5);
+                var fromRoomLevelOffset = Math.Round(door.FromRoom.get_Parameter(BuiltInParameter.ROOM_LOWER_OFFSET).AsDouble(), 5);
                 if (doorLevelOffset != fromRoomLevelOffset)
                 {
                     continue;
@@ -231,7 +232,7 @@ namespace porozhki
                             {
                                 baseOffsetParameter.DissociateFromGlobalParameter();
                             }
-                            baseOffsetParameter.Set(-3);
+                            baseOffsetParameter.Set(-3.0);
 
                             if (_document.GetElement(door.Host.CreatedPhaseId) is Phase wallPhase &&
                                 _document.GetElement(door.CreatedPhaseId) is Phase doorPhase &&
@@ -258,7 +259,7 @@ namespace porozhki
 
                         var doorLength = GetDoorLength(door, doorLocation.Point);
                         parameters.Add(new DoorParams(door.Id, doorLength));
-                        UpdateProgress(progress, progress.Progress + 1, "Расчет длин", $"Обрабатывается дверь: {door.Name}");
+                        UpdateProgress(progress, (progress?.Progress ?? 0) + 1, "Расчет длин", $"Обрабатывается дверь: {door.Name}");
                     }
 
                     transaction.RollBack();
@@ -305,7 +306,7 @@ namespace porozhki
                         continue;
                     }
 
-                    UpdateProgress(progress, progress.Progress + 1, "Создание порожков", $"Размещение порожка для двери: {door.Name}");
+                    UpdateProgress(progress, (progress?.Progress ?? 0) + 1, "Создание порожков", $"Размещение порожка для двери: {door.Name}");
 
                     using (var subTransaction = new SubTransaction(_document))
                     {
@@ -349,7 +350,7 @@ namespace porozhki
                 }
 
                 doorLengths.Sort();
-                UpdateProgress(progress, progress.Progress, "Маркировка", "Присвоение типов дверным порожкам");
+                UpdateProgress(progress, progress?.Progress ?? 0, "Маркировка", "Присвоение типов дверным порожкам");
                 for (var lengthIndex = 0; lengthIndex < doorLengths.Count; lengthIndex++)
                 {
                     var doorLength = doorLengths[lengthIndex];
@@ -560,11 +561,16 @@ namespace porozhki
 
         private static void UpdateProgress(OperationProgressViewModel progress, int value, string stage, string status)
         {
+            if (progress == null)
+            {
+                return;
+            }
+
             progress.Progress = Math.Min(value, progress.ProgressMax);
             progress.ProgressText = $"{progress.Progress} / {progress.ProgressMax}";
             progress.StageText = stage;
             progress.StatusText = status;
-            System.Windows.Threading.Dispatcher.CurrentDispatcher.Invoke(() => { }, System.Windows.Threading.DispatcherPriority.Render);
+            System.Windows.Threading.Dispatcher.CurrentDispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Render, new Action(() => { }));
         }
 
         private sealed class DoorParams

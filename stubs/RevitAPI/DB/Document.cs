@@ -111,6 +111,17 @@ namespace Autodesk.Revit.DB
 
         public void Regenerate() { }
 
+        /// <summary>Stand-in: a family file loads as a generic model family named after the file, with one type of the same name.</summary>
+        public bool LoadFamily(string filename, out Family family)
+        {
+            family = null;
+            if (!System.IO.File.Exists(filename))
+                return false;
+            family = Created(new Family(BuiltInCategory.OST_GenericModel, System.IO.Path.GetFileNameWithoutExtension(filename)));
+            _ = new FamilySymbol(family, family.Name);
+            return true;
+        }
+
         /// <summary>Keeps an image of the active view in the project, as an image type named after options.ViewName and an image view.</summary>
         public ElementId SaveToProjectAsImage(ImageExportOptions options)
         {

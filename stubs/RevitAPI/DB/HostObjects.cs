@@ -112,6 +112,22 @@ namespace Autodesk.Revit.DB
         }
     }
 
+    public static class ElementTransformUtils
+    {
+        public static void RotateElement(Document document, ElementId elementId, Line axis, double angle)
+        {
+            document.EnsureModifiable();
+            var element = document.GetElement(elementId);
+            element.Location.Rotate(axis, angle);
+            if (element is FamilyInstance instance)
+            {
+                var rotation = Transform.CreateRotation(axis.Direction, angle);
+                instance.HandOrientation = rotation.OfVector(instance.HandOrientation);
+                instance.FacingOrientation = rotation.OfVector(instance.FacingOrientation);
+            }
+        }
+    }
+
     public static class JoinGeometryUtils
     {
         public static ICollection<ElementId> GetJoinedElements(Document document, Element element) => new List<ElementId>(element.JoinedElementIds);

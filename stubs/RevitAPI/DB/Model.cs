@@ -137,6 +137,13 @@ namespace Autodesk.Revit.DB
             Point = Point + translation;
             return true;
         }
+
+        public override bool Rotate(Line axis, double angle)
+        {
+            Point = Transform.CreateRotationAtPoint(axis.Direction, angle, axis.Origin).OfPoint(Point);
+            Rotation += angle;
+            return true;
+        }
     }
 
     public class LocationCurve : Location
@@ -442,6 +449,17 @@ namespace Autodesk.Revit.Creation
             var opening = _document.Created(new Opening(hostElement, Opening.LoopOf(profile)));
             (hostElement as Floor)?.Update();
             return opening;
+        }
+
+        public FamilyInstance NewFamilyInstance(XYZ location, FamilySymbol symbol, XYZ referenceDirection, Element level, DB.Structure.StructuralType structuralType)
+        {
+            if (!symbol.IsActive)
+                throw new Exceptions.ArgumentException("The symbol is not active.");
+            var instance = _document.Created(new FamilyInstance(symbol, null, level as Level));
+            instance.Location = new LocationPoint(location);
+            instance.HandOrientation = referenceDirection.Normalize();
+            instance.FacingOrientation = XYZ.BasisZ.CrossProduct(instance.HandOrientation);
+            return instance;
         }
 
         public DetailCurve NewDetailCurve(View view, Curve geometryCurve)
