@@ -11,9 +11,7 @@ public class StartupTests
     private static readonly string[] NotYetJoined =
     {
         "DeleteShP.Command", "RevitServerFileProcessor.Command", "ExportFamilies.Command", "Dimensions.Command",
-
-        "CeilingCreator.Command",
-        "RebuildCeiling.Command", "podschet_otdelki.Command", "wall_finish.Command", "stair.Command", "plintus.Command",
+        "podschet_otdelki.Command", "wall_finish.Command", "stair.Command", "plintus.Command",
         "assign.Assign", "WallsInRoom.Command", "Zalvovik.WindowsMaker.WindowMakerCommand", "razvertki.Command"
     };
 

@@ -384,11 +384,11 @@ namespace RebuildCeiling
                     // если в помещении более одного контура
                     if (boundarySegments.Count > 1)
                     {
-                        // создаем новый массив
-                        CurveArray newarray = new CurveArray();
                         // обрабатываем все контура кроме первого
                         for (int i1 = 1; i1 < boundarySegments.Count; i1++)
                         {
+                            // создаем новый массив
+                            CurveArray newarray = new CurveArray();
                             // добавляем в массив контура
                             foreach (BoundarySegment ssegg in boundarySegments[i1])
                             {
@@ -526,7 +526,7 @@ namespace RebuildCeiling
 
 
                 // Целенаправленное решение проблемы типа variousProblems Включение/отключение FailureHandlingOptions в зависимости от трансакции 
-                if (transactionName.Contains("Update ceiling in room"))
+                if (transactionName.Contains("Обновление контуров потолка в помещении"))
                 {
                     foreach (FailureMessageAccessor fma in fmas)
                     {

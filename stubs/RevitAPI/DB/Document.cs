@@ -109,7 +109,13 @@ namespace Autodesk.Revit.DB
             => _elements.Values.OfType<SharedParameterElement>().FirstOrDefault(e => e.GuidValue == guid)?.Id
                ?? ElementId.InvalidElementId;
 
-        public void Regenerate() { }
+        /// <summary>Brings what depends on changed values up to date: the area and extent of floors and ceilings.</summary>
+        public void Regenerate()
+        {
+            if (IsModifiable)
+                foreach (var slab in _elements.Values.OfType<CeilingAndFloor>().ToList())
+                    slab.Update();
+        }
 
         /// <summary>Stand-in: a family file loads as a generic model family named after the file, with one type of the same name.</summary>
         public bool LoadFamily(string filename, out Family family)

@@ -1,6 +1,7 @@
-// Stand-in for the Revit API (the host program): floors, their types and layers, openings cut in
-// them, 3D views and rays cast at element geometry. A floor's solid is its sketch extruded down by
-// its type's thickness from the level; its area is the sketch's, less the openings.
+// Stand-in for the Revit API (the host program): floors, ceilings and roofs, their types and layers,
+// openings cut in them, 3D views and rays cast at element geometry. A floor's solid is its sketch
+// extruded down by its type's thickness from its height, a ceiling's up from its height; its area is
+// the sketch's, less the openings.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -100,54 +101,41 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public class CeilingAndFloor : HostObject
-    {
-        protected CeilingAndFloor(BuiltInCategory category) : base(category) { }
-    }
-
-    public class Floor : CeilingAndFloor
+    /// <summary>A slab from sketch loops (the first outer) on a level, its openings cut in it.</summary>
+    public abstract class CeilingAndFloor : HostObject
     {
         private readonly List<CurveLoop> _sketch;
 
-        /// <summary>Stand-in: a floor of a type from sketch loops (the first outer) on a level.</summary>
-        public Floor(FloorType type, IList<CurveLoop> sketch, Level level) : base(BuiltInCategory.OST_Floors)
+        protected CeilingAndFloor(BuiltInCategory category, HostObjAttributes type, IList<CurveLoop> sketch, Level level) : base(category)
         {
             SetTypeId(type.Id);
             LevelId = level.Id;
             _sketch = sketch.ToList();
             base.Name = type.Name;
-            AddParameter(BuiltInParameter.FLOOR_HEIGHTABOVELEVEL_PARAM, 0.0);
-            AddParameter(BuiltInParameter.FLOOR_PARAM_IS_STRUCTURAL, 0);
             AddParameter(BuiltInParameter.PHASE_CREATED, ElementId.InvalidElementId);
             AddParameter(BuiltInParameter.LEVEL_PARAM, level.Id).IsReadOnly = true;
             AddParameter(BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS, null);
             AddParameter(BuiltInParameter.HOST_AREA_COMPUTED, 0.0).IsReadOnly = true;
-            AddParameter(BuiltInParameter.SLAB_SHAPE_EDIT_SCHEDULE, null).IsReadOnly = true;
             GeometryProvider = () => new GeometryObject[] { Body() };
         }
 
-        public FloorType FloorType
-        {
-            get => Document.GetElement(GetTypeId()) as FloorType;
-            set => ChangeTypeId(value.Id);
-        }
-
-        /// <summary>The sketch loops, with the openings cut in the floor.</summary>
+        /// <summary>The sketch loops, with the openings cut in the slab.</summary>
         internal IList<CurveLoop> Sketch => _sketch.Concat(Document.Elements.OfType<Opening>().Where(o => o.Host == this).Select(o => o.Loop)).ToList();
 
-        internal Solid Body()
+        /// <summary>The sketch at a height, extruded up (a ceiling) or down (a floor) by the type's thickness.</summary>
+        protected Solid Slab(double z, XYZ direction)
         {
-            var level = (Level)Document.GetElement(LevelId);
-            var top = level.Elevation + get_Parameter(BuiltInParameter.FLOOR_HEIGHTABOVELEVEL_PARAM).AsDouble();
-            var thickness = FloorType?.GetCompoundStructure().GetWidth() ?? 0;
+            var thickness = (Document.GetElement(GetTypeId()) as HostObjAttributes)?.GetCompoundStructure()?.GetWidth() ?? 0;
             thickness = thickness > 0 ? thickness : 0.1;
-            var loops = Sketch.Select(l => CurveLoop.Create(l.Select(c => (Curve)Line.CreateBound(Flat(c.GetEndPoint(0), top), Flat(c.GetEndPoint(1), top))).ToList())).ToList();
-            return new Solid(loops, XYZ.BasisZ.Negate(), thickness, Id);
+            var loops = Sketch.Select(l => CurveLoop.Create(l.Select(c => (Curve)Line.CreateBound(Flat(c.GetEndPoint(0)), Flat(c.GetEndPoint(1)))).ToList())).ToList();
+            return new Solid(loops, direction, thickness, Id);
 
-            XYZ Flat(XYZ p, double z) => new XYZ(p.X, p.Y, z);
+            XYZ Flat(XYZ p) => new XYZ(p.X, p.Y, z);
         }
 
-        /// <summary>Works out what Revit shows as the floor's area and extent after a change.</summary>
+        internal abstract Solid Body();
+
+        /// <summary>Works out what Revit shows as the slab's area and extent after a change.</summary>
         internal void Update()
         {
             var area = get_Parameter(BuiltInParameter.HOST_AREA_COMPUTED);
@@ -158,20 +146,76 @@ namespace Autodesk.Revit.DB
             BoundingBox = body.GetBoundingBox();
         }
 
+        protected static T Placed<T>(Document document, IList<CurveLoop> profile, ElementId levelId, Func<Level, T> create) where T : CeilingAndFloor
+        {
+            if (profile.Count == 0 || profile.Any(l => l.IsOpen()))
+                throw new Exceptions.ArgumentException("The sketch must be made of closed loops.");
+            var level = document.GetElement(levelId) as Level ?? throw new Exceptions.ArgumentException("This is not a level.");
+            var slab = document.Created(create(level));
+            slab.get_Parameter(BuiltInParameter.PHASE_CREATED).Set(document.Phases.Cast<Phase>().LastOrDefault()?.Id ?? ElementId.InvalidElementId);
+            return slab;
+        }
+    }
+
+    public class Floor : CeilingAndFloor
+    {
+        /// <summary>Stand-in: a floor of a type from sketch loops (the first outer) on a level.</summary>
+        public Floor(FloorType type, IList<CurveLoop> sketch, Level level) : base(BuiltInCategory.OST_Floors, type, sketch, level)
+        {
+            AddParameter(BuiltInParameter.FLOOR_HEIGHTABOVELEVEL_PARAM, 0.0);
+            AddParameter(BuiltInParameter.FLOOR_PARAM_IS_STRUCTURAL, 0);
+            AddParameter(BuiltInParameter.SLAB_SHAPE_EDIT_SCHEDULE, null).IsReadOnly = true;
+        }
+
+        public FloorType FloorType
+        {
+            get => Document.GetElement(GetTypeId()) as FloorType;
+            set => ChangeTypeId(value.Id);
+        }
+
+        internal override Solid Body()
+            => Slab(((Level)Document.GetElement(LevelId)).Elevation + get_Parameter(BuiltInParameter.FLOOR_HEIGHTABOVELEVEL_PARAM).AsDouble(), XYZ.BasisZ.Negate());
+
         public static Floor Create(Document document, IList<CurveLoop> profile, ElementId floorTypeId, ElementId levelId)
             => Create(document, profile, floorTypeId, levelId, false, null, 0);
 
         public static Floor Create(Document document, IList<CurveLoop> profile, ElementId floorTypeId, ElementId levelId, bool isStructural, Line slopeArrow, double slope)
         {
-            if (profile.Count == 0 || profile.Any(l => l.IsOpen()))
-                throw new Exceptions.ArgumentException("The floor sketch must be made of closed loops.");
             var type = document.GetElement(floorTypeId) as FloorType ?? throw new Exceptions.ArgumentException("This is not a floor type.");
-            var level = document.GetElement(levelId) as Level ?? throw new Exceptions.ArgumentException("This is not a level.");
-            var floor = document.Created(new Floor(type, profile, level));
-            floor.get_Parameter(BuiltInParameter.PHASE_CREATED).Set(document.Phases.Cast<Phase>().LastOrDefault()?.Id ?? ElementId.InvalidElementId);
+            var floor = Placed(document, profile, levelId, level => new Floor(type, profile, level));
             floor.get_Parameter(BuiltInParameter.FLOOR_PARAM_IS_STRUCTURAL).Set(isStructural ? 1 : 0);
             floor.Update();
             return floor;
+        }
+    }
+
+    public class CeilingType : HostObjAttributes
+    {
+        /// <summary>Stand-in: a ceiling type with its layers, top to bottom.</summary>
+        public CeilingType(string name, params CompoundStructureLayer[] layers) : base(BuiltInCategory.OST_Ceilings, name, layers)
+        {
+            AddParameter(BuiltInParameter.CEILING_THICKNESS, GetCompoundStructure().GetWidth()).IsReadOnly = true;
+        }
+    }
+
+    public class Ceiling : CeilingAndFloor
+    {
+        /// <summary>Stand-in: a ceiling of a type from sketch loops (the first outer) on a level; its underside is at its height offset.</summary>
+        public Ceiling(CeilingType type, IList<CurveLoop> sketch, Level level) : base(BuiltInCategory.OST_Ceilings, type, sketch, level)
+        {
+            AddParameter(BuiltInParameter.CEILING_HEIGHTABOVELEVEL_PARAM, 0.0);
+            AddParameter(BuiltInParameter.WALL_ATTR_ROOM_BOUNDING, 1);
+        }
+
+        internal override Solid Body()
+            => Slab(((Level)Document.GetElement(LevelId)).Elevation + get_Parameter(BuiltInParameter.CEILING_HEIGHTABOVELEVEL_PARAM).AsDouble(), XYZ.BasisZ);
+
+        public static Ceiling Create(Document document, IList<CurveLoop> profile, ElementId ceilingTypeId, ElementId levelId)
+        {
+            var type = document.GetElement(ceilingTypeId) as CeilingType ?? throw new Exceptions.ArgumentException("This is not a ceiling type.");
+            var ceiling = Placed(document, profile, levelId, level => new Ceiling(type, profile, level));
+            ceiling.Update();
+            return ceiling;
         }
     }
 

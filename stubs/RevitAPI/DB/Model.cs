@@ -447,7 +447,7 @@ namespace Autodesk.Revit.Creation
         public Opening NewOpening(Element hostElement, CurveArray profile, bool bPerpendicularFace)
         {
             var opening = _document.Created(new Opening(hostElement, Opening.LoopOf(profile)));
-            (hostElement as Floor)?.Update();
+            (hostElement as CeilingAndFloor)?.Update();
             return opening;
         }
 
