@@ -11,8 +11,8 @@ public class StartupTests
     private static readonly string[] NotYetJoined =
     {
         "DeleteShP.Command", "RevitServerFileProcessor.Command", "ExportFamilies.Command", "Dimensions.Command",
-        "podschet_otdelki.Command", "wall_finish.Command", "stair.Command", "plintus.Command",
-        "assign.Assign", "WallsInRoom.Command", "Zalvovik.WindowsMaker.WindowMakerCommand", "razvertki.Command"
+        "wall_finish.Command", "stair.Command", "plintus.Command",
+        "assign.Assign", "Zalvovik.WindowsMaker.WindowMakerCommand", "razvertki.Command"
     };
 
     [Fact]

@@ -4,6 +4,7 @@ using System.Linq;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using Zalvovik;
+using Settings = Zalvovik.Settings;
 
 namespace podschet_otdelki
 {

@@ -10,7 +10,7 @@ using System.Linq;
 using System.Text;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Architecture;
-using static podschet_otdelki.WallsInRoom.WallIsInRoom_MainActions;
+using static WallsInRoom.WallIsInRoom_MainActions;
 using Core;
 using CellValue = DocumentFormat.OpenXml.Spreadsheet.CellValue;
 using Column = DocumentFormat.OpenXml.Spreadsheet.Column;
@@ -39,18 +39,21 @@ namespace podschet_otdelki
         public void FindWalls(Document doc, bool openFile, bool exportToExcel, List<Room> rooms, bool recalculateFloorFinishList = false, bool recalculateCeilingFinishList = false)
         {
             int s = 0;
+            // Filled inside the transaction and read again by the Excel export after it.
+            List<RoomWalls> allRoomWalls = new List<RoomWalls>();
+            List<FinishElementArea> allFloorFinishAreas;
+            List<FinishElementArea> allCeilingFinishAreas;
 
             using (Transaction transaction = new Transaction(doc, "Составление перечня отделочных слоев в помещениях"))
             {
                 transaction.Start();
 
-                List<RoomWalls> allRoomWalls = new List<RoomWalls>();
                 List<FamilyInstance> samples = new List<FamilyInstance>();
                 var roomSolids = BuildRoomSolids(doc, rooms);
-                var allFloorFinishAreas = recalculateFloorFinishList
+                allFloorFinishAreas = recalculateFloorFinishList
                     ? CollectFloorFinishAreas(doc, rooms, roomSolids)
                     : new List<FinishElementArea>();
-                var allCeilingFinishAreas = recalculateCeilingFinishList
+                allCeilingFinishAreas = recalculateCeilingFinishList
                     ? CollectCeilingFinishAreas(doc, rooms, roomSolids)
                     : new List<FinishElementArea>();
 

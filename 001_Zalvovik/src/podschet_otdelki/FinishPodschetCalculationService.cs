@@ -44,8 +44,11 @@ namespace podschet_otdelki
                     UpdateProgress(progress, processed, options.Rooms.Count, "Подсчет", "Обработано помещений: " + processed);
                 }
 
-                progress.StageText = "Сбор ведомости";
-                progress.StatusText = "Формирование перечня отделочных слоев";
+                if (progress != null)
+                {
+                    progress.StageText = "Сбор ведомости";
+                    progress.StatusText = "Формирование перечня отделочных слоев";
+                }
                 new FindAllWalls().FindWalls(
                     doc,
                     options.OpenExcel,
@@ -61,8 +64,11 @@ namespace podschet_otdelki
             // step.
             if (options.CreateSchedule)
             {
-                progress.StageText = "Создание спецификации";
-                progress.StatusText = "Создание спецификации отделки";
+                if (progress != null)
+                {
+                    progress.StageText = "Создание спецификации";
+                    progress.StatusText = "Создание спецификации отделки";
+                }
                 new CreateWallFinishSchedule().CreateFinishSchedule(_commandData);
             }
 

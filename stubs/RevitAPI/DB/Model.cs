@@ -313,6 +313,7 @@ namespace Autodesk.Revit.DB.Architecture
             AddParameter(BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS, null);
             AddParameter(BuiltInParameter.ROOM_PHASE, phase?.Id ?? ElementId.InvalidElementId).IsReadOnly = true;
             AddParameter(BuiltInParameter.ROOM_LEVEL_ID, level?.Id ?? ElementId.InvalidElementId).IsReadOnly = true;
+            AddParameter(BuiltInParameter.ROOM_LEVEL_NAME, level?.Name).IsReadOnly = true;
             AddParameter(BuiltInParameter.ROOM_UPPER_OFFSET, 0.0);
             AddParameter(BuiltInParameter.ROOM_LOWER_OFFSET, 0.0);
             AddParameter(BuiltInParameter.ROOM_HEIGHT, 0.0).IsReadOnly = true;
