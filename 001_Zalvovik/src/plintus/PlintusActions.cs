@@ -5,10 +5,10 @@ using System.Linq;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Architecture;
 using Autodesk.Revit.UI;
-using Zalvovik;
 using Zalvovik.Core;
-using Zalvovik.Core.Progress;
-using Zalvovik.Models;
+using Core;
+using Core.Progress;
+using Settings = Zalvovik.Settings;
 
 namespace plintus
 {
@@ -200,7 +200,7 @@ namespace plintus
                         room.LookupParameter("Th_Количество внутренних углов").Set(0);
                         room.LookupParameter("Th_Количество соединителей").Set(0);
                         room.LookupParameter("Th_Количество заглушек").Set(0);
-                        room.LookupParameter("Th_Длина плинтуса").Set(0);
+                        room.LookupParameter("Th_Длина плинтуса").Set(0.0);
                     }
                     else
                     {
@@ -516,12 +516,13 @@ namespace plintus
                         {
                             foreach (var unenelitedCurve in bb)
                             {
-                                // One connector is counted per whole board length in each piece.
-                                // With 8.2 ft boards, a 20 ft piece gives floor(2.44) = 2 and a 7
-                                // ft piece gives 0.
+                                // One connector joins each pair of boards in a piece: a piece
+                                // needing n boards takes n - 1. With 8.2 ft boards, a 20 ft piece
+                                // takes 3 boards and 2 connectors, a 16.4 ft piece 2 boards and 1,
+                                // and a 7 ft piece none.
                                 double countPlintus = unenelitedCurve.Length / PlintusLenght;
-                                if (countPlintus > 0 & countPlintus != PlintusLenght)
-                                    Soed = Soed + Convert.ToInt32(Math.Floor(countPlintus)); // округление в меньшую сторону - количество соединителей для одного непрерывного участка
+                                if (countPlintus > 0)
+                                    Soed = Soed + Convert.ToInt32(Math.Ceiling(Math.Round(countPlintus, 6)) - 1); // количество соединителей для одного непрерывного участка
                             }
                             // вывод параметров
                             room.LookupParameter("Th_Количество внешних углов").Set(Extcorn);
@@ -562,7 +563,7 @@ namespace plintus
             progress.StageText = stage;
             progress.StatusText = status;
             progress.ProgressText = progress.Progress + " / " + progress.ProgressMax;
-            System.Windows.Threading.Dispatcher.CurrentDispatcher.Invoke(() => { }, System.Windows.Threading.DispatcherPriority.Render);
+            System.Windows.Threading.Dispatcher.CurrentDispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Render, new Action(() => { }));
         }
         /// <summary>
         /// For each wall boundary segment, returns the footprint on that segment of the embedded

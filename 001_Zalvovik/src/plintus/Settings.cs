@@ -248,15 +248,15 @@ public class PlintusMainSettings : INotifyPropertyChanged{
                         string wu = string.Join(string.Empty, Regex.Matches(plintusDataValues[i1], @"\d{1}\,\d{2}").OfType<Match>().Select(m => m.Value));
                         if (wu.Length == 0) {
                             // Falls back to the dot form ("2.50"). The dot is turned into a comma
-                            // so both notations reach double.Parse the same way, read with the
-                            // current culture.
+                            // so both notations reach double.Parse the same way, which reads the
+                            // comma as the decimal separator whatever the current culture.
                             string wwr = string.Join(string.Empty, Regex.Matches(plintusDataValues[i1], @"\d{1}\.\d{2}").OfType<Match>().Select(m => m.Value));
                             wu = wwr.Replace(".", ",");
                         }
                         // CalculateSoed must come before Dlina in this initializer, because the
                         // CalculateSoed setter sets Dlina to 2 and would overwrite the parsed
                         // length.
-                        MainList.Add(new PlintusCalculateSettings { Do = true, Otdelka = plintusDataValues[i1], CalculateSoed = true, Dlina = double.Parse(wu) });
+                        MainList.Add(new PlintusCalculateSettings { Do = true, Otdelka = plintusDataValues[i1], CalculateSoed = true, Dlina = double.Parse(wu.Replace(",", "."), System.Globalization.CultureInfo.InvariantCulture) });
                         continue;
                     }
                     catch {
