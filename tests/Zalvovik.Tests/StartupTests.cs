@@ -12,7 +12,7 @@ public class StartupTests
     {
         "DeleteShP.Command", "RevitServerFileProcessor.Command", "ExportFamilies.Command", "Dimensions.Command",
         "wall_finish.Command", "stair.Command",
-        "assign.Assign", "Zalvovik.WindowsMaker.WindowMakerCommand", "razvertki.Command"
+        "Zalvovik.WindowsMaker.WindowMakerCommand", "razvertki.Command"
     };
 
     [Fact]
