@@ -7,7 +7,7 @@ using Core.Progress;
 using Autodesk.Revit.Attributes;
 using Autodesk.Revit.UI;
 using Autodesk.Revit.DB;
-using Wall_Clases;
+using static wall_finish.Wall_Clases;
 using System.Diagnostics;
 using Autodesk.Revit.DB.Architecture;
 

@@ -7,7 +7,8 @@ using Autodesk.Revit.DB.Architecture;
 using Autodesk.Revit.UI;
 using Autodesk.Revit.UI.Selection;
 using Zalvovik;
-using Wall_Clases;
+using Settings = Zalvovik.Settings;
+using static wall_finish.Wall_Clases;
 
 namespace wall_finish
 {
@@ -44,10 +45,10 @@ namespace wall_finish
             }
 
             // The dialog opens on the selected rooms when the selection holds any, otherwise on
-            // the active view.
+            // all rooms, as the view model's scope starts.
             bool hasSelectedRooms = GetSelectedRooms().Any();
             WallFinishSelectionData selectionData = BuildSelectionData(
-                hasSelectedRooms ? WallRoomSelectionScope.SelectedRooms : WallRoomSelectionScope.ActiveView,
+                hasSelectedRooms ? WallRoomSelectionScope.SelectedRooms : WallRoomSelectionScope.AllRooms,
                 null);
 
             return WallFinishPreparationResult.Success(_doc, _commandData, _uiSettings, GetLevels(), hasSelectedRooms, selectionData);

@@ -159,6 +159,21 @@ namespace Autodesk.Revit.DB
             LeaderEndPosition = line.Origin + line.Direction * (_positions.Average());
         }
 
+        /// <summary>An alignment: it locks two parallel faces together and measures nothing.</summary>
+        internal Dimension(View view, Reference first, Reference second) : base(BuiltInCategory.INVALID)
+        {
+            if (!(first?.GeometryObject is PlanarFace a) || !(second?.GeometryObject is PlanarFace b) || a.FaceNormal.CrossProduct(b.FaceNormal).GetLength() > 1e-9)
+                throw new Exceptions.ArgumentException("The references are not parallel planar faces.");
+            OwnerViewId = view.Id;
+            References = new ReferenceArray();
+            References.Append(first);
+            References.Append(second);
+            _positions = new List<double>();
+            Segments = new DimensionSegmentArray(Enumerable.Empty<DimensionSegment>());
+            IsLocked = true;
+        }
+
+        public bool IsLocked { get; set; }
         public Curve Curve { get; }
         public ReferenceArray References { get; }
         public DimensionSegmentArray Segments { get; }

@@ -56,6 +56,9 @@ namespace Autodesk.Revit.DB
     public class Wall : HostObject
     {
         /// <summary>Stand-in: a wall of a type along a curve, based on a level, of a height (feet).</summary>
+        /// <summary>Stand-in: the ends (0, 1) at which joins are disallowed.</summary>
+        internal HashSet<int> JoinDisallowedEnds { get; } = new HashSet<int>();
+
         public Wall(WallType type, Curve curve, Level level, double height) : base(BuiltInCategory.OST_Walls)
         {
             SetTypeId(type.Id);
@@ -112,8 +115,48 @@ namespace Autodesk.Revit.DB
         }
     }
 
+    public enum WallLocationLine { WallCenterline = 0, CoreCenterline = 1, FinishFaceExterior = 2, FinishFaceInterior = 3, CoreExterior = 4, CoreInterior = 5 }
+
+    public enum ShellLayerType { Exterior, Interior }
+
+    public static class WallUtils
+    {
+        public static void DisallowWallJoinAtEnd(Wall wall, int end)
+        {
+            wall.Document.EnsureModifiable();
+            wall.JoinDisallowedEnds.Add(end);
+        }
+
+        public static bool IsWallJoinAllowedAtEnd(Wall wall, int end) => !wall.JoinDisallowedEnds.Contains(end);
+    }
+
+    public static class HostObjectUtils
+    {
+        /// <summary>The wall's face on one side: its location line moved half its width that way, from its base up its height.</summary>
+        public static IList<Reference> GetSideFaces(HostObject hostObject, ShellLayerType shellLayerType)
+        {
+            var wall = (Wall)hostObject;
+            var side = shellLayerType == ShellLayerType.Exterior ? wall.Orientation : wall.Orientation.Negate();
+            var curve = ((LocationCurve)wall.Location).Curve;
+            var bottom = ((wall.Document.GetElement(wall.LevelId) as Level)?.Elevation ?? 0) + wall.get_Parameter(BuiltInParameter.WALL_BASE_OFFSET).AsDouble();
+            var up = XYZ.BasisZ * wall.get_Parameter(BuiltInParameter.WALL_USER_HEIGHT_PARAM).AsDouble();
+            XYZ At(int end) => new XYZ(curve.GetEndPoint(end).X, curve.GetEndPoint(end).Y, bottom) + side * (wall.Width / 2);
+            var loop = CurveLoop.Create(new List<Curve>
+            {
+                Line.CreateBound(At(0), At(1)), Line.CreateBound(At(1), At(1) + up), Line.CreateBound(At(1) + up, At(0) + up), Line.CreateBound(At(0) + up, At(0))
+            });
+            return new List<Reference> { new Reference(wall.Id, new PlanarFace(new List<CurveLoop> { loop }, wall.Id, side)) };
+        }
+    }
+
     public static class ElementTransformUtils
     {
+        public static void MoveElement(Document document, ElementId elementId, XYZ translation)
+        {
+            document.EnsureModifiable();
+            document.GetElement(elementId).Location.Move(translation);
+        }
+
         public static void RotateElement(Document document, ElementId elementId, Line axis, double angle)
         {
             document.EnsureModifiable();

@@ -470,6 +470,8 @@ namespace Autodesk.Revit.Creation
             return curve;
         }
 
+        public Dimension NewAlignment(View view, Reference reference1, Reference reference2) => _document.Created(new Dimension(view, reference1, reference2));
+
         public Dimension NewDimension(View view, Line line, ReferenceArray references) => NewDimension(view, line, references, null);
 
         public Dimension NewDimension(View view, Line line, ReferenceArray references, DimensionType dimensionType)
