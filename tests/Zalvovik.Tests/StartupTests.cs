@@ -11,7 +11,6 @@ public class StartupTests
     private static readonly string[] NotYetJoined =
     {
         "DeleteShP.Command", "RevitServerFileProcessor.Command", "ExportFamilies.Command", "Dimensions.Command",
-        "stair.Command",
         "Zalvovik.WindowsMaker.WindowMakerCommand", "razvertki.Command"
     };
 

@@ -157,6 +157,12 @@ namespace stair
                 .Where(IsRoomFinishSpace);
         }
 
+        /// <summary>Rooms of the working phase, compared by its display name as the add-in's other room collectors do.</summary>
+        private static bool IsRoomFinishSpace(Room room)
+            => room.get_Parameter(BuiltInParameter.ROOM_PHASE)?.AsValueString() == Zalvovik.Settings.Default.phasename;
+
+        private static double MmToFeet(double millimetres) => millimetres / 304.8;
+
         private Room FindRoomForRiserFace(PlanarFace face, IReadOnlyCollection<Room> rooms)
         {
             if (face is null || rooms is null || rooms.Count == 0)

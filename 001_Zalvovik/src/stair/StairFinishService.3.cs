@@ -7,9 +7,6 @@ namespace stair
 {
     public partial class StairFinishService
     {
-        private const double WallAdjacencyProbeDepth = 0.49212598425196846;
-        private readonly Document _doc;
-        private HashSet<ElementId> _wallIdsExistingBeforeFinish;
 
         private static bool IsRunSideFace(PlanarFace face, RunFrame frame)
         {

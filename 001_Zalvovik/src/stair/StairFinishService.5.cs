@@ -454,12 +454,12 @@ namespace stair
             IList<XYZ> rawPoints,
             XYZ expectedNormal)
         {
-            WallProfileValidationResult validation =
+            WallProfileValidator.ValidatedProfile validation =
                 WallProfileValidator.ValidatePoints(
                     _doc,
                     rawPoints,
                     expectedNormal,
-                    allowUnboundClosingCurve: false,
+                    drawDebugProfile: false,
                     trace: Trace);
 
             return validation.CurveLoop;

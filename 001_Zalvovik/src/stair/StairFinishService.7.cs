@@ -59,7 +59,7 @@ namespace stair
             var shared = new FilteredElementCollector(_doc)
                 .OfClass(typeof(SharedParameterElement))
                 .Cast<SharedParameterElement>()
-                .FirstOrDefault(p => p.GetDefinition().GUID == guid);
+                .FirstOrDefault(p => p.GuidValue == guid);
             return shared?.GetDefinition();
         }
 

@@ -66,7 +66,7 @@ namespace stair
                     ? StairFinishSelectionMode.SelectedStairs
                     : canUseActiveView
                         ? StairFinishSelectionMode.ActiveView
-                        : StairFinishSelectionMode.AllInModel,
+                        : StairFinishSelectionMode.WholeProject,
                 Levels = new FilteredElementCollector(_doc)
                     .OfClass(typeof(Level))
                     .Cast<Level>()

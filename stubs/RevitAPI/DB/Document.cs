@@ -43,6 +43,9 @@ namespace Autodesk.Revit.DB
 
         internal Transaction OpenTransaction { get; set; }
 
+        /// <summary>The sketch a sketch edit scope has open, which new model curves on its plane join.</summary>
+        internal Sketch EditedSketch { get; set; }
+
         public bool IsModifiable => OpenTransaction != null;
 
         public PhaseArray Phases => new PhaseArray(_elements.Values.OfType<Phase>());
@@ -103,7 +106,9 @@ namespace Autodesk.Revit.DB
         internal IEnumerable<Element> DependentsOf(Element element)
             => _elements.Values.Where(e => e != element && (e.OwnerViewId == element.Id
                                                            || (e is FamilyInstance instance && instance.Host == element)
-                                                           || (e is Opening opening && opening.Host == element)));
+                                                           || (e is Opening opening && opening.Host == element)
+                                                           || (e is Sketch sketch && sketch.OwnerId == element.Id)
+                                                           || (e is ModelCurve curve && curve.SketchId == element.Id)));
 
         internal ElementId SharedParameterIdOf(Guid guid)
             => _elements.Values.OfType<SharedParameterElement>().FirstOrDefault(e => e.GuidValue == guid)?.Id

@@ -35,6 +35,7 @@ namespace Autodesk.Revit.DB
         public FailureDefinitionId Id { get; }
         public FailureSeverity Severity { get; set; } = FailureSeverity.Warning;
         public string Description { get; set; } = string.Empty;
+        public List<ElementId> FailingElementIds { get; } = new List<ElementId>();
     }
 
     public class FailureMessageAccessor
@@ -46,6 +47,7 @@ namespace Autodesk.Revit.DB
         public FailureDefinitionId GetFailureDefinitionId() => _message.Id;
         public string GetDescriptionText() => _message.Description;
         public FailureSeverity GetSeverity() => _message.Severity;
+        public ICollection<ElementId> GetFailingElementIds() => _message.FailingElementIds.ToList();
 
         internal FailureMessage Message => _message;
     }

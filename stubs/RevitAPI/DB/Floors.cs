@@ -210,6 +210,19 @@ namespace Autodesk.Revit.DB
         internal override Solid Body()
             => Slab(((Level)Document.GetElement(LevelId)).Elevation + get_Parameter(BuiltInParameter.CEILING_HEIGHTABOVELEVEL_PARAM).AsDouble(), XYZ.BasisZ);
 
+        /// <summary>Stand-in: a sloped ceiling keeps its slope arrow and slope; its solid stays flat.</summary>
+        public static Ceiling Create(Document document, IList<CurveLoop> profile, ElementId ceilingTypeId, ElementId levelId, Line slopeArrow, double slope)
+        {
+            var ceiling = Create(document, profile, ceilingTypeId, levelId);
+            ceiling.SlopeArrow = slopeArrow;
+            ceiling.Slope = slope;
+            return ceiling;
+        }
+
+        /// <summary>Stand-in: the slope a sloped ceiling was created with.</summary>
+        public Line SlopeArrow { get; private set; }
+        public double Slope { get; private set; }
+
         public static Ceiling Create(Document document, IList<CurveLoop> profile, ElementId ceilingTypeId, ElementId levelId)
         {
             var type = document.GetElement(ceilingTypeId) as CeilingType ?? throw new Exceptions.ArgumentException("This is not a ceiling type.");

@@ -105,6 +105,27 @@ namespace Autodesk.Revit.DB
             Flipped = !Flipped;
         }
 
+        public ElementId SketchId => Document.Elements.OfType<Sketch>().FirstOrDefault(s => s.OwnerId == Id)?.Id ?? ElementId.InvalidElementId;
+
+        public bool CanHaveProfileSketch() => ((LocationCurve)Location).Curve is Line && WallType.Kind == WallKind.Basic;
+
+        /// <summary>Draws the wall's elevation as a sketch on its vertical plane: its base, ends and top.</summary>
+        public Sketch CreateProfileSketch()
+        {
+            var line = (Line)((LocationCurve)Location).Curve;
+            var bottom = ((Document.GetElement(LevelId) as Level)?.Elevation ?? 0) + get_Parameter(BuiltInParameter.WALL_BASE_OFFSET).AsDouble();
+            var top = bottom + get_Parameter(BuiltInParameter.WALL_USER_HEIGHT_PARAM).AsDouble();
+            XYZ At(int end, double z) => new XYZ(line.GetEndPoint(end).X, line.GetEndPoint(end).Y, z);
+            var plane = SketchPlane.Create(Document, Plane.CreateByNormalAndOrigin(line.Direction.CrossProduct(XYZ.BasisZ).Normalize(), At(0, bottom)));
+            var sketch = Document.Created(new Sketch(plane, this));
+            var corners = new[] { At(0, bottom), At(1, bottom), At(1, top), At(0, top) };
+            for (var i = 0; i < 4; i++)
+                Document.Create.NewModelCurve(Line.CreateBound(corners[i], corners[(i + 1) % 4]), plane).SketchId = sketch.Id;
+            return sketch;
+        }
+
+        public void RemoveProfileSketch() => Document.Delete(SketchId);
+
         public static Wall Create(Document document, Curve curve, ElementId wallTypeId, ElementId levelId, double height, double offset, bool flip, bool structural)
         {
             var wall = document.Created(new Wall((WallType)document.GetElement(wallTypeId), curve, document.GetElement(levelId) as Level, height));

@@ -339,6 +339,9 @@ namespace Autodesk.Revit.DB.Architecture
         }
 
         public double Volume { get; set; }
+
+        public bool IsPointInRoom(XYZ point)
+            => Boundary.Count > 0 && new SpatialElementGeometryCalculator(Document).CalculateSpatialElementGeometry(this).GetGeometry().Contains(point);
     }
 }
 
@@ -461,6 +464,26 @@ namespace Autodesk.Revit.Creation
             instance.HandOrientation = referenceDirection.Normalize();
             instance.FacingOrientation = XYZ.BasisZ.CrossProduct(instance.HandOrientation);
             return instance;
+        }
+
+        /// <summary>The curve must lie in the sketch plane; on the plane of a sketch being edited it joins that sketch.</summary>
+        public ModelCurve NewModelCurve(Curve geometryCurve, SketchPlane sketchPlane)
+        {
+            var plane = sketchPlane.GetPlane();
+            if (geometryCurve.Tessellate().Any(p => System.Math.Abs((p - plane.Origin).DotProduct(plane.Normal)) > 1e-6))
+                throw new Exceptions.ArgumentException("Curve must be in the plane.");
+            var curve = _document.Created(new ModelCurve(geometryCurve, sketchPlane));
+            curve.Placed();
+            if (_document.EditedSketch?.SketchPlane == sketchPlane)
+                curve.SketchId = _document.EditedSketch.Id;
+            return curve;
+        }
+
+        /// <summary>A rectangular opening in a straight wall between two opposite corners.</summary>
+        public Opening NewOpening(Wall wall, XYZ pntStart, XYZ pntEnd)
+        {
+            var corners = new[] { pntStart, new XYZ(pntEnd.X, pntEnd.Y, pntStart.Z), pntEnd, new XYZ(pntStart.X, pntStart.Y, pntEnd.Z) };
+            return _document.Created(new Opening(wall, CurveLoop.Create(corners.Select((p, i) => (Curve)Line.CreateBound(p, corners[(i + 1) % 4])).ToList())));
         }
 
         public DetailCurve NewDetailCurve(View view, Curve geometryCurve)

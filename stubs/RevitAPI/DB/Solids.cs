@@ -311,17 +311,28 @@ namespace Autodesk.Revit.DB
                 new XYZ(points.Max(p => p.X), points.Max(p => p.Y), points.Max(p => p.Z)));
         }
 
+        /// <summary>Whether the point is inside the prism or on its surface.</summary>
+        internal bool Contains(XYZ point)
+        {
+            var bottom = (PlanarFace)Faces[0];
+            var height = (point - bottom.Origin).DotProduct(_direction);
+            return height > -1e-9 && height < _distance + 1e-9 && bottom.IsInside(bottom.ToUV(point));
+        }
+
+        /// <summary>Whether two prisms share space: an edge of one passes through the other.</summary>
+        internal bool Intersects(Solid other)
+            => Edges.Any(e => other.IntersectWithCurve(e.AsCurve(), null).SegmentCount > 0)
+               || other.Edges.Any(e => IntersectWithCurve(e.AsCurve(), null).SegmentCount > 0);
+
         /// <summary>The parts of the curve inside the prism, found by walking it in small steps.</summary>
         public SolidCurveIntersection IntersectWithCurve(Curve curve, SolidCurveIntersectionOptions options)
         {
-            var bottom = (PlanarFace)Faces[0];
             var segments = new List<Curve>();
             XYZ first = null, last = null;
             for (var i = 0; i <= 200; i++)
             {
                 var point = curve.Evaluate(i / 200.0, true);
-                var height = (point - bottom.Origin).DotProduct(_direction);
-                var inside = height > -1e-9 && height < _distance + 1e-9 && bottom.IsInside(bottom.ToUV(point));
+                var inside = Contains(point);
                 if (inside)
                 {
                     first = first ?? point;
