@@ -21,6 +21,22 @@ namespace Autodesk.Revit.ApplicationServices
         /// <summary>Stand-in: the ribbon the add-in builds in this session.</summary>
         public Ribbon Ribbon { get; } = new Ribbon();
 
+        /// <summary>A family document from a template file; it holds the template's reference level.</summary>
+        public Document NewFamilyDocument(string templateFileName)
+        {
+            if (!File.Exists(templateFileName))
+                throw new Autodesk.Revit.Exceptions.FileNotFoundException("The template does not exist: " + templateFileName);
+            var family = new Document(this, Path.GetFileNameWithoutExtension(templateFileName)) { IsFamilyDocument = true };
+            family.Add(new Level("Опорный уровень", 0));
+            return family;
+        }
+
+        /// <summary>Opens a file this session saved; the stand-in reads no other files.</summary>
+        public Document OpenDocumentFile(string fileName)
+            => File.Exists(fileName) && Document.SavedFiles.TryGetValue(Path.GetFullPath(fileName), out var document)
+                ? document
+                : throw new Autodesk.Revit.Exceptions.FileNotFoundException("The file cannot be opened: " + fileName);
+
         /// <summary>Reads the shared-parameter file named by SharedParametersFilename; null when there is none.</summary>
         public DefinitionFile OpenSharedParameterFile()
             => File.Exists(SharedParametersFilename) ? new DefinitionFile(SharedParametersFilename) : null;

@@ -47,6 +47,11 @@ namespace Autodesk.Revit.Exceptions
         public ArgumentsInconsistentException(string message) : base(message) { }
     }
 
+    public class FileNotFoundException : ApplicationException
+    {
+        public FileNotFoundException(string message) : base(message) { }
+    }
+
     public class InvalidOperationException : ApplicationException
     {
         public InvalidOperationException(string message) : base(message) { }

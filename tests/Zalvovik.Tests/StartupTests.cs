@@ -11,7 +11,7 @@ public class StartupTests
     private static readonly string[] NotYetJoined =
     {
         "DeleteShP.Command", "RevitServerFileProcessor.Command", "ExportFamilies.Command", "Dimensions.Command",
-        "Zalvovik.WindowsMaker.WindowMakerCommand", "razvertki.Command"
+        "razvertki.Command"
     };
 
     [Fact]

@@ -9,7 +9,7 @@ using System.Runtime.CompilerServices;
 
 namespace Autodesk.Revit.DB
 {
-    public class Document : IDisposable
+    public partial class Document : IDisposable
     {
         private readonly SortedDictionary<long, Element> _elements = new SortedDictionary<long, Element>();
         private readonly List<List<Action>> _undoFrames = new List<List<Action>>();

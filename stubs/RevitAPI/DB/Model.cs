@@ -95,6 +95,7 @@ namespace Autodesk.Revit.DB
         public ElementId SurfaceForegroundPatternId { get; set; } = ElementId.InvalidElementId;
         public Color Color { get; set; } = new Color(128, 128, 128);
         public string MaterialClass { get; set; } = string.Empty;
+        public int Transparency { get; set; }
         public string MaterialCategory { get; set; } = string.Empty;
 
         public static ElementId Create(Document document, string name) => document.Created(new Material(name)).Id;

@@ -42,6 +42,9 @@ namespace Autodesk.Revit.UI
 
         public IList<RibbonPanel> GetRibbonPanels(string tabName) => Application.Ribbon.GetPanels(tabName);
 
+        /// <summary>Opens a document file and makes it the active one.</summary>
+        public UIDocument OpenAndActivateDocument(string fileName)
+            => ActiveUIDocument = new UIDocument(Application.OpenDocumentFile(fileName));
     }
 
     public class UIControlledApplication

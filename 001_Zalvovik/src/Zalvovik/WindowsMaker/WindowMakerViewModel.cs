@@ -4,7 +4,6 @@ using System;
 using System.Globalization;
 using System.IO;
 using System.Windows.Input;
-using Zalvovik.WindowMakerDTO;
 
 namespace Zalvovik.WindowsMaker
 {
