@@ -5,7 +5,7 @@ using System.Linq;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Architecture;
 
-using MainClasses;
+using static razvertki.MainClasses;
 
 namespace razvertki
 {

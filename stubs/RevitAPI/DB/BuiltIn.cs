@@ -21,6 +21,8 @@ namespace Autodesk.Revit.DB
         OST_Viewers = -2000278,
         OST_Views = -2000279,
         OST_TextNotes = -2000300,
+        OST_TitleBlocks = -2000280,
+        OST_Viewports = -2000510,
         OST_Toposolid = -2001550
     }
 
@@ -81,6 +83,8 @@ namespace Autodesk.Revit.DB
         WALL_TOP_OFFSET = -1001051,
         WALL_USER_HEIGHT_PARAM = -1001052,
         ALL_MODEL_TYPE_IMAGE = -1001053,
-        ALL_MODEL_IMAGE = -1001054
+        ALL_MODEL_IMAGE = -1001054,
+        SHEET_WIDTH = -1001055,
+        SHEET_HEIGHT = -1001056
     }
 }

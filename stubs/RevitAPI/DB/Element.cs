@@ -77,6 +77,12 @@ namespace Autodesk.Revit.DB
 
         public ElementId GetTypeId() => _typeId;
 
+        public static void ChangeTypeId(Document document, ICollection<ElementId> elementIds, ElementId typeId)
+        {
+            foreach (var id in elementIds)
+                document.GetElement(id).ChangeTypeId(typeId);
+        }
+
         public virtual ElementId ChangeTypeId(ElementId typeId)
         {
             Remember(_typeId, old => _typeId = old);

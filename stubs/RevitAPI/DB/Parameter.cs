@@ -298,6 +298,8 @@ namespace Autodesk.Revit.DB
                 [BuiltInParameter.ELEM_TYPE_PARAM] = ("Тип", SpecTypeId.ElementReference),
                 [BuiltInParameter.VIEW_SCALE] = ("Масштаб вида", SpecTypeId.Int.Integer),
                 [BuiltInParameter.SLAB_SHAPE_EDIT_SCHEDULE] = ("Изменение формы", SpecTypeId.String.Text),
+                [BuiltInParameter.SHEET_WIDTH] = ("Ширина листа", SpecTypeId.Length),
+                [BuiltInParameter.SHEET_HEIGHT] = ("Высота листа", SpecTypeId.Length),
                 [BuiltInParameter.EXTRUSION_START_PARAM] = ("Начало выдавливания", SpecTypeId.Length),
                 [BuiltInParameter.EXTRUSION_END_PARAM] = ("Конец выдавливания", SpecTypeId.Length),
                 [BuiltInParameter.FAMILY_ELEM_SUBCATEGORY] = ("Подкатегория", SpecTypeId.ElementReference),

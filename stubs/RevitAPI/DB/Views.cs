@@ -71,6 +71,25 @@ namespace Autodesk.Revit.DB
             return unique;
         }
 
+        private readonly HashSet<ElementId> _hidden = new HashSet<ElementId>();
+
+        public void HideElements(ICollection<ElementId> elementIds)
+        {
+            Document.EnsureModifiable();
+            Remember(_hidden.ToList(), old => { _hidden.Clear(); _hidden.UnionWith(old); });
+            _hidden.UnionWith(elementIds);
+        }
+
+        /// <summary>Stand-in: whether the view hides the element.</summary>
+        public bool IsHidden(ElementId elementId) => _hidden.Contains(elementId);
+
+        /// <summary>The view's extent on a sheet: its crop box at its scale.</summary>
+        public virtual BoundingBoxUV Outline
+            => CropBox == null ? new BoundingBoxUV(0, 0, 0, 0)
+                : new BoundingBoxUV(CropBox.Min.X / Scale, CropBox.Min.Y / Scale, CropBox.Max.X / Scale, CropBox.Max.Y / Scale);
+
+        public ICollection<ElementId> GetNonControlledTemplateParameterIds() => new List<ElementId>();
+
         private readonly Dictionary<ElementId, OverrideGraphicSettings> _overrides = new Dictionary<ElementId, OverrideGraphicSettings>();
 
         public void SetElementOverrides(ElementId elementId, OverrideGraphicSettings overrideGraphicSettings)
