@@ -10,7 +10,7 @@ public class StartupTests
     /// <summary>Ribbon commands whose folders are not in the build yet.</summary>
     private static readonly string[] NotYetJoined =
     {
-        "DeleteShP.Command", "RevitServerFileProcessor.Command", "ExportFamilies.Command", "Dimensions.Command"
+        "RevitServerFileProcessor.Command", "ExportFamilies.Command"
     };
 
     [Fact]

@@ -204,8 +204,10 @@ namespace Autodesk.Revit.DB
                     point = face.Origin;
                     break;
                 default:
-                    var location = document.GetElement(reference.ElementId)?.Location;
-                    point = reference.GlobalPoint ?? (location as LocationPoint)?.Point ?? (location as LocationCurve)?.Curve.GetEndPoint(0) ?? XYZ.Zero;
+                    var element = document.GetElement(reference.ElementId);
+                    var location = element?.Location;
+                    point = reference.GlobalPoint ?? (element as Grid)?.Curve.GetEndPoint(0)
+                            ?? (location as LocationPoint)?.Point ?? (location as LocationCurve)?.Curve.GetEndPoint(0) ?? XYZ.Zero;
                     break;
             }
 
@@ -372,5 +374,27 @@ namespace Autodesk.Revit.DB
     public static class ThinLinesOptions
     {
         public static bool AreThinLinesEnabled { get; set; } = true;
+    }
+
+    public class Grid : Element
+    {
+        /// <summary>Stand-in: a grid line; its geometry is the line, with a reference to the grid.</summary>
+        public Grid(Curve curve) : base(BuiltInCategory.OST_Grids)
+        {
+            _curve = curve.Clone();
+            GeometryProvider = () => new GeometryObject[] { Curve };
+        }
+
+        private readonly Curve _curve;
+
+        public Curve Curve
+        {
+            get
+            {
+                var curve = _curve.Clone();
+                curve.Reference = new Reference(Id, curve);
+                return curve;
+            }
+        }
     }
 }
