@@ -21,6 +21,26 @@ namespace Autodesk.Revit.ApplicationServices
         /// <summary>Stand-in: the ribbon the add-in builds in this session.</summary>
         public Ribbon Ribbon { get; } = new Ribbon();
 
+        /// <summary>Stand-in: the folder holding each Revit Server's models, by server name, as a test sets it.</summary>
+        public System.Collections.Generic.Dictionary<string, string> RevitServers { get; } = new System.Collections.Generic.Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+
+        /// <summary>Copies a model file; a Revit Server path "RSN://server/folder/model.rvt" names a model of that server.</summary>
+        public void CopyModel(ModelPath source, string destFilePath, bool overwrite)
+        {
+            var path = ModelPathUtils.ConvertModelPathToUserVisiblePath(source);
+            if (source.ServerPath)
+            {
+                var parts = path.Substring("RSN://".Length).Split(new[] { '/' }, 2);
+                if (!RevitServers.TryGetValue(parts[0], out var root))
+                    throw new Autodesk.Revit.Exceptions.InvalidOperationException("The server cannot be reached: " + parts[0]);
+                path = Path.Combine(root, parts[1].Replace('/', Path.DirectorySeparatorChar));
+            }
+
+            if (!File.Exists(path))
+                throw new Autodesk.Revit.Exceptions.FileNotFoundException("The model does not exist: " + path);
+            File.Copy(path, destFilePath, overwrite);
+        }
+
         /// <summary>A family document from a template file; it holds the template's reference level.</summary>
         public Document NewFamilyDocument(string templateFileName)
         {

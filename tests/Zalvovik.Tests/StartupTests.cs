@@ -7,12 +7,6 @@ namespace Zalvovik.Tests;
 
 public class StartupTests
 {
-    /// <summary>Ribbon commands whose folders are not in the build yet.</summary>
-    private static readonly string[] NotYetJoined =
-    {
-        "RevitServerFileProcessor.Command", "ExportFamilies.Command"
-    };
-
     [Fact]
     public void EveryRibbonButtonNamesAPublicExternalCommandOfTheAddIn()
     {
@@ -25,12 +19,6 @@ public class StartupTests
         foreach (var className in classNames)
         {
             var type = addIn.GetType(className);
-            if (NotYetJoined.Contains(className))
-            {
-                Assert.Null(type);
-                continue;
-            }
-
             Assert.True(type != null, className + " is not in the add-in");
             Assert.True(type.IsPublic && type.IsClass && !type.IsAbstract, className);
             Assert.True(typeof(IExternalCommand).IsAssignableFrom(type), className + " is not an IExternalCommand");

@@ -72,7 +72,9 @@ namespace RevitServerFileProcessor
 
         public void WriteHistoryLog(string serverName, RevitServerFileItem item, string targetFolder)
         {
-            var data = GetModelHistory(serverName, item.RequestPath);
+            // The item's RequestPath is its local path ("A\m.rvt"); the server is asked for the
+            // model as the tree's model node is ("/||A|m.rvt").
+            var data = GetModelHistory(serverName, "/||" + item.RequestPath.Replace('\\', '|'));
             var datestamp = DateTime.Now.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
             // Logs go flat into targetFolder as "yyyy-MM-dd_m.rvt_log.txt". WriteAllText
             // overwrites a same-named log from the same day.

@@ -2,7 +2,7 @@
 // forms and openings created in them, and saving them as a family file. A new family document
 // holds a reference level, as every family template does; the stand-in does not read the
 // template's contents. A saved family file holds a line naming the document, and opening that file
-// again in this session gives back the saved document.
+// again in this session gives back the saved document. Model paths name files or Revit Server models.
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -42,6 +42,21 @@ namespace Autodesk.Revit.DB
         public XYZ Normal { get; set; } = XYZ.BasisY;
     }
 
+    public class ModelPath
+    {
+        internal ModelPath(string userVisiblePath) { UserVisiblePath = userVisiblePath; }
+
+        internal string UserVisiblePath { get; }
+        public bool ServerPath => UserVisiblePath.StartsWith("RSN://", System.StringComparison.OrdinalIgnoreCase);
+    }
+
+    public static class ModelPathUtils
+    {
+        public static ModelPath ConvertUserVisiblePathToModelPath(string userVisiblePath) => new ModelPath(userVisiblePath);
+
+        public static string ConvertModelPathToUserVisiblePath(ModelPath modelPath) => modelPath.UserVisiblePath;
+    }
+
     public class SaveAsOptions
     {
         public bool OverwriteExistingFile { get; set; }
@@ -50,6 +65,14 @@ namespace Autodesk.Revit.DB
     public partial class Document
     {
         internal static readonly Dictionary<string, Document> SavedFiles = new Dictionary<string, Document>();
+
+        /// <summary>Opens a loaded family for editing as a family document of its name.</summary>
+        public Document EditFamily(Family loadedFamily)
+        {
+            if (IsFamilyDocument || !loadedFamily.IsEditable)
+                throw new Exceptions.ArgumentException("The family cannot be edited.");
+            return new Document(Application, loadedFamily.Name) { IsFamilyDocument = true };
+        }
 
         public Creation.FamilyItemFactory FamilyCreate => IsFamilyDocument ? new Creation.FamilyItemFactory(this) : null;
 
