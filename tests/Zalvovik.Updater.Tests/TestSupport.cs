@@ -19,7 +19,7 @@ internal static class Repo
     private static string Configuration => typeof(Repo).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>()
         .First(a => a.Key == "Configuration").Value!;
 
-    public static string Output(string project) => Path.Combine(Root, project, "bin", Configuration, "net10.0");
+    public static string Output(string project, string framework = "net10.0") => Path.Combine(Root, project, "bin", Configuration, framework);
 
     public static string TempDir()
     {
