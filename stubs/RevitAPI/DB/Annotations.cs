@@ -2,10 +2,8 @@
 // regions, dimensions, text), their types and styles, graphic overrides, drafting views and images
 // saved into the project. A dimension measures between its references along its line.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
-using System.Runtime.CompilerServices;
 
 namespace Autodesk.Revit.DB
 {
@@ -24,21 +22,10 @@ namespace Autodesk.Revit.DB
         public GraphicsStyleType GraphicsStyleType { get; }
     }
 
-    public class ReferenceArray : IEnumerable
+    public class ReferenceArray : APIArray<Reference>
     {
-        private readonly List<Reference> _references = new List<Reference>();
-
-        public int Size => _references.Count;
-        public bool IsEmpty => _references.Count == 0;
-
-        [IndexerName("Reference")]
-        public Reference this[int index] => _references[index];
-
-        public Reference get_Item(int index) => _references[index];
-        public void Append(Reference reference) => _references.Add(reference);
-        public void Clear() => _references.Clear();
-
-        public IEnumerator GetEnumerator() => _references.GetEnumerator();
+        public void Append(Reference reference) => Items.Add(reference);
+        public void Clear() => Items.Clear();
     }
 
     public class CurveElement : Element
@@ -122,21 +109,9 @@ namespace Autodesk.Revit.DB
         public bool IsTextPositionAdjustable() => true;
     }
 
-    public class DimensionSegmentArray : IEnumerable
+    public class DimensionSegmentArray : APIArray<DimensionSegment>
     {
-        private readonly List<DimensionSegment> _segments;
-
-        internal DimensionSegmentArray(IEnumerable<DimensionSegment> segments) { _segments = segments.ToList(); }
-
-        public int Size => _segments.Count;
-        public bool IsEmpty => _segments.Count == 0;
-
-        [IndexerName("Segment")]
-        public DimensionSegment this[int index] => _segments[index];
-
-        public DimensionSegment get_Item(int index) => _segments[index];
-
-        public IEnumerator GetEnumerator() => _segments.GetEnumerator();
+        internal DimensionSegmentArray(IEnumerable<DimensionSegment> segments) : base(segments) { }
     }
 
     public class Dimension : Element

@@ -335,7 +335,7 @@ namespace Autodesk.Revit.DB
                 var geometry = element.get_Geometry(new Options());
                 if (geometry == null)
                     continue;
-                foreach (var face in geometry.OfType<Solid>().SelectMany(s => s.Faces).OfType<PlanarFace>())
+                foreach (var face in geometry.OfType<Solid>().SelectMany(s => s.Faces.Items).OfType<PlanarFace>())
                 {
                     var along = ray.DotProduct(face.FaceNormal);
                     if (Math.Abs(along) < 1e-12)

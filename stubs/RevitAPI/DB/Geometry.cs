@@ -277,21 +277,9 @@ namespace Autodesk.Revit.DB
         public double EdgeParameter { get; internal set; }
     }
 
-    public class IntersectionResultArray : IEnumerable
+    public class IntersectionResultArray : APIArray<IntersectionResult>
     {
-        private readonly List<IntersectionResult> _results = new List<IntersectionResult>();
-
-        public int Size => _results.Count;
-        public bool IsEmpty => _results.Count == 0;
-
-        [IndexerName("Result")]
-        public IntersectionResult this[int index] => _results[index];
-
-        public IntersectionResult get_Item(int index) => _results[index];
-
-        public void Append(IntersectionResult result) => _results.Add(result);
-
-        public IEnumerator GetEnumerator() => _results.GetEnumerator();
+        public void Append(IntersectionResult result) => Items.Add(result);
     }
 
     public abstract class Curve : GeometryObject
@@ -771,40 +759,35 @@ namespace Autodesk.Revit.DB
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
-    public class CurveArray : IEnumerable
+    /// <summary>Stand-in: the common body of the API's typed arrays, a list read by index and enumerated.</summary>
+    public abstract class APIArray<T> : IEnumerable
     {
-        private readonly List<Curve> _curves = new List<Curve>();
+        internal readonly List<T> Items = new List<T>();
 
-        public int Size => _curves.Count;
-        public bool IsEmpty => _curves.Count == 0;
+        protected APIArray() { }
+        protected APIArray(IEnumerable<T> items) { Items.AddRange(items); }
 
-        [IndexerName("Curve")]
-        public Curve this[int index] => _curves[index];
+        public int Size => Items.Count;
+        public bool IsEmpty => Items.Count == 0;
 
-        public Curve get_Item(int index) => _curves[index];
+        [IndexerName("Element")]
+        public T this[int index] => get_Item(index);
 
-        public void Append(Curve curve) => _curves.Add(curve);
-        public void Insert(Curve curve, int index) => _curves.Insert(index, curve);
-        public void Clear() => _curves.Clear();
+        public T get_Item(int index) => Items[index];
 
-        public IEnumerator GetEnumerator() => _curves.GetEnumerator();
+        public IEnumerator GetEnumerator() => Items.GetEnumerator();
     }
 
-    public class CurveArrArray : IEnumerable
+    public class CurveArray : APIArray<Curve>
     {
-        private readonly List<CurveArray> _arrays = new List<CurveArray>();
+        public void Append(Curve curve) => Items.Add(curve);
+        public void Insert(Curve curve, int index) => Items.Insert(index, curve);
+        public void Clear() => Items.Clear();
+    }
 
-        public int Size => _arrays.Count;
-        public bool IsEmpty => _arrays.Count == 0;
-
-        [IndexerName("Array")]
-        public CurveArray this[int index] => _arrays[index];
-
-        public CurveArray get_Item(int index) => _arrays[index];
-
-        public void Append(CurveArray array) => _arrays.Add(array);
-
-        public IEnumerator GetEnumerator() => _arrays.GetEnumerator();
+    public class CurveArrArray : APIArray<CurveArray>
+    {
+        public void Append(CurveArray array) => Items.Add(array);
     }
 
     public class BoundingBoxXYZ

@@ -4,7 +4,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
-using System.Runtime.CompilerServices;
 
 namespace Autodesk.Revit.DB
 {
@@ -45,26 +44,13 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public class PhaseArray : IEnumerable
+    public class PhaseArray : APIArray<Phase>
     {
-        private readonly List<Phase> _phases;
-
-        internal PhaseArray(IEnumerable<Phase> phases)
+        internal PhaseArray(IEnumerable<Phase> phases) : base(phases)
         {
-            _phases = phases.ToList();
-            for (var i = 0; i < _phases.Count; i++)
-                _phases[i].get_Parameter(BuiltInParameter.PHASE_SEQUENCE_NUMBER).Init(i + 1);
+            for (var i = 0; i < Items.Count; i++)
+                Items[i].get_Parameter(BuiltInParameter.PHASE_SEQUENCE_NUMBER).Init(i + 1);
         }
-
-        public int Size => _phases.Count;
-        public bool IsEmpty => _phases.Count == 0;
-
-        [IndexerName("Phase")]
-        public Phase this[int index] => get_Item(index);
-
-        public Phase get_Item(int index) => _phases[index];
-
-        public IEnumerator GetEnumerator() => _phases.GetEnumerator();
     }
 
     public class Level : Element

@@ -2,10 +2,8 @@
 // made by extruding planar loops (GeometryCreationUtilities) and moved by transforms; its faces
 // answer curve and point queries by plain geometry.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
-using System.Runtime.CompilerServices;
 
 namespace Autodesk.Revit.DB
 {
@@ -29,41 +27,17 @@ namespace Autodesk.Revit.DB
         public IList<XYZ> Tessellate() => _curve.Tessellate();
     }
 
-    public class EdgeArray : IEnumerable<Edge>
+    public class EdgeArray : APIArray<Edge>
     {
-        private readonly List<Edge> _edges = new List<Edge>();
-
         public EdgeArray() { }
-        internal EdgeArray(IEnumerable<Edge> edges) { _edges.AddRange(edges); }
+        internal EdgeArray(IEnumerable<Edge> edges) : base(edges) { }
 
-        public int Size => _edges.Count;
-        public bool IsEmpty => _edges.Count == 0;
-
-        [IndexerName("Edge")]
-        public Edge this[int index] => _edges[index];
-
-        public Edge get_Item(int index) => _edges[index];
-        public void Append(Edge edge) => _edges.Add(edge);
-
-        public IEnumerator<Edge> GetEnumerator() => _edges.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+        public void Append(Edge edge) => Items.Add(edge);
     }
 
-    public class EdgeArrayArray : IEnumerable<EdgeArray>
+    public class EdgeArrayArray : APIArray<EdgeArray>
     {
-        private readonly List<EdgeArray> _arrays = new List<EdgeArray>();
-
-        public int Size => _arrays.Count;
-        public bool IsEmpty => _arrays.Count == 0;
-
-        [IndexerName("Array")]
-        public EdgeArray this[int index] => _arrays[index];
-
-        public EdgeArray get_Item(int index) => _arrays[index];
-        public void Append(EdgeArray array) => _arrays.Add(array);
-
-        public IEnumerator<EdgeArray> GetEnumerator() => _arrays.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+        public void Append(EdgeArray array) => Items.Add(array);
     }
 
     public abstract class Face : GeometryObject
@@ -86,7 +60,7 @@ namespace Autodesk.Revit.DB
         public abstract SetComparisonResult Intersect(Curve curve, out IntersectionResultArray results);
 
         public IList<CurveLoop> GetEdgesAsCurveLoops()
-            => EdgeLoops.Select(loop => CurveLoop.Create(loop.Select(e => e.AsCurve()).ToList())).ToList();
+            => EdgeLoops.Items.Select(loop => CurveLoop.Create(loop.Items.Select(e => e.AsCurve()).ToList())).ToList();
     }
 
     public class PlanarFace : Face
@@ -208,24 +182,12 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public class FaceArray : IEnumerable<Face>
+    public class FaceArray : APIArray<Face>
     {
-        private readonly List<Face> _faces = new List<Face>();
-
         public FaceArray() { }
-        internal FaceArray(IEnumerable<Face> faces) { _faces.AddRange(faces); }
+        internal FaceArray(IEnumerable<Face> faces) : base(faces) { }
 
-        public int Size => _faces.Count;
-        public bool IsEmpty => _faces.Count == 0;
-
-        [IndexerName("Face")]
-        public Face this[int index] => _faces[index];
-
-        public Face get_Item(int index) => _faces[index];
-        public void Append(Face face) => _faces.Add(face);
-
-        public IEnumerator<Face> GetEnumerator() => _faces.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+        public void Append(Face face) => Items.Add(face);
     }
 
     public class Solid : GeometryObject
@@ -280,7 +242,7 @@ namespace Autodesk.Revit.DB
 
         public FaceArray Faces { get; }
         public EdgeArray Edges { get; }
-        public double SurfaceArea => Faces.Sum(f => f.Area);
+        public double SurfaceArea => Faces.Items.Sum(f => f.Area);
 
         public double Volume => Math.Abs(((PlanarFace)Faces[0]).Area * _distance);
 
@@ -306,7 +268,7 @@ namespace Autodesk.Revit.DB
 
         public BoundingBoxXYZ GetBoundingBox()
         {
-            var points = Edges.SelectMany(e => e.Tessellate()).ToList();
+            var points = Edges.Items.SelectMany(e => e.Tessellate()).ToList();
             return new BoundingBoxXYZ(new XYZ(points.Min(p => p.X), points.Min(p => p.Y), points.Min(p => p.Z)),
                 new XYZ(points.Max(p => p.X), points.Max(p => p.Y), points.Max(p => p.Z)));
         }
@@ -321,8 +283,8 @@ namespace Autodesk.Revit.DB
 
         /// <summary>Whether two prisms share space: an edge of one passes through the other.</summary>
         internal bool Intersects(Solid other)
-            => Edges.Any(e => other.IntersectWithCurve(e.AsCurve(), null).SegmentCount > 0)
-               || other.Edges.Any(e => IntersectWithCurve(e.AsCurve(), null).SegmentCount > 0);
+            => Edges.Items.Any(e => other.IntersectWithCurve(e.AsCurve(), null).SegmentCount > 0)
+               || other.Edges.Items.Any(e => IntersectWithCurve(e.AsCurve(), null).SegmentCount > 0);
 
         /// <summary>The parts of the curve inside the prism, found by walking it in small steps.</summary>
         public SolidCurveIntersection IntersectWithCurve(Curve curve, SolidCurveIntersectionOptions options)
