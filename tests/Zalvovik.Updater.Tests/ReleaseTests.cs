@@ -1,3 +1,4 @@
+using Zalvovik.Release.Core;
 using Zalvovik.Release.Core.Publisher;
 
 namespace Zalvovik.Updater.Tests;
@@ -50,7 +51,7 @@ public class ReleaseTests
     {
         var name = Guid.NewGuid().ToString("N");
         var source = Path.Combine(dir, name, "source");
-        CopyFiles(addIn, Path.Combine(source, "2024"));
+        FileSystemTools.CopyDirectory(addIn, Path.Combine(source, "2024"), overwrite: false);
         var bootstraps = Path.Combine(dir, name, "bootstrap");
         Directory.CreateDirectory(bootstraps);
         File.Copy(bootstrap, Path.Combine(bootstraps, "Zalvovik_2024.dll"));
@@ -62,12 +63,5 @@ public class ReleaseTests
             RevitVersions = ["2024"],
             PublicBaseUrl = "http://127.0.0.1/16.0.0.30"
         };
-    }
-
-    private static void CopyFiles(string from, string to)
-    {
-        Directory.CreateDirectory(to);
-        foreach (var file in Directory.GetFiles(from))
-            File.Copy(file, Path.Combine(to, Path.GetFileName(file)));
     }
 }
