@@ -42,7 +42,7 @@ public class DoorsTests
         var b = new Building();
         Settings.Default.kat_pozh = FireCategory;
         var wall = b.Wall(P(0, 0), P(8000, 0));
-        var office = RoomWithCategory(b, "Кабинет", "101", "В4");
+        var office = RoomWithCategory(b, "Санузел", "101", "В4");
         var hall = RoomWithCategory(b, "Коридор", "102", "В3");
         var inner = b.Door(b.DoorType("Дверь однопольная", "900x2100"), wall, 5000);
         inner.FromRoom = hall;
@@ -55,7 +55,7 @@ public class DoorsTests
 
         service.Run(OptionsAsTheWindowGivesThem(service, b.S.CommandData), progress: null);
 
-        Assert.StartsWith("Дверной блок однопольный, левый, внутренний, деревянный, противопожарный, EI 45", Text(inner, "Th_Описание двери"));
+        Assert.StartsWith("Дверной блок однопольный, левый, внутренний, деревянный, противопожарный, EI 45, влагостойкий, ", Text(inner, "Th_Описание двери"));
         Assert.StartsWith("Дверной блок двупольный, наружный, металлический, ", Text(entrance, "Th_Описание двери"));
         Assert.Equal("EI 45", Text(inner, "Th_EIWS-XX"));
         Assert.Equal(900, MmOf(inner, "Th_Ширина проема"));
@@ -176,12 +176,12 @@ public class DoorsTests
         Settings.Default.kat_pozh = FireCategory;
         var door = b.Door(b.DoorType("Дверь однопольная", "900x2100"), b.Wall(P(0, 0), P(6000, 0)), 3000);
         door.FromRoom = RoomWithCategory(b, "Коридор", "102", "В3");
-        door.ToRoom = RoomWithCategory(b, "Кабинет", "101", "В4");
+        door.ToRoom = RoomWithCategory(b, "Санузел", "101", "В4");
         b.S.UiDoc.Selection.Picks.Enqueue(new Reference(door));
 
         var viewModel = new SelectedDoorViewModel(new SelectedDoorService(b.S.CommandData));
 
-        Assert.Equal("Дверной блок однопольный, левый, внутренний, деревянный, противопожарный, EI 45", viewModel.Description);
+        Assert.Equal("Дверной блок однопольный, левый, внутренний, деревянный, противопожарный, EI 45, влагостойкий, ", viewModel.Description);
         Assert.Equal("45", viewModel.SelectedFireRating);
         Assert.Equal(2, viewModel.OutInner);
         Assert.Equal("Наличники снаружи и внутри, доборы", viewModel.OtkosOption);
@@ -197,7 +197,8 @@ public class DoorsTests
         Assert.Contains("внутренний, стальной, ", Text(door, "Th_Описание двери"));
         Assert.Equal("EI 45", Text(door, "Th_EIWS-XX"));
         Assert.Equal(200, MmOf(door, "Th_Толщина стены"));
-        Assert.True(door.LookupParameter("Th_Ширина проема").HasValue);
+        Assert.Equal(900, MmOf(door, "Th_Ширина проема"));
+        Assert.Equal(2100, MmOf(door, "Th_Высота проема"));
         Assert.StartsWith("Наличники снаружи и внутри, доборы, В комплекте двери-", Text(door, "Th_Дополнительные элементы проема"));
         Assert.EndsWith(", В комплекте двери-3, Толщина стены 200", Text(door, "Th_Дополнительные элементы проема"));
         Assert.Contains("<Material>стальной</Material>", door.GetEntity(Schema.Lookup(new Guid(SelectedDoorService.dr_schemaGuid))).Get<string>("dr_spisok_dannih"));

@@ -17,7 +17,7 @@ public class ProemTests
         var doorType = b.DoorType("Дверь однопольная", "900x2100");
         var windowType = b.WindowType("Окно", "1200x1500");
         var doors = new[] { b.Door(doorType, wall, 1500), b.Door(doorType, wall, 4000), b.Door(doorType, wall, 7000, 1200, 2400) };
-        var windows = new[] { b.Window(windowType, wall, 9500, 1200, 1500, 900), b.Window(windowType, wall, 12000, 600, 1500, 900) };
+        var windows = new[] { b.Window(windowType, wall, 9500, 1200, 1500, 900), b.Window(windowType, wall, 12000, 2200, 1400, 900) };
         var viewModel = new ProemViewModel(b.S.CommandData) { PrefixDoors = "ДП-", PrefixWindows = "ОП-" };
         Assert.EndsWith(": 3", viewModel.DoorsCountText);
         Assert.EndsWith(": 2", viewModel.WindowsCountText);
@@ -36,8 +36,8 @@ public class ProemTests
         Assert.Equal(new[] { 900.0, 900, 1200 }, doors.Select(d => Math.Round(d.LookupParameter("Th_Ширина проема").AsDouble() * 304.8)));
         Assert.Equal(new[] { "ДП-1", "ДП-1", "ДП-2" }, doors.Select(d => Text(d, "Th_Тип проема")));
         Assert.Equal(new[] { "+0.900", "+0.900" }, windows.Select(w => Text(w, "Th_Отметка низа проема окна")));
-        Assert.Equal(new[] { "+2.400", "+2.400" }, windows.Select(w => Text(w, "Th_Отметка верха проема окна")));
-        Assert.Equal(new[] { 1500.0, 1500 }, windows.Select(w => Math.Round(w.LookupParameter("Th_Высота проема окна").AsDouble() * 304.8)));
+        Assert.Equal(new[] { "+2.400", "+2.300" }, windows.Select(w => Text(w, "Th_Отметка верха проема окна")));
+        Assert.Equal(new[] { 1500.0, 1400 }, windows.Select(w => Math.Round(w.LookupParameter("Th_Высота проема окна").AsDouble() * 304.8)));
         Assert.Equal(new[] { "ОП-2", "ОП-1" }, windows.Select(w => Text(w, "Th_Тип проема окна")));
         var schedules = new FilteredElementCollector(b.Doc).OfClass(typeof(ViewSchedule)).Cast<ViewSchedule>().ToList();
         Assert.Equal(2, schedules.Count);

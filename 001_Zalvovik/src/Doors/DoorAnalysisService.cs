@@ -687,7 +687,7 @@ namespace Doors
                         if (doorInfo.OutInner == 2) doorInfo.Opisanie += "внутренний, ";
                         if (doorInfo.Material != null) doorInfo.Opisanie += doorInfo.Material + ", ";
                         if (doorInfo.Ognestoykost > 0)
-                            doorInfo.Opisanie += "противопожарный, " + doorInfo.EIWS;
+                            doorInfo.Opisanie += "противопожарный, " + doorInfo.EIWS + ", ";
                         if (doorInfo.SPorogom) doorInfo.Opisanie += "с порогом, ";
                         if (doorInfo.Vlagostoykost) doorInfo.Opisanie += "влагостойкий, ";
                         if (doorInfo.Osteklennost) doorInfo.Opisanie += "остекленный, ";

@@ -47,8 +47,8 @@ public class Proem_MainActions
         WriteOpeningParameters(doc, drid, variant, openingData);
 
         // Классификатор группы объединяет одинаковые комбинации H1—H2—W в ведомости.
-        double opening = marksMin * 100000 + marksMax * 10000 + Math.Round(openingData.Width * 304.8, 0) * 1000;
-        // Example: sill 0, head 2100 and width 900 give 0 + 21,000,000 + 900,000 = 21,900,000. The
+        double opening = marksMin * 10000000000 + marksMax * 100000 + Math.Round(openingData.Width * 304.8, 0);
+        // Example: sill 0, head 2100 and width 900 give 0 + 210,000,000 + 900 = 210,000,900. The
         // Contains check keeps complex free of duplicates, so each classifier later gets exactly
         // one type number.
         if (!complex.Contains(opening))

@@ -450,10 +450,10 @@ namespace select_door
                             }
                             if (problemtrim != true)
                             {
-                                // The base offset is raised by 4 ft (1219.2 mm), so 0 becomes 4
+                                // The base offset is lowered by 4 ft (1219.2 mm), so 0 becomes -4
                                 // ft. The top offset is set to -4 ft in every case. All of it is
                                 // rolled back afterwards.
-                                double helpoffset = (wall_element.get_Parameter(BuiltInParameter.WALL_BASE_OFFSET).AsDouble() + 4);
+                                double helpoffset = (wall_element.get_Parameter(BuiltInParameter.WALL_BASE_OFFSET).AsDouble() - 4);
                                 wall_element.get_Parameter(BuiltInParameter.WALL_BASE_OFFSET).Set(helpoffset);
                             }
                             wall_element.get_Parameter(BuiltInParameter.WALL_TOP_OFFSET).Set(-4);
@@ -1383,7 +1383,7 @@ namespace select_door
             if (doorObject.OutInner == 2) doorObject.Opisanie += "внутренний, ";
             if (doorObject.Material != null) doorObject.Opisanie += doorObject.Material + ", ";
             // EIWS is added as stored; a rating of 0 hides it.
-            if (doorObject.Ognestoykost > 0) { doorObject.Opisanie += "противопожарный, " + doorObject.EIWS; }
+            if (doorObject.Ognestoykost > 0) { doorObject.Opisanie += "противопожарный, " + doorObject.EIWS + ", "; }
             if (doorObject.SPorogom) doorObject.Opisanie += "с порогом, ";
             if (doorObject.Vlagostoykost) doorObject.Opisanie += "влагостойкий, ";
             if (doorObject.Osteklennost) doorObject.Opisanie += "остекленный, ";
