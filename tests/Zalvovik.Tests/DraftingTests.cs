@@ -47,7 +47,7 @@ public class DraftingTests
     public void FloorTypesGetSketches_Images_Marks_Composition_TheirFloorsListTheirRooms_AndASchedule()
     {
         var b = Project();
-        var laminate = b.S.Add(new FloorType("Пол Ламинат", Layer(b, "Ламинат", 10), Layer(b, "Стяжка", 50)));
+        var laminate = b.S.Add(new FloorType("Пол Ламинат", Layer(b, "Ламинат", 10), Layer(b, "Стяжка", 50), Layer(b, "Пленка", 0)));
         var tile = b.S.Add(new FloorType("Пол Плитка", Layer(b, "Плитка", 10), Layer(b, "Клей", 5), Layer(b, "Стяжка цементная", 40)));
         b.PlacedRoom("Кабинет", "101", P(0, 0), P(4000, 3000));
         b.PlacedRoom("Коридор", "103", P(4000, 0), P(6000, 3000));
@@ -81,6 +81,8 @@ public class DraftingTests
         Assert.Equal("Да", Text(bathFloor, "Th_Элемент отделки"));
         // The room with no floor under it is reported when the run ends.
         Assert.Contains("Кладовая 104", TaskDialog.Shown.Last(d => d.Title == "Результат выполнения команды").ExpandedContent);
+        // So is the layer too thin to draw, by its number in the type.
+        Assert.Contains("Слой №3 в типе пола Пол Ламинат имеет слишком маленькое", TaskDialog.Shown.Last(d => d.Title == "Результат выполнения команды").ExpandedContent);
         // The stair job's risers go to a schedule of their own, opened last.
         Assert.Equal("Да", Text(riser, "Th_Служит отделкой лестницы"));
         Assert.Single(new FilteredElementCollector(b.Doc).OfClass(typeof(ViewSchedule)).Cast<View>(), v => v.Name.EndsWith(" Экспликация полов "));
@@ -120,7 +122,7 @@ public class DraftingTests
     {
         var b = Project();
         var soft = b.S.Add(new RoofType("Кровля мягкая", Layer(b, "Гибкая черепица", 5), Layer(b, "Фанера", 18)));
-        var flat = b.S.Add(new RoofType("Кровля плоская", Layer(b, "Мембрана", 2), Layer(b, "Утеплитель", 150)));
+        var flat = b.S.Add(new RoofType("Кровля плоская", Layer(b, "Мембрана", 2), Layer(b, "Пленка", 0), Layer(b, "Утеплитель", 150)));
         b.S.Add(new RoofBase(soft, b.Level2));
         b.S.Add(new RoofBase(flat, b.Level2));
         // What the command gathers before it opens its window.
@@ -136,7 +138,8 @@ public class DraftingTests
         Assert.Equal(new double[] { 2, 150 }, DimensionsIn(b, SketchOf(b, "Кровля плоская", "Эскизы кровель")));
         Assert.Equal("draft_roof_Кровля мягкая", b.Doc.GetElement(soft.LookupParameter("Изображение типоразмера").AsElementId()).Name);
         Assert.Equal(new[] { "К-1", "К-2" }, new[] { soft, flat }.Select(t => Text(t, "Маркировка типоразмера")));
-        Assert.Equal("1. Мембрана - 2 мм" + Environment.NewLine + "2. Утеплитель - 150 мм" + Environment.NewLine, Text(flat, "Th_Состав кровли"));
+        Assert.Equal("1. Мембрана - 2 мм" + Environment.NewLine + "2. Пленка" + Environment.NewLine + "3. Утеплитель - 150 мм" + Environment.NewLine, Text(flat, "Th_Состав кровли"));
+        Assert.Contains("Слой №2 в типе кровли Кровля плоская имеет слишком маленькое", TaskDialog.Shown.Last(d => d.Title == "Результат выполнения команды").ExpandedContent);
         Assert.EndsWith("Спецификация кровель", b.Doc.ActiveView.Name);
     }
 }

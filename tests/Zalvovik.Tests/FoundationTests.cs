@@ -37,9 +37,14 @@ public class FoundationTests
     public void TechnoMode_WithoutTheTab_ChangesNothing()
     {
         var session = new Session();
+        var ui = new UIControlledApplication(session.App);
+        ui.CreateRibbonTab("Другая вкладка");
+        var item = ui.CreateRibbonPanel("Другая вкладка", "Двери").AddItem(new PushButtonData("doors_sel", "d", "a.dll", "select_door.Command"));
 
         ButtonEnabler.EnableDisable(true, session.UiApp);
-        ButtonEnabler.EnableDisable(true, new UIControlledApplication(session.App));
+        ButtonEnabler.EnableDisable(true, ui);
+
+        Assert.True(item.Enabled);
     }
 
     [Fact]

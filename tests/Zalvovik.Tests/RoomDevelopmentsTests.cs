@@ -41,5 +41,9 @@ public class RoomDevelopmentsTests
         Assert.Equal(new double[] { 3000, 3000, 4000, 4000 }, sections.Select(s => Math.Round((s.CropBox.Max.X - s.CropBox.Min.X) * 304.8)).OrderBy(l => l));
         var viewports = new FilteredElementCollector(b.Doc).OfClass(typeof(Viewport)).Cast<Viewport>().ToList();
         Assert.Equal(sections.Select(s => s.Id).OrderBy(id => id.Value), viewports.Where(v => v.SheetId == sheet.Id).Select(v => v.ViewId).OrderBy(id => id.Value));
+        // With the default settings the labels sit on the sheet, just under the views.
+        var viewsBottom = viewports.Min(v => v.Center.Y) - sections.Max(s => s.Outline.Max.V - s.Outline.Min.V) / 2;
+        Assert.All(new FilteredElementCollector(b.Doc).OfClass(typeof(TextNote)).Cast<TextNote>().Where(n => n.OwnerViewId == sheet.Id),
+            note => Assert.InRange(note.Coord.Y, viewsBottom - Mm(20), viewsBottom));
     }
 }

@@ -1107,7 +1107,7 @@ namespace Zalvovik {
         
         [global::System.Configuration.UserScopedSettingAttribute()]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
-        [global::System.Configuration.DefaultSettingValueAttribute("300")]
+        [global::System.Configuration.DefaultSettingValueAttribute("10")]
         public int iec_marks_padding {
             get {
                 return ((int)(this["iec_marks_padding"]));

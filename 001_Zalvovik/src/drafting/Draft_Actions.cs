@@ -128,7 +128,7 @@ namespace drafting
                             // lines. differenceY does not advance for them.
                             if (layer.Width == 0 | layer.Width < uiApp.Application.ShortCurveTolerance)
                             {
-                                exp = exp + "Слой №" + layer + " в типе пола " + floorType1.Name + " имеет слишком маленькое значение толщины. Он не отображен на чертеже." + Environment.NewLine;
+                                exp = exp + "Слой №" + (layer.LayerId + 1) + " в типе пола " + floorType1.Name + " имеет слишком маленькое значение толщины. Он не отображен на чертеже." + Environment.NewLine;
                             }
                             else
                             {

@@ -110,7 +110,7 @@ namespace roofs_drafting
                             // such layers are reported and skipped without moving currentHeight.
                             if (layer.Width == 0 | layer.Width < uiapp.Application.ShortCurveTolerance)
                             {
-                                errorReport += "Слой №" + layer + " в типе кровли " + tRoofType.Name + " имеет слишком маленькое значение толщины. Он не отображен на чертеже." + Environment.NewLine;
+                                errorReport += "Слой №" + (layer.LayerId + 1) + " в типе кровли " + tRoofType.Name + " имеет слишком маленькое значение толщины. Он не отображен на чертеже." + Environment.NewLine;
                             }
                             else
                             {
