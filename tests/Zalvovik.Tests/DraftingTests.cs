@@ -80,9 +80,10 @@ public class DraftingTests
         Assert.Equal("П-2", Text(bathFloor, "Th_Номер пола для экспликации"));
         Assert.Equal("Да", Text(bathFloor, "Th_Элемент отделки"));
         // The room with no floor under it is reported when the run ends.
-        Assert.Contains("Кладовая 104", TaskDialog.Shown.Last(d => d.Title == "Результат выполнения команды").ExpandedContent);
+        var report = TaskDialog.Shown.Last(d => d.Title == "Результат выполнения команды").ExpandedContent;
+        Assert.Contains("Кладовая 104", report);
         // So is the layer too thin to draw, by its number in the type.
-        Assert.Contains("Слой №3 в типе пола Пол Ламинат имеет слишком маленькое", TaskDialog.Shown.Last(d => d.Title == "Результат выполнения команды").ExpandedContent);
+        Assert.Contains("Слой №3 в типе пола Пол Ламинат имеет слишком маленькое", report);
         // The stair job's risers go to a schedule of their own, opened last.
         Assert.Equal("Да", Text(riser, "Th_Служит отделкой лестницы"));
         Assert.Single(new FilteredElementCollector(b.Doc).OfClass(typeof(ViewSchedule)).Cast<View>(), v => v.Name.EndsWith(" Экспликация полов "));

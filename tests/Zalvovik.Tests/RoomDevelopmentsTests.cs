@@ -33,7 +33,8 @@ public class RoomDevelopmentsTests
         new MarksActions().PlaceMarks(b.S.UiApp, mainPref);
         new MainAction().MainActionExecute(b.S.UiApp, mainPref);
 
-        string[] NotesIn(View view) => new FilteredElementCollector(b.Doc).OfClass(typeof(TextNote)).Cast<TextNote>().Where(n => n.OwnerViewId == view.Id).Select(n => n.Text).OrderBy(t => t).ToArray();
+        IEnumerable<TextNote> Notes(View view) => new FilteredElementCollector(b.Doc).OfClass(typeof(TextNote)).Cast<TextNote>().Where(n => n.OwnerViewId == view.Id);
+        string[] NotesIn(View view) => Notes(view).Select(n => n.Text).OrderBy(t => t).ToArray();
         Assert.Equal(new[] { "Стена 1", "Стена 2", "Стена 3", "Стена 4" }, NotesIn(b.Plan));
         var sheet = Assert.IsType<ViewSheet>(b.Doc.ActiveView);
         Assert.Equal(new[] { "Стена 1", "Стена 2", "Стена 3", "Стена 4" }, NotesIn(sheet));
@@ -43,7 +44,6 @@ public class RoomDevelopmentsTests
         Assert.Equal(sections.Select(s => s.Id).OrderBy(id => id.Value), viewports.Where(v => v.SheetId == sheet.Id).Select(v => v.ViewId).OrderBy(id => id.Value));
         // With the default settings the labels sit on the sheet, just under the views.
         var viewsBottom = viewports.Min(v => v.Center.Y) - sections.Max(s => s.Outline.Max.V - s.Outline.Min.V) / 2;
-        Assert.All(new FilteredElementCollector(b.Doc).OfClass(typeof(TextNote)).Cast<TextNote>().Where(n => n.OwnerViewId == sheet.Id),
-            note => Assert.InRange(note.Coord.Y, viewsBottom - Mm(20), viewsBottom));
+        Assert.All(Notes(sheet), note => Assert.InRange(note.Coord.Y, viewsBottom - Mm(20), viewsBottom));
     }
 }

@@ -27,9 +27,10 @@ public class ReleaseTests
 
         var state = Repo.Cli("state", "--appdata", appData).Out;
         Assert.Contains("Версия: 16.0.0.30", state);
-        Assert.Contains("2024: " + Path.Combine(appData, "FensaTor", "2024", "Zalvovik_2024.dll"), state);
+        var installed = Path.Combine(appData, "FensaTor", "2024", "Zalvovik_2024.dll");
+        Assert.Contains("2024: " + installed, state);
         // What About falls back to when the install folder holds no state of its own.
-        Assert.Equal("16.0.0.30", AssemblyName.GetAssemblyName(Path.Combine(appData, "FensaTor", "2024", "Zalvovik_2024.dll")).Version.ToString());
+        Assert.Equal("16.0.0.30", AssemblyName.GetAssemblyName(installed).Version.ToString());
     }
 
     [Fact]
