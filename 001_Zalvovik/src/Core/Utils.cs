@@ -189,7 +189,7 @@ namespace Core
 
             foreach (GeometryObject geomObj in familyInstance.Host.get_Geometry(geomOption))
             {
-                _Solid = geomObj as Solid;
+                if (geomObj is Solid solid) _Solid = solid;
             }
 
             EdgeArray edges = _Solid.Edges;
