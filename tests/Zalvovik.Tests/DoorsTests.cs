@@ -136,11 +136,12 @@ public class DoorsTests
         var ground = b.Wall(P(0, 0), P(9000, 0));
         var upper = b.Wall(P(0, 0), P(9000, 0), b.Level2);
         var type = b.DoorType("Дверь однопольная", "900x2100");
-        var doors = new[] { b.Door(type, ground, 7000), b.Door(type, ground, 2000), b.Door(type, upper, 4000), b.Door(type, upper, 1000) };
+        // The last door has no description: it gets no type and takes no type number.
+        var doors = new[] { b.Door(type, ground, 7000), b.Door(type, ground, 2000), b.Door(type, upper, 4000), b.Door(type, upper, 1000), b.Door(type, upper, 8000) };
         var descriptions = new[] { "Дверной блок Б", "Дверной блок А", "Дверной блок Б", "Дверной блок А" };
         b.S.Build(() =>
         {
-            for (var i = 0; i < doors.Length; i++)
+            for (var i = 0; i < descriptions.Length; i++)
                 doors[i].LookupParameter("Th_Описание двери").Set(descriptions[i]);
         });
         var viewModel = new Sort_Doors.DoorSortViewModel(b.S.CommandData) { Prefix = "ДВ-" };
@@ -150,8 +151,8 @@ public class DoorsTests
         viewModel.StartCommand.Execute(null);
 
         Assert.True(closed);
-        Assert.Equal(new[] { 2, 1, 2, 1 }, doors.Select(d => d.LookupParameter("Th_Порядковый номер двери").AsInteger()));
-        Assert.Equal(new[] { "ДВ-2", "ДВ-1", "ДВ-2", "ДВ-1" }, doors.Select(d => Text(d, "Th_Тип двери")));
+        Assert.Equal(new[] { 2, 1, 2, 1, 3 }, doors.Select(d => d.LookupParameter("Th_Порядковый номер двери").AsInteger()));
+        Assert.Equal(new[] { "ДВ-2", "ДВ-1", "ДВ-2", "ДВ-1", null }, doors.Select(d => Text(d, "Th_Тип двери")));
         Assert.IsType<ViewPlan>(b.S.UiDoc.ActiveView);
     }
 

@@ -134,7 +134,7 @@ namespace Dimensions
                         foreach (var inItem in lines)
                         {
 
-                            if (l.Equals(inItem)) { continue; }
+                            if (inItem.Equals(item)) { continue; }
                             if (!inItem.exc) continue;
 
                             // An endpoint counts as touching when its distance rounds to 0 at two
@@ -164,11 +164,12 @@ namespace Dimensions
                                 if (inItem.line.GetEndPoint(1).X > maxx) maxx = inItem.line.GetEndPoint(1).X;
                                 if (inItem.line.GetEndPoint(1).Y > maxy) maxy = inItem.line.GetEndPoint(1).Y;
 
-                                // The merged line runs from the min X/Y corner to the max X/Y
-                                // corner at cut plane height. For example, (0,0)-(10,0) joined
-                                // with (10,0)-(20,0) gives (0,0)-(20,0).
-                                XYZ p1 = new XYZ(minx, miny, doc.ActiveView.GenLevel.Elevation + (doc.ActiveView as ViewPlan).GetViewRange().GetOffset(PlanViewPlane.CutPlane));
-                                XYZ p2 = new XYZ(maxx, maxy, doc.ActiveView.GenLevel.Elevation + (doc.ActiveView as ViewPlan).GetViewRange().GetOffset(PlanViewPlane.CutPlane));
+                                // The merged line spans the X/Y extent of both lines along the
+                                // current line's diagonal, at the current line's height. For
+                                // example, (0,0)-(10,0) joined with (10,0)-(20,0) gives (0,0)-(20,0).
+                                bool descending = (l.GetEndPoint(1).X - l.GetEndPoint(0).X) * (l.GetEndPoint(1).Y - l.GetEndPoint(0).Y) < 0;
+                                XYZ p1 = new XYZ(minx, descending ? maxy : miny, l.GetEndPoint(0).Z);
+                                XYZ p2 = new XYZ(maxx, descending ? miny : maxy, l.GetEndPoint(0).Z);
                                 l = Autodesk.Revit.DB.Line.CreateBound(p1, p2);
 
                                 walls.Add(inItem.walls[0]);
