@@ -55,6 +55,7 @@ namespace Doors
             if (Doors.DoorAnalysisWindowSettings.Default.FormLocation.X > 0 ||
                 Doors.DoorAnalysisWindowSettings.Default.FormLocation.Y > 0)
             {
+                WindowStartupLocation = WindowStartupLocation.Manual;
                 Left = Doors.DoorAnalysisWindowSettings.Default.FormLocation.X;
                 Top = Doors.DoorAnalysisWindowSettings.Default.FormLocation.Y;
             }
