@@ -116,10 +116,10 @@ namespace DrawLines
                     Line outkantLine = Line.CreateBound(point2, point1);
                     #endregion
 
-                    // Requires at least one text note in the document; otherwise FirstElement
-                    // returns null.
+                    // With no text note in the document, FirstElement returns null and
+                    // TLTypeId stays null.
                     ElementId TLTypeId = new FilteredElementCollector(Doc)
-                    .OfCategory(BuiltInCategory.OST_TextNotes).FirstElement().GetTypeId();
+                    .OfCategory(BuiltInCategory.OST_TextNotes).FirstElement()?.GetTypeId();
 
                     string RL = "N";
 
