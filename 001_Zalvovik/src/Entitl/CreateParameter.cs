@@ -24,7 +24,7 @@ namespace Entitl
 
             Document doc = uiDoc.Document;
 
-            DefinitionGroups myGroup = app.OpenSharedParameterFile().Groups;
+            DefinitionGroups myGroup = app.OpenSharedParameterFile()?.Groups;
 
             Definition myDefinition = null;
 
@@ -49,6 +49,7 @@ namespace Entitl
                 break;
             }
 
+            if (myGroup != null)
             foreach (DefinitionGroup myDefinitionGroup in myGroup)
             {
                 if (myDefinitionGroup.Definitions[paramBind.Name] == null) continue;
