@@ -178,11 +178,14 @@ namespace RebuildCeiling
                 {
                     // Reading failed, so the schema is registered and a placeholder is set. The
                     // comparison below then fails and the room is rebuilt.
-                    SchemaBuilder stb = new SchemaBuilder(new Guid(schemaGuid));
-                    stb.SetReadAccessLevel(AccessLevel.Public);
-                    FieldBuilder fb = stb.AddSimpleField("CeilingInfo", typeof(string));
-                    stb.SetSchemaName("CeilingStorage");
-                    Schema schema1 = stb.Finish();
+                    if (Schema.Lookup(new Guid(schemaGuid)) == null)
+                    {
+                        SchemaBuilder stb = new SchemaBuilder(new Guid(schemaGuid));
+                        stb.SetReadAccessLevel(AccessLevel.Public);
+                        FieldBuilder fb = stb.AddSimpleField("CeilingInfo", typeof(string));
+                        stb.SetSchemaName("CeilingStorage");
+                        Schema schema1 = stb.Finish();
+                    }
                     oldstr = "12345";
 
                 }
@@ -293,12 +296,16 @@ namespace RebuildCeiling
                     }
                     else
                     {
-                        SchemaBuilder schemaBuilder = new SchemaBuilder(new Guid(schemaGuid));
-                        schemaBuilder.SetReadAccessLevel(AccessLevel.Public);
-                        FieldBuilder fieldBuilder = schemaBuilder.AddSimpleField("CeilingInfo", typeof(string));
-                        schemaBuilder.SetSchemaName("CeilingStorage");
+                        Schema schema = Schema.Lookup(new Guid(schemaGuid));
+                        if (schema == null)
+                        {
+                            SchemaBuilder schemaBuilder = new SchemaBuilder(new Guid(schemaGuid));
+                            schemaBuilder.SetReadAccessLevel(AccessLevel.Public);
+                            FieldBuilder fieldBuilder = schemaBuilder.AddSimpleField("CeilingInfo", typeof(string));
+                            schemaBuilder.SetSchemaName("CeilingStorage");
 
-                        Schema schema = schemaBuilder.Finish();
+                            schema = schemaBuilder.Finish();
+                        }
 
                         Entity entity = new Entity(schema);
                         entity.Set<string>(schema.GetField("CeilingInfo"), CeilingString);
