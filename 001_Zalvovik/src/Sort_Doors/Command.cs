@@ -79,9 +79,9 @@ namespace Sort_Doors
                         continue;
                     }
 
-                    // The list stays distinct. A missing (null) description is added once, sorts
-                    // first and still advances count, so the first named description then gets
-                    // index 2.
+                    // The list stays distinct. A missing (null) or empty description is added once,
+                    // sorts first and is skipped when counting, so the first named description
+                    // gets index 1.
                     if (!type_names.Contains(e.LookupParameter("Th_Описание двери").AsString()))
                         type_names.Add(e.LookupParameter("Th_Описание двери").AsString());
 
@@ -110,6 +110,10 @@ namespace Sort_Doors
                     count = 0;
                     foreach (string type_name in type_names)
                     {
+                        if (string.IsNullOrEmpty(type_name))
+                        {
+                            continue;
+                        }
                         count++;
                         foreach (FamilyInstance door in ElList)
                         {
