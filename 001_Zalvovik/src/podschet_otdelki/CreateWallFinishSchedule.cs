@@ -52,7 +52,8 @@ namespace podschet_otdelki
                 // Maps the setting names to parameter ids using the first room found. A name that
                 // matches nothing leaves its id null. If a name occurs twice, the last parameter
                 // wins.
-                ParameterSet roomParams = new FilteredElementCollector(doc).OfCategory(BuiltInCategory.OST_Rooms).FirstElement().Parameters; // Получаем название параметров помещений
+                Element firstRoom = new FilteredElementCollector(doc).OfCategory(BuiltInCategory.OST_Rooms).FirstElement();
+                ParameterSet roomParams = firstRoom != null ? firstRoom.Parameters : new ParameterSet(); // Получаем название параметров помещений
                 foreach (Parameter roomParam in roomParams)
                 {
                     if (roomParam.Definition.Name == Settings.Default.kat_pozh)

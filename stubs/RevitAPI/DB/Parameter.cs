@@ -234,6 +234,8 @@ namespace Autodesk.Revit.DB
     {
         private readonly List<Parameter> _parameters;
 
+        public ParameterSet() : this(Enumerable.Empty<Parameter>()) { }
+
         internal ParameterSet(IEnumerable<Parameter> parameters) { _parameters = parameters.ToList(); }
 
         public int Size => _parameters.Count;
