@@ -20,6 +20,7 @@ namespace podschet_otdelki
 			var dslopeDoorcollector = new FilteredElementCollector(doc).OfCategory(BuiltInCategory.OST_Doors)
 				.OfClass(typeof(FamilyInstance));
 
+			Phase phase = GetPhase(doc, Zalvovik.Settings.Default.phasename);
 			//перебор дверей
 			foreach (FamilyInstance door in dslopeDoorcollector)
 			{
@@ -27,7 +28,7 @@ namespace podschet_otdelki
 				try
 				{
 					// Doors whose FromRoom cannot be read are skipped.
-					room1 = door.FromRoom;
+					room1 = phase != null ? door.get_FromRoom(phase) : door.FromRoom;
 				}
 				catch
 				{
@@ -37,9 +38,9 @@ namespace podschet_otdelki
 				// phase filter on rooms.
 				if (door.get_Parameter(BuiltInParameter.PHASE_CREATED).AsValueString() != Zalvovik.Settings.Default.phasename)
 					continue;
-				if (door.FromRoom == null)
+				if (room1 == null)
 					continue;
-				if (room.Id != door.FromRoom.Id)
+				if (room.Id != room1.Id)
 					continue;
 
 				try
@@ -53,6 +54,14 @@ namespace podschet_otdelki
 			}
 
 			return slopeDoorArea;
+		}
+
+		private static Phase GetPhase(Document doc, string name)
+		{
+			foreach (Phase p in doc.Phases)
+				if (p.Name == name)
+					return p;
+			return null;
 		}
 	}
 }
