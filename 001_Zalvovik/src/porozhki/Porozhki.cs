@@ -201,7 +201,7 @@ namespace porozhki
                     transaction.Start();
                     UpdateProgress(progress, 2, "Подготовка модели", "Разгруппировка элементов");
 
-                    foreach (var element in new FilteredElementCollector(_document).OfClass(typeof(GroupType)))
+                    foreach (var element in new FilteredElementCollector(_document).OfClass(typeof(GroupType)).ToList())
                     {
                         var groupType = (GroupType)element;
                         if (!(groupType.Groups.Size > 0))
