@@ -113,7 +113,7 @@ namespace razvertki
             // is height, and Z is depth of ±padding. A 4000 mm wall gives X from about -6.562 ft
             // to 6.562 ft.
             var boundingBoxMin = new XYZ(-wallLength * 0.5, levelOffset, -paddingOffset);
-            var boundingBoxMax = new XYZ(wallLength * 0.5, roomTop - roomBottom, paddingOffset);
+            var boundingBoxMax = new XYZ(wallLength * 0.5, roomTop - roomBottom + levelOffset, paddingOffset);
 
             var origin = start + 0.5 * direction;
             var viewDirection = direction.Normalize();
