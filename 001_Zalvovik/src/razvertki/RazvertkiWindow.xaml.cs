@@ -58,6 +58,7 @@ namespace razvertki
         protected override void OnClosed(EventArgs e)
         {
             RazvertkiTrace.Write("Window OnClosed start");
+            Dispatcher.UnhandledException -= OnDispatcherUnhandledException;
             // Runs on every close, including cancel and error. Size and position are truncated to
             // whole units.
             RazvertkiWindowSettings.Default.FormSize = new System.Drawing.Size((int)Width, (int)Height);
