@@ -430,9 +430,9 @@ namespace roofs_drafting
                 catch
                 {
                     TaskDialog.Show("Внимание!", "Один из видов, который должен быть удален, сейчас активен. Невозможно продолжить, перейдите на другой вид.");
-                    // Returning without Commit lets the using block roll back this transaction,
-                    // including the retyping above.
-                    return;
+                    // Rethrowing without Commit lets the using block roll back this transaction,
+                    // including the retyping above, and stops the caller's run.
+                    throw;
                 }
                 tRemoveElem.Commit();
             }
