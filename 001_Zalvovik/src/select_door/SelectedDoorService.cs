@@ -211,9 +211,9 @@ namespace select_door
             }
             bool phasecheck = true;
             DoorISelFilter doorSelFilter = new DoorISelFilter();
-            // Any exception from here on, including a cancelled pick, is swallowed. When it comes
-            // after the pick, elid is already set, so HasSelectedDoor is true while doorObject
-            // holds only what was filled in before the failure.
+            // Any exception from here on, including a cancelled pick, ends the analysis. elid is
+            // then cleared, so HasSelectedDoor stays false, and any error other than a cancelled
+            // pick is shown.
             try
             {
                 // Esc during the pick throws, and the outer catch leaves elid null, so
@@ -1085,8 +1085,11 @@ namespace select_door
                     analyze_door.Assimilate();
                 }
             }
-            catch
+            catch (Exception ex)
             {
+                elid = null;
+                elem = null;
+                if (!(ex is Autodesk.Revit.Exceptions.OperationCanceledException)) TaskDialog.Show("Предупреждение", ex.Message);
             }
         }
 
