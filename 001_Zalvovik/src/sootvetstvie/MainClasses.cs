@@ -134,6 +134,9 @@ namespace sootvetstvie
                     }
                 }
 
+                // Finishes are skipped when there is no floor type to assign.
+                if (coeff == 0 && FloorsInfos.Count == 0) continue;
+
                 // If no floor type shares any similarity, the first floor type is used instead.
                 if (coeff == 0)
                     newFinishAndFloors.Add(new FinishAndFloor()
