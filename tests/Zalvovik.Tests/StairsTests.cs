@@ -77,4 +77,31 @@ public class StairsTests
             (riser.ApplicationId, riser.ApplicationDataId, riser.Name, Text(riser, "Th_В каких помещениях"), Text(riser, "Th_Служит отделкой лестницы")));
         Assert.Equal(3, new FilteredElementCollector(b.Doc).OfClass(typeof(ViewSchedule)).Cast<View>().Count(v => v.Name.StartsWith("Th_Ведомость отделки лестниц - ")));
     }
+
+    [Fact]
+    public void AShortRunWiderThanItsLength_GetsItsRiserFinishOnTheRisersAcrossItsPath()
+    {
+        var b = new Building();
+        b.PlacedRoom("Лестничная клетка", "001", P(-500, -500), P(1300, 1700));
+        // Two 150 mm risers up +X, 800 mm long and 1200 mm wide.
+        var run = b.S.Add(new StairsRun(Loop(P(0, 0), P(800, 0), P(800, 1200), P(0, 1200)), CurveLoop.Create(new List<Curve> { Line.CreateBound(P(0, 600), P(800, 600)) })));
+        var side = Loop(P(0, 0, 0), P(800, 0, 200), P(800, 0, 300), P(400, 0, 300), P(400, 0, 150), P(0, 0, 150));
+        run.Geometry.Add(GeometryCreationUtilities.CreateExtrusionGeometry(new[] { side }, XYZ.BasisY, Mm(1200)).On(run));
+        var stair = b.S.Add(new Stairs { BoundingBox = new BoundingBoxXYZ(P(0, 0, 0), P(800, 1200, 300)) });
+        stair.Runs.Add(run.Id);
+
+        var result = new StairFinishService(b.S.CommandData).CreateFinish(new StairFinishOptions
+        {
+            SelectionMode = StairFinishSelectionMode.WholeProject,
+            RiserFinishTypeName = "Отделка подступенков",
+            RiserFloorComposition = "1. Керамогранит - 10 мм.",
+            RiserFinishThicknessMm = 10,
+            CreateRiserFinishes = true
+        }, null);
+
+        Assert.Equal(1, result.CreatedRiserFinishes);
+        // The faces across the run, 1200 mm wide: two risers 150 mm high and its 100 mm top end, not its sides.
+        var riser = new FilteredElementCollector(b.Doc).OfClass(typeof(DirectShape)).Cast<DirectShape>().Single();
+        Assert.Equal(0.48, Math.Round(riser.LookupParameter("Th_Площадь элемента отделки").AsDouble() * 0.3048 * 0.3048, 2));
+    }
 }

@@ -399,10 +399,21 @@ namespace stair
             if (footprintLines.Count < 4)
                 return false;
 
-            // The run direction is taken from the longest straight footprint edge, flattened to
-            // plan. The across axis is Z × along, perpendicular to it in plan.
+            // The run direction is taken from the first curve of the run's stairs path, or from the
+            // longest straight footprint edge when no usable path exists, flattened to plan. The
+            // across axis is Z × along, perpendicular to it in plan.
             Line longestLine = footprintLines.OrderByDescending(line => line.Length).First();
-            var along = new XYZ(longestLine.Direction.X, longestLine.Direction.Y, 0).Normalize();
+            XYZ runDirection = new XYZ(longestLine.Direction.X, longestLine.Direction.Y, 0);
+            Curve pathCurve = run.GetStairsPath()?.FirstOrDefault();
+            if (pathCurve != null)
+            {
+                XYZ pathVector = pathCurve.GetEndPoint(1) - pathCurve.GetEndPoint(0);
+                var pathDirection = new XYZ(pathVector.X, pathVector.Y, 0);
+                if (pathDirection.GetLength() > 0.0001)
+                    runDirection = pathDirection;
+            }
+
+            var along = runDirection.Normalize();
             var across = XYZ.BasisZ.CrossProduct(along).Normalize();
             // All coordinates are measured from the first footprint point. Only their min and max
             // values define the frame.

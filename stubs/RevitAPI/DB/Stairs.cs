@@ -23,11 +23,17 @@ namespace Autodesk.Revit.DB.Architecture
     public class StairsRun : Element
     {
         private readonly CurveLoop _footprint;
+        private readonly CurveLoop _path;
 
-        /// <summary>Stand-in: a run with the outline of its footprint in plan.</summary>
-        public StairsRun(CurveLoop footprint) { _footprint = footprint; }
+        /// <summary>Stand-in: a run with the outline of its footprint in plan and, if given, its walking path.</summary>
+        public StairsRun(CurveLoop footprint, CurveLoop path = null)
+        {
+            _footprint = footprint;
+            _path = path ?? new CurveLoop();
+        }
 
         public CurveLoop GetFootprintBoundary() => CurveLoop.CreateViaCopy(_footprint);
+        public CurveLoop GetStairsPath() => CurveLoop.CreateViaCopy(_path);
     }
 
     public class StairsLanding : Element
