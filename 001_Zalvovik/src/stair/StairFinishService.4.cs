@@ -239,11 +239,12 @@ namespace stair
             const double lineLength = 1000.0 / 304.8;
 
             Line normalLine = Line.CreateBound(center, center + normalUnit.Multiply(lineLength));
-            // The horizontal plane is used unless the normal is within about 18 degrees of
-            // vertical (|dot| ≥ 0.95); in that case the plane with normal X is used.
-            XYZ sketchPlaneNormal = Math.Abs(normalUnit.DotProduct(XYZ.BasisZ)) < 0.95
-                ? XYZ.BasisZ
-                : XYZ.BasisX;
+            // The plane contains the normal line: its normal is the cross product of the normal
+            // with Z, unless the normal is within about 18 degrees of vertical (|dot| ≥ 0.95); in
+            // that case the cross product with X is used.
+            XYZ sketchPlaneNormal = (Math.Abs(normalUnit.DotProduct(XYZ.BasisZ)) < 0.95
+                ? normalUnit.CrossProduct(XYZ.BasisZ)
+                : normalUnit.CrossProduct(XYZ.BasisX)).Normalize();
             SketchPlane sketchPlane = SketchPlane.Create(
                 _doc,
                 Plane.CreateByNormalAndOrigin(sketchPlaneNormal, center));
