@@ -271,6 +271,7 @@ namespace wall_finish
                                     {
                                         // Any failure here, including no floor found above, falls
                                         // back to the room height.
+                                        View3D _3Dview = null;
                                         try
                                         {
                                             ElementId elem_m = new FilteredElementCollector(doc).OfClass(typeof(ViewFamilyType)).FirstElementId();
@@ -285,7 +286,7 @@ namespace wall_finish
                                             // ReferenceIntersector needs a 3D view, so a temporary
                                             // one is made; when no 3D view type exists, the first
                                             // view type is used and creation fails into the catch.
-                                            var _3Dview = View3D.CreatePerspective(doc, elem_m);
+                                            _3Dview = View3D.CreatePerspective(doc, elem_m);
                                             var room_p = (room.Location as LocationPoint).Point;
                                             // The ray starts at 90% of the room height above the
                                             // room point and runs up: with the point at Z = 0 and
@@ -300,6 +301,8 @@ namespace wall_finish
                                         }
                                         catch
                                         {
+                                            if (_3Dview != null && _3Dview.IsValidObject)
+                                                doc.Delete(_3Dview.Id);
                                             wall_h = room.get_Parameter(BuiltInParameter.ROOM_HEIGHT).AsDouble();
                                         }
                                     }
