@@ -401,6 +401,12 @@ namespace wall_finish
                         gr.soed_end = soed;
                         gr.soed_start = solist[Convert.ToInt32(boolinverse(nextTO))];
                     }
+                    else
+                    {
+                        // A piece merged into the next one emits nothing, so the next segment
+                        // reuses its solist slot and reads the code before the merged run.
+                        nextTO = boolinverse(nextTO);
+                    }
                 }
                 else
                 {
@@ -451,16 +457,16 @@ namespace wall_finish
                     double val = 0;
                     foreach (Wall_Clases.Soot s in sft)
                     {
-                        // The element name is compared with the whole gr_tip here, not the part
-                        // after the separator.
-                        if (doc.GetElement(secdictAgeint[soosednyaya1].elid).Name == s.gr_tip)
+                        // The element name is compared with the part of gr_tip after the
+                        // separator.
+                        if (doc.GetElement(secdictAgeint[soosednyaya1].elid).Name == s.gr_tip.Split(stringSeparators, StringSplitOptions.None)[1])
                         {
                             val = s.wallt.get_Parameter(BuiltInParameter.WALL_ATTR_WIDTH_PARAM).AsDouble() / 2;
                         }
                     }
 
-                    double startd = 0;
-                    double endd = 0;
+                    double startd = gr.curve.GetEndParameter(0);
+                    double endd = gr.curve.GetEndParameter(1);
                     // For example, a width of 0.5 gives val 0.25. Code 2 pushes the end out by
                     // 0.25, and code 3 pulls it in by 0.25. The start is treated the opposite way.
                     if (gr.soed_end == 2) endd = gr.curve.GetEndParameter(1) + val;
@@ -474,9 +480,8 @@ namespace wall_finish
                     }
                     catch
                     {
-                        // A failed MakeBound flips nextTO back, so the next segment reuses the
-                        // same solist slot.
-                        nextTO = boolinverse(nextTO);
+                        // A failed MakeBound leaves the curve as it was, and nextTO keeps its
+                        // slot.
                     }
                 }
                 catch { }
