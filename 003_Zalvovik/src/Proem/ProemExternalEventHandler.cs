@@ -56,7 +56,7 @@ namespace Proem
             _progress.Progress = 0;
             // Max(1, ...) keeps the maximum above zero when the selected lists are empty: 0 doors
             // and 0 windows shows "0 / 1".
-            _progress.ProgressMax = Math.Max(1, (uiSettings.doorsAction ? doorList.Count : 0) + (uiSettings.windowsAction ? windowList.Count : 0));
+            _progress.ProgressMax = Math.Max(1, (uiSettings.doorsAction ? (doorList?.Count ?? 0) : 0) + (uiSettings.windowsAction ? (windowList?.Count ?? 0) : 0));
             _progress.ProgressText = "0 / " + _progress.ProgressMax;
             _progress.StatusText = "Подготовка к обработке";
         }
