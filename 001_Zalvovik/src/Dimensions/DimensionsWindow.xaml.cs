@@ -32,6 +32,7 @@ namespace Dimensions
             // centred on its owner.
             if (global::Zalvovik.Dimensions.Dimensions.Default.FormLocation.X > 0 || global::Zalvovik.Dimensions.Dimensions.Default.FormLocation.Y > 0)
             {
+                this.WindowStartupLocation = WindowStartupLocation.Manual;
                 this.Left = global::Zalvovik.Dimensions.Dimensions.Default.FormLocation.X;
                 this.Top = global::Zalvovik.Dimensions.Dimensions.Default.FormLocation.Y;
             }

@@ -35,6 +35,7 @@ namespace drafting
             // placement.
             if (DraftingWindowSettings.Default.FormLocation.X > 0 || DraftingWindowSettings.Default.FormLocation.Y > 0)
             {
+                WindowStartupLocation = WindowStartupLocation.Manual;
                 Left = DraftingWindowSettings.Default.FormLocation.X;
                 Top = DraftingWindowSettings.Default.FormLocation.Y;
             }

@@ -49,6 +49,7 @@ namespace podschet_otdelki
             // coordinates at or below zero are not restored.
             if (FinishPodschetWindowSettings.Default.FormLocation.X > 0 || FinishPodschetWindowSettings.Default.FormLocation.Y > 0)
             {
+                WindowStartupLocation = WindowStartupLocation.Manual;
                 Left = FinishPodschetWindowSettings.Default.FormLocation.X;
                 Top = FinishPodschetWindowSettings.Default.FormLocation.Y;
             }

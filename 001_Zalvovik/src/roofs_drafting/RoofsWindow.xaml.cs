@@ -34,6 +34,7 @@ namespace roofs_drafting
             // A saved position at (0,0) or with both coordinates negative is treated as unsaved.
             if (RoofsWindowSettings.Default.FormLocation.X > 0 || RoofsWindowSettings.Default.FormLocation.Y > 0)
             {
+                WindowStartupLocation = WindowStartupLocation.Manual;
                 Left = RoofsWindowSettings.Default.FormLocation.X;
                 Top = RoofsWindowSettings.Default.FormLocation.Y;
             }

@@ -43,6 +43,7 @@ namespace select_door
             // a position with both coordinates negative, keeps the window's default placement.
             if (SelectedDoorWindowSettings.Default.FormLocation.X > 0 || SelectedDoorWindowSettings.Default.FormLocation.Y > 0)
             {
+                WindowStartupLocation = WindowStartupLocation.Manual;
                 Left = SelectedDoorWindowSettings.Default.FormLocation.X;
                 Top = SelectedDoorWindowSettings.Default.FormLocation.Y;
             }

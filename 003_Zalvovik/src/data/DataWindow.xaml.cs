@@ -18,6 +18,7 @@ namespace data
             // centres the window on its owner.
             if (DataWindowSettings.Default.FormLocation.X > 0 || DataWindowSettings.Default.FormLocation.Y > 0)
             {
+                WindowStartupLocation = WindowStartupLocation.Manual;
                 Left = DataWindowSettings.Default.FormLocation.X;
                 Top = DataWindowSettings.Default.FormLocation.Y;
             }

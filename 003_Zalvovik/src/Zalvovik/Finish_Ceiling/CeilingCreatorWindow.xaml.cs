@@ -50,6 +50,7 @@ namespace Zalvovik.Finish_Ceiling
             if (CeilingCreatorWindowSettings.Default.FormLocation.X > 0 ||
                 CeilingCreatorWindowSettings.Default.FormLocation.Y > 0)
             {
+                WindowStartupLocation = WindowStartupLocation.Manual;
                 Left = CeilingCreatorWindowSettings.Default.FormLocation.X;
                 Top = CeilingCreatorWindowSettings.Default.FormLocation.Y;
             }
