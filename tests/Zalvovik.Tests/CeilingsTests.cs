@@ -96,6 +96,21 @@ public class CeilingsTests
     }
 
     [Fact]
+    public void Rebuild_ReplacesTheCeilingOfARoomThatHoldsNoStoredOutline()
+    {
+        var flat = new Flat();
+        flat.CreateCeilings();
+        var office = flat.CeilingOver(flat.Office);
+        flat.B.S.Build(() => flat.Office.DeleteEntity(Autodesk.Revit.DB.ExtensibleStorage.Schema.Lookup(new Guid(RebuildCeiling.Command.schemaGuid))));
+        flat.B.Bound(flat.Office, P(0, 0), P(4500, 3000));
+
+        flat.Rebuild();
+
+        Assert.False(office.IsValidObject);
+        Assert.Equal(4500, Math.Round(flat.CeilingOver(flat.Office).get_BoundingBox(null).Max.X * 304.8));
+    }
+
+    [Fact]
     public void Rebuild_RollsBackARoomWhoseNewCeilingRevitRefuses()
     {
         var flat = new Flat();

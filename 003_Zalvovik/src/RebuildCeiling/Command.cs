@@ -245,15 +245,18 @@ namespace RebuildCeiling
                 catch
                 {
                     // якщо записів очищення Schema ще немає
-                    SchemaBuilder schemaBuilder_empty_str = new SchemaBuilder(new Guid(schemaGuid));
-                    schemaBuilder_empty_str.SetReadAccessLevel(AccessLevel.Public);
+                    if (Schema.Lookup(new Guid(schemaGuid)) == null)
+                    {
+                        SchemaBuilder schemaBuilder_empty_str = new SchemaBuilder(new Guid(schemaGuid));
+                        schemaBuilder_empty_str.SetReadAccessLevel(AccessLevel.Public);
 
-                    FieldBuilder fieldBuilder_empty_str = schemaBuilder_empty_str.
-                        AddSimpleField("CeilingInfo", typeof(string));
+                        FieldBuilder fieldBuilder_empty_str = schemaBuilder_empty_str.
+                            AddSimpleField("CeilingInfo", typeof(string));
 
-                    schemaBuilder_empty_str.SetSchemaName("CeilingStorage");
+                        schemaBuilder_empty_str.SetSchemaName("CeilingStorage");
 
-                    Schema schema_empty_str = schemaBuilder_empty_str.Finish();
+                        Schema schema_empty_str = schemaBuilder_empty_str.Finish();
+                    }
 
                     // "12345" never equals a built signature, because a built one always ends with
                     // the bounding box text. So a room without a stored value is always rebuilt.
@@ -407,21 +410,26 @@ namespace RebuildCeiling
                     contour_sum = contour_sum + (celling1.get_BoundingBox(null).Min + celling1.get_BoundingBox(null).Max).ToString();
 
 
-                    // This is false while the schema is not registered, and the schema is then
-                    // built here before the first write.
+                    // This is false while the schema is not registered or the room holds no
+                    // entity of it; the schema is then built here before the first write, unless
+                    // it is registered already.
                     bool ff_ex = CheckStorageExists(roo, schemaGuid);
                     if (ff_ex == false)
                     {
                         // якщо записів про данні таблиці ще немає
-                        SchemaBuilder schemaBuilder_cre = new SchemaBuilder(new Guid(schemaGuid));
-                        schemaBuilder_cre.SetReadAccessLevel(AccessLevel.Public);
+                        Schema schema_cre = Schema.Lookup(new Guid(schemaGuid));
+                        if (schema_cre == null)
+                        {
+                            SchemaBuilder schemaBuilder_cre = new SchemaBuilder(new Guid(schemaGuid));
+                            schemaBuilder_cre.SetReadAccessLevel(AccessLevel.Public);
 
-                        FieldBuilder fieldBuilder_cre = schemaBuilder_cre.
-                            AddSimpleField("CeilingInfo", typeof(string));
+                            FieldBuilder fieldBuilder_cre = schemaBuilder_cre.
+                                AddSimpleField("CeilingInfo", typeof(string));
 
-                        schemaBuilder_cre.SetSchemaName("CeilingStorage");
+                            schemaBuilder_cre.SetSchemaName("CeilingStorage");
 
-                        Schema schema_cre = schemaBuilder_cre.Finish();
+                            schema_cre = schemaBuilder_cre.Finish();
+                        }
 
                         Entity ent_знч = new Entity(schema_cre);
 
