@@ -56,7 +56,7 @@ namespace podschet_otdelki
 			return slopeDoorArea;
 		}
 
-		private static Phase GetPhase(Document doc, string name)
+		internal static Phase GetPhase(Document doc, string name)
 		{
 			foreach (Phase p in doc.Phases)
 				if (p.Name == name)

@@ -12,13 +12,14 @@ namespace podschet_otdelki
 		public static double WindowsSlopesArea(Document doc, Room room, Guid parameterGUID)
 		{
 			double slopeWindowArea = 0;
+			Phase phase = GetDoorSlopesArea.GetPhase(doc, Zalvovik.Settings.Default.phasename);
 			foreach (FamilyInstance window in new FilteredElementCollector(doc).OfCategory(BuiltInCategory.OST_Windows).OfClass(typeof(FamilyInstance)))
 			{
 				Room toRoom;
 				try
 				{
 					// Windows whose ToRoom cannot be read are skipped.
-					toRoom = window.ToRoom;
+					toRoom = phase != null ? window.get_ToRoom(phase) : window.ToRoom;
 				}
 				catch
 				{
