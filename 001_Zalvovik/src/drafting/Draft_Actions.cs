@@ -1180,9 +1180,9 @@ namespace drafting
                         }
                     }
                 }
-                // If a view cannot be deleted, for example the active one, the method returns
+                // If a view cannot be deleted, for example the active one, the method rethrows
                 // without Commit. Disposing the transaction then rolls back the whole purge,
-                // including the type changes above.
+                // including the type changes above, and the caller's run stops.
                 try
                 {
                     doc.Delete(views);
@@ -1190,7 +1190,7 @@ namespace drafting
                 catch
                 {
                     TaskDialog.Show("Внимание!", "Один из видов, который должен быть удален, сейчас активен. Невозможно продолжить, перейдите на другой вид.");
-                    return;
+                    throw;
                 }
                 transaction.Commit();
             }
