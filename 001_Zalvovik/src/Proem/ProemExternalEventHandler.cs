@@ -58,8 +58,8 @@ namespace Proem
             // 7 windows, both enabled, give 19.
             _progress.ProgressMax = Math.Max(
                 1,
-                (uiSettings.doorsAction ? doorList.Count : 0) +
-                (uiSettings.windowsAction ? windowList.Count : 0));
+                (uiSettings.doorsAction ? (doorList?.Count ?? 0) : 0) +
+                (uiSettings.windowsAction ? (windowList?.Count ?? 0) : 0));
             _progress.ProgressText = $"0 / {_progress.ProgressMax}";
             _progress.StatusText = "Подготовка к обработке";
         }
