@@ -142,12 +142,12 @@ namespace plintus
                         continue;
                     double lenght = 0;
                     double height = 0;
-                    Utils.ProemHW(plintusMainSettings.Doc, f.Id, out height, out lenght);
+                    Utils.ProemHW(plintusMainSettings.Doc, f.Id, out lenght, out height);
                     doorRoomRelations.Add(new DoorRoomRelation()
                     {
                         DoorId = f.Id,
                         RoomId = room.Id,
-                        DoorLenght = height,
+                        DoorLenght = lenght,
                     });
                 }
             }
