@@ -83,9 +83,9 @@ namespace drafting
                 int NumerationCounter = 1;
 
                 Draft_Post2019 draft_Post2019 = new Draft_Post2019();
-                // Fallback filled region type for layers without a material, or whose material has
-                // an unusable cut pattern.
-                ElementId FRType_byCategory = draft_Post2019.Create_FRT_ByCategory(doc);
+                // Fallback fill pattern for layers without a material, or whose material has an
+                // unusable cut pattern.
+                ElementId byCategoryPatternId = draft_Post2019.Create_FRT_ByCategory(doc);
                 SostavArray.Add("draft_По категории");
 
                 
@@ -133,7 +133,7 @@ namespace drafting
                             else
                             {
                                 string id2 = "По категории";
-                                ElementId filledRegionTypeId = FRType_byCategory;
+                                ElementId layerPatternId = byCategoryPatternId;
                                 if (doc.GetElement(layer.MaterialId) is Material material)
                                 {
                                     id2 = material.Id.ToString();
@@ -143,7 +143,7 @@ namespace drafting
                                         exp = exp + "Материал \"" + material.Name + "\" в типе пола " + floorType1.Name + " имеет некорректную штриховку разреза. Использована штриховка по категории." + Environment.NewLine;
                                     }
 
-                                    filledRegionTypeId = draft_Post2019.GetSafeFilledRegionPatternId(doc, patternId, FRType_byCategory);
+                                    layerPatternId = draft_Post2019.GetSafeFilledRegionPatternId(doc, patternId, byCategoryPatternId);
                                 }
 
                                 // One filled region type per material, named "draft_" plus the
@@ -162,7 +162,7 @@ namespace drafting
                                 else
                                 {
                                     FilledRegionType filledRegionType = new FilteredElementCollector(doc).OfClass(typeof(FilledRegionType)).First() as FilledRegionType;
-                                    filledRegionType = draft_Post2019.CreatNewFilledRegion(filledRegionTypeId, doc, id2);
+                                    filledRegionType = draft_Post2019.CreatNewFilledRegion(layerPatternId, doc, id2);
                                     SostavArray.Add(filledRegionType.Name);
                                     Elid2 = filledRegionType.Id;
                                 }

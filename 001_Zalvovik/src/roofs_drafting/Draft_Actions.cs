@@ -66,7 +66,7 @@ namespace roofs_drafting
                 string errorReport = "";
                 int n = 1;
                 Draft_Post2019 drPost2019 = new Draft_Post2019();
-                ElementId fttArchitectureEqual = drPost2019.Create_FRT_ByCategory(Doc);
+                ElementId byCategoryPatternId = drPost2019.Create_FRT_ByCategory(Doc);
                 // This name is listed as already made, so layers without a material look up a type
                 // by this name rather than create one.
                 long_filled_region_name.Add("draft_roof_По категории");
@@ -118,7 +118,7 @@ namespace roofs_drafting
 
                                 //поиск имени штриховки разреза по материалу
                                 string sumbolof_link_m = "По категории";
-                                ElementId patternId = fttArchitectureEqual;
+                                ElementId patternId = byCategoryPatternId;
                                 Material layerMaterial = Doc.GetElement(layer.MaterialId) as Material;
                                 if (layerMaterial != null)
                                 {
@@ -132,7 +132,7 @@ namespace roofs_drafting
                                     }
                                     // Falls back to the by-category pattern when the material's
                                     // cut pattern is not usable for a filled region.
-                                    patternId = drPost2019.GetSafeFilledRegionPatternId(Doc, cutPatternId, fttArchitectureEqual);
+                                    patternId = drPost2019.GetSafeFilledRegionPatternId(Doc, cutPatternId, byCategoryPatternId);
                                 }
                                 String searchMatName = "draft_roof_" + sumbolof_link_m;
                                 ElementId tFilledRegionTypeId = null;
