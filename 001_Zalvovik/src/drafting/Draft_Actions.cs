@@ -161,8 +161,7 @@ namespace drafting
                                 }
                                 else
                                 {
-                                    FilledRegionType filledRegionType = new FilteredElementCollector(doc).OfClass(typeof(FilledRegionType)).First() as FilledRegionType;
-                                    filledRegionType = draft_Post2019.CreatNewFilledRegion(layerPatternId, doc, id2);
+                                    FilledRegionType filledRegionType = draft_Post2019.CreatNewFilledRegion(layerPatternId, doc, id2);
                                     SostavArray.Add(filledRegionType.Name);
                                     Elid2 = filledRegionType.Id;
                                 }

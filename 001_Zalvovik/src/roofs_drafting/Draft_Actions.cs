@@ -149,8 +149,7 @@ namespace roofs_drafting
                                 else
                                 {
                                     //создание новой штриховки
-                                    FilledRegionType tFilledRegionType = new FilteredElementCollector(Doc).OfClass(typeof(FilledRegionType)).First() as FilledRegionType;
-                                    tFilledRegionType = drPost2019.CreatNewFilledRegion(patternId, Doc, sumbolof_link_m);
+                                    FilledRegionType tFilledRegionType = drPost2019.CreatNewFilledRegion(patternId, Doc, sumbolof_link_m);
 
                                     // Later layers with the same material find this type only if
                                     // its name equals searchMatName.
