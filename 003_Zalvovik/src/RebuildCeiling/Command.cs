@@ -245,18 +245,7 @@ namespace RebuildCeiling
                 catch
                 {
                     // якщо записів очищення Schema ще немає
-                    if (Schema.Lookup(new Guid(schemaGuid)) == null)
-                    {
-                        SchemaBuilder schemaBuilder_empty_str = new SchemaBuilder(new Guid(schemaGuid));
-                        schemaBuilder_empty_str.SetReadAccessLevel(AccessLevel.Public);
-
-                        FieldBuilder fieldBuilder_empty_str = schemaBuilder_empty_str.
-                            AddSimpleField("CeilingInfo", typeof(string));
-
-                        schemaBuilder_empty_str.SetSchemaName("CeilingStorage");
-
-                        Schema schema_empty_str = schemaBuilder_empty_str.Finish();
-                    }
+                    Zalvovik.Finish_Ceiling.CeilingCreatorService.GetOrCreateSchema();
 
                     // "12345" never equals a built signature, because a built one always ends with
                     // the bounding box text. So a room without a stored value is always rebuilt.
@@ -411,25 +400,12 @@ namespace RebuildCeiling
 
 
                     // This is false while the schema is not registered or the room holds no
-                    // entity of it; the schema is then built here before the first write, unless
-                    // it is registered already.
+                    // entity of it; the schema is then looked up, or built, before the first write.
                     bool ff_ex = CheckStorageExists(roo, schemaGuid);
                     if (ff_ex == false)
                     {
                         // якщо записів про данні таблиці ще немає
-                        Schema schema_cre = Schema.Lookup(new Guid(schemaGuid));
-                        if (schema_cre == null)
-                        {
-                            SchemaBuilder schemaBuilder_cre = new SchemaBuilder(new Guid(schemaGuid));
-                            schemaBuilder_cre.SetReadAccessLevel(AccessLevel.Public);
-
-                            FieldBuilder fieldBuilder_cre = schemaBuilder_cre.
-                                AddSimpleField("CeilingInfo", typeof(string));
-
-                            schemaBuilder_cre.SetSchemaName("CeilingStorage");
-
-                            schema_cre = schemaBuilder_cre.Finish();
-                        }
+                        Schema schema_cre = Zalvovik.Finish_Ceiling.CeilingCreatorService.GetOrCreateSchema();
 
                         Entity ent_знч = new Entity(schema_cre);
 

@@ -339,7 +339,7 @@ namespace Zalvovik.Finish_Ceiling
             }
         }
 
-        private Schema GetOrCreateSchema()
+        internal static Schema GetOrCreateSchema()
         {
             var schema = Schema.Lookup(new Guid(SchemaGuid));
             if (schema != null)
