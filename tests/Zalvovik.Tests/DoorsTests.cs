@@ -117,6 +117,8 @@ public class DoorsTests
         var b = new Building();
         Settings.Default.phasename = b.Existing.Name;
         var wall = b.Wall(P(0, 0), P(6000, 0), phase: b.Existing);
+        var solid = wall.GeometryProvider;
+        wall.GeometryProvider = () => solid().Append(Line.CreateBound(P(0, 0), P(6000, 0)));
         var first = b.Door(b.DoorType("Дверь однопольная", "900x2100"), wall, 1500, phase: b.Existing);
         var second = b.Door(b.DoorType("Дверь однопольная", "800x2100"), wall, 4500, 800, phase: b.Existing);
         b.Room("Кабинет", "101");
@@ -127,6 +129,10 @@ public class DoorsTests
         Assert.Equal(1, first.LookupParameter("Th_Порядковый номер двери").AsInteger());
         Assert.Equal(2, second.LookupParameter("Th_Порядковый номер двери").AsInteger());
         Assert.IsType<ViewSchedule>(b.S.UiDoc.ActiveView);
+        // Only the size and the swing can be had without the rooms of the last phase.
+        Assert.Equal(800, MmOf(second, "Th_Ширина проема"));
+        Assert.StartsWith("Дверной блок однопольный, левый, ", Text(first, "Th_Описание двери"));
+        Assert.StartsWith("Дверь не принадлежит к последней в перечне стадии", Text(first, "Th_Проблемы анализа дверей"));
     }
 
     [Fact]

@@ -376,8 +376,8 @@ namespace Doors
                     Solid walla = null;
                     foreach (GeometryObject wl in inst1.Host.get_Geometry(new Options()))
                     {
+                        if (null == (wl as Solid)) continue;
                         walla = wl as Solid;
-                        if (null == walla) continue;
                     }
                     var walledges = walla.Edges;
                     var curvelist = new System.Collections.Generic.List<Curve>();
@@ -421,11 +421,10 @@ namespace Doors
                     doorInfo.ProemWidth = maxlin;
                     // FromRoom and ToRoom report rooms in the last phase of the project. For that
                     // reason, room-based analysis only runs when the chosen phase is the last one
-                    // in doc.Phases; otherwise the door is left as it is.
+                    // in doc.Phases; otherwise only size, orientation and wall are written.
                     if (Zalvovik.Settings.Default.phasename != doc.Phases[doc.Phases.Size - 1].Name)
                     {
                         doorInfo.Problems += "Дверь не принадлежит к последней в перечне стадии. Получится определить только размер и ориентацию двери";
-                        trans1.Commit();
                     }
                     else
                     {
@@ -542,280 +541,280 @@ namespace Doors
 
                             doorInfo.EIWS += " " + doorInfo.Ognestoykost;
                         }
+                    }
 
-                        var wall = (doc.GetElement(elem) as FamilyInstance).Host;
-                        // When the host wall is joined to other elements, its own Width does not
-                        // cover the whole opening depth. Instead, the door is deleted inside a
-                        // throwaway transaction, and every element whose solid changes edge count
-                        // is treated as cut by the door, with its Width added. trans1 is committed
-                        // first because only one transaction can be open at a time.
-                        var join = JoinGeometryUtils.GetJoinedElements(doc, wall) as System.Collections.Generic.List<ElementId>;
-                        if (join.Any())
+                    var wall = (doc.GetElement(elem) as FamilyInstance).Host;
+                    // When the host wall is joined to other elements, its own Width does not
+                    // cover the whole opening depth. Instead, the door is deleted inside a
+                    // throwaway transaction, and every element whose solid changes edge count
+                    // is treated as cut by the door, with its Width added. trans1 is committed
+                    // first because only one transaction can be open at a time.
+                    var join = JoinGeometryUtils.GetJoinedElements(doc, wall) as System.Collections.Generic.List<ElementId>;
+                    if (join.Any())
+                    {
+                        trans1.Commit();
+                        double unionWidth = 0;
+                        Transaction trans = new Transaction(doc, "Сдвинули вниз");
+                        try
                         {
-                            trans1.Commit();
-                            double unionWidth = 0;
-                            Transaction trans = new Transaction(doc, "Сдвинули вниз");
-                            try
+                            trans.Start();
+                            // Ungrouping happens inside the transaction that is rolled back,
+                            // so the model keeps its groups.
+                            foreach (var item in new FilteredElementCollector(doc).OfClass(typeof(GroupType)))
                             {
-                                trans.Start();
-                                // Ungrouping happens inside the transaction that is rolled back,
-                                // so the model keeps its groups.
-                                foreach (var item in new FilteredElementCollector(doc).OfClass(typeof(GroupType)))
+                                GroupType groupType = (GroupType)item;
+                                if (groupType.Groups.Size > 0)
                                 {
-                                    GroupType groupType = (GroupType)item;
-                                    if (groupType.Groups.Size > 0)
+                                    foreach (Group instance in groupType.Groups)
                                     {
-                                        foreach (Group instance in groupType.Groups)
-                                        {
-                                            instance.UngroupMembers();
-                                        }
+                                        instance.UngroupMembers();
                                     }
                                 }
+                            }
 
-                                doc.Regenerate();
-                                var allelements = new System.Collections.Generic.List<ElementId>();
-                                foreach (var element in join)
+                            doc.Regenerate();
+                            var allelements = new System.Collections.Generic.List<ElementId>();
+                            foreach (var element in join)
+                            {
+                                if (Core.Utils.GetValueOfID(doc.GetElement(element).Category.Id) == -2000011)
                                 {
-                                    if (Core.Utils.GetValueOfID(doc.GetElement(element).Category.Id) == -2000011)
+                                    if (doc.GetElement(element).get_Parameter(BuiltInParameter.WALL_ATTR_ROOM_BOUNDING)
+                                        .AsInteger() != 0)
+                                        allelements.Add(element);
+                                }
+                            }
+
+                            allelements.Add(wall.Id);
+                            var texxt = "";
+                            var statya = new System.Collections.Generic.Dictionary<ElementId, int>();
+                            
+                            foreach (var element in allelements)
+                            {
+                                var geom = doc.GetElement(element).get_Geometry(new Options());
+                                foreach (var geometryObj in geom)
+                                {
+                                    // One dictionary entry is added per geometry object. An
+                                    // element with more than one object, or with a non-Solid
+                                    // object, throws here, and the catch leaves the partial
+                                    // sum.
+                                    statya.Add(element, (geometryObj as Solid).Edges.Size);
+                                    texxt = texxt + element + " " + (geometryObj as Solid).Edges.Size +
+                                            Environment.NewLine;
+                                }
+                            }
+
+                            // Deleting the door removes its cut, so an element whose edge
+                            // count differs before and after was pierced by this door. That
+                            // element must be a Wall for its Width to be read.
+                            doc.Delete(doc.GetElement(elem).Id);
+                            doc.Regenerate();
+                            texxt = texxt + Environment.NewLine;
+                            var statya2 = new System.Collections.Generic.Dictionary<ElementId, int>();
+                            foreach (var element in allelements)
+                            {
+                                var geom = doc.GetElement(element).get_Geometry(new Options());
+                                foreach (var geometryObj in geom)
+                                {
+                                    statya2.Add(element, (geometryObj as Solid).Edges.Size);
+                                    texxt = texxt + element + " " + (geometryObj as Solid).Edges.Size +
+                                            Environment.NewLine;
+                                }
+                            }
+
+                            foreach (var statyaItem in statya)
+                            {
+                                foreach (var statya2Item in statya2)
+                                {
+                                    if (statyaItem.Key == statya2Item.Key & statyaItem.Value != statya2Item.Value)
                                     {
-                                        if (doc.GetElement(element).get_Parameter(BuiltInParameter.WALL_ATTR_ROOM_BOUNDING)
-                                            .AsInteger() != 0)
-                                            allelements.Add(element);
+                                        unionWidth += (doc.GetElement(statyaItem.Key) as Wall).Width;
                                     }
                                 }
+                            }
 
-                                allelements.Add(wall.Id);
-                                var texxt = "";
-                                var statya = new System.Collections.Generic.Dictionary<ElementId, int>();
-                                
-                                foreach (var element in allelements)
-                                {
-                                    var geom = doc.GetElement(element).get_Geometry(new Options());
-                                    foreach (var geometryObj in geom)
-                                    {
-                                        // One dictionary entry is added per geometry object. An
-                                        // element with more than one object, or with a non-Solid
-                                        // object, throws here, and the catch leaves the partial
-                                        // sum.
-                                        statya.Add(element, (geometryObj as Solid).Edges.Size);
-                                        texxt = texxt + element + " " + (geometryObj as Solid).Edges.Size +
-                                                Environment.NewLine;
-                                    }
-                                }
-
-                                // Deleting the door removes its cut, so an element whose edge
-                                // count differs before and after was pierced by this door. That
-                                // element must be a Wall for its Width to be read.
-                                doc.Delete(doc.GetElement(elem).Id);
-                                doc.Regenerate();
-                                texxt = texxt + Environment.NewLine;
-                                var statya2 = new System.Collections.Generic.Dictionary<ElementId, int>();
-                                foreach (var element in allelements)
-                                {
-                                    var geom = doc.GetElement(element).get_Geometry(new Options());
-                                    foreach (var geometryObj in geom)
-                                    {
-                                        statya2.Add(element, (geometryObj as Solid).Edges.Size);
-                                        texxt = texxt + element + " " + (geometryObj as Solid).Edges.Size +
-                                                Environment.NewLine;
-                                    }
-                                }
-
-                                foreach (var statyaItem in statya)
-                                {
-                                    foreach (var statya2Item in statya2)
-                                    {
-                                        if (statyaItem.Key == statya2Item.Key & statyaItem.Value != statya2Item.Value)
-                                        {
-                                            unionWidth += (doc.GetElement(statyaItem.Key) as Wall).Width;
-                                        }
-                                    }
-                                }
-
-                                // The probe transaction is always rolled back, on success and on
-                                // failure alike. The deleted door and the ungrouped groups
-                                // therefore come back. If an exception occurs, unionWidth keeps
-                                // whatever it had summed so far, possibly 0.
+                            // The probe transaction is always rolled back, on success and on
+                            // failure alike. The deleted door and the ungrouped groups
+                            // therefore come back. If an exception occurs, unionWidth keeps
+                            // whatever it had summed so far, possibly 0.
+                            trans.RollBack();
+                        }
+                        catch
+                        {
+                            if (trans != null)
+                            {
                                 trans.RollBack();
                             }
-                            catch
-                            {
-                                if (trans != null)
-                                {
-                                    trans.RollBack();
-                                }
-                            }
-                            finally
-                            {
-                                if (trans != null)
-                                {
-                                    trans.Dispose();
-                                }
-                            }
-
-                            doorInfo.WallWidth = unionWidth;
-                            trans1.Start();
                         }
-                        else
+                        finally
                         {
-                            doorInfo.WallWidth = (wall as Wall).Width;
-                        }
-
-                        // On a rerun, the material, the fire-threshold, wet, glazing and hardware
-                        // flags, and the note come from the stored record rather than from this
-                        // analysis. Rating, EIWS, size and wall width are always recomputed.
-                        if (OldData)
-                        {
-                            doorInfo.Material = info.Material;
-                            if (info.Ognestoykost > 0) doorInfo.Opisanie += "противопожарный, " + info.EIWS;
-                            doorInfo.SPorogom = info.SPorogom;
-                            doorInfo.Vlagostoykost = info.Vlagostoykost;
-                            doorInfo.Osteklennost = info.Osteklennost;
-                            doorInfo.Dovodchik = info.Dovodchik;
-                            doorInfo.UplotneniyaVPritvorah = info.UplotneniyaVPritvorah;
-                            doorInfo.Antipanika = info.Antipanika;
-                            doorInfo.Primechanie = info.Primechanie;
-                        }
-
-                        doorInfo.Opisanie = "Дверной блок ";
-                        if (doorInfo.Polotna == 1) doorInfo.Opisanie += "однопольный, ";
-                        if (doorInfo.Polotna == 2) doorInfo.Opisanie += "двупольный, ";
-                        if (doorInfo.Polotna == 3) doorInfo.Opisanie += "полуторный, ";
-                        if (doorInfo.LeftRight == 1) doorInfo.Opisanie += "левый, ";
-                        if (doorInfo.LeftRight == 2) doorInfo.Opisanie += "правый, ";
-                        if (doorInfo.OutInner == 1) doorInfo.Opisanie += "наружный, ";
-                        if (doorInfo.OutInner == 2) doorInfo.Opisanie += "внутренний, ";
-                        if (doorInfo.Material != null) doorInfo.Opisanie += doorInfo.Material + ", ";
-                        if (doorInfo.Ognestoykost > 0)
-                            doorInfo.Opisanie += "противопожарный, " + doorInfo.EIWS + ", ";
-                        if (doorInfo.SPorogom) doorInfo.Opisanie += "с порогом, ";
-                        if (doorInfo.Vlagostoykost) doorInfo.Opisanie += "влагостойкий, ";
-                        if (doorInfo.Osteklennost) doorInfo.Opisanie += "остекленный, ";
-                        if (doorInfo.Dovodchik) doorInfo.Opisanie += "с доводчиком, ";
-                        if (doorInfo.UplotneniyaVPritvorah) doorInfo.Opisanie += "с уплотнением в притворах, ";
-                        if (doorInfo.Antipanika) doorInfo.Opisanie += "оборудован системой антипаника";
-                        if (doorInfo.Primechanie != null) doorInfo.Opisanie += ", " + doorInfo.Primechanie;
-                        // Thresholds are in feet: 200/304.8 + 50/304.8 is 250 mm, and 50/304.8 +
-                        // 75/304.8 is 125 mm. Above 250 mm the door gets casings outside and a
-                        // reveal finish inside. From 125 to 250 mm it gets casings on both sides
-                        // plus 3 extensions. At 125 mm or less it gets casings only.
-                        if (doorInfo.Ognestoykost == 0)
-                        {
-                            if (doorInfo.WallWidth > 200 / 304.8 + 50 / 304.8)
+                            if (trans != null)
                             {
-                                doorInfo.Nalichnik = Zalvovik.Settings.Default.dv_nalichnik;
-                                doorInfo.obrabotka_otkosov = "Наличники снаружи, внутри отделка откоса";
-                                doorInfo.kol_nalichnikov = 3;
-                            }
-
-                            if (doorInfo.WallWidth <= 200 / 304.8 + 50 / 304.8 &
-                                doorInfo.WallWidth > 50 / 304.8 + 75 / 304.8)
-                            {
-                                doorInfo.Nalichnik = Zalvovik.Settings.Default.dv_nalichnik;
-                                doorInfo.dobor = Zalvovik.Settings.Default.dv_dobor;
-                                doorInfo.obrabotka_otkosov = "Наличники снаружи и внутри, доборы";
-                                // The casing count depends on the height-to-wall ratio. Example: a
-                                // 2100 mm opening in a 200 mm wall gives 10.5, so 5 casings.
-                                if ((doorInfo.ProemHeight / doorInfo.WallWidth) > 0.5)
-                                    doorInfo.kol_nalichnikov = 5;
-                                else
-                                    doorInfo.kol_nalichnikov = 6;
-                                doorInfo.kol_doborov = 3;
-                            }
-
-                            if (doorInfo.WallWidth <= 50 / 304.8 + 75 / 304.8)
-                            {
-                                doorInfo.Nalichnik = Zalvovik.Settings.Default.dv_nalichnik;
-                                doorInfo.obrabotka_otkosov = "Наличники снаружи и внутри";
-                                if ((doorInfo.ProemHeight / doorInfo.WallWidth) > 0.5)
-                                    doorInfo.kol_nalichnikov = 5;
-                                else
-                                    doorInfo.kol_nalichnikov = 6;
-                            }
-                        }
-                        else
-                        {
-                            if (doorInfo.WallWidth > 200 / 304.8 + 50 / 304.8)
-                            {
-                                doorInfo.Nalichnik = "Наличник в комплекте двери";
-                                doorInfo.obrabotka_otkosov = "Наличники снаружи, внутри отделка откоса";
-                                doorInfo.kol_nalichnikov = 3;
-                            }
-
-                            if (doorInfo.WallWidth <= 200 / 304.8 + 50 / 304.8 &
-                                doorInfo.WallWidth > 50 / 304.8 + 75 / 304.8)
-                            {
-                                doorInfo.Nalichnik = "Наличник в комплекте двери";
-                                doorInfo.dobor = "Добор в комплекте двери";
-                                doorInfo.obrabotka_otkosov = "Наличники снаружи и внутри, доборы";
-                                if ((doorInfo.ProemHeight / doorInfo.WallWidth) > 0.5)
-                                    doorInfo.kol_nalichnikov = 5;
-                                else
-                                    doorInfo.kol_nalichnikov = 6;
-                                doorInfo.kol_doborov = 3;
-                            }
-
-                            if (doorInfo.WallWidth <= 50 / 304.8 + 75 / 304.8)
-                            {
-                                doorInfo.Nalichnik = "Наличник в комплекте двери";
-                                doorInfo.obrabotka_otkosov = "Наличники снаружи и внутри";
-                                if ((doorInfo.ProemHeight / doorInfo.WallWidth) > 0.5)
-                                    doorInfo.kol_nalichnikov = 5;
-                                else
-                                    doorInfo.kol_nalichnikov = 6;
+                                trans.Dispose();
                             }
                         }
 
-                        doorInfo.mechanism = Zalvovik.Settings.Default.dv_mechanism;
-                        doorInfo.cilinder = Zalvovik.Settings.Default.dv_cilinder;
-                        if (doorInfo.Ognestoykost > 0) doorInfo.petli = "Петли в комплекте двери";
-                        else doorInfo.petli = Zalvovik.Settings.Default.dv_petli;
-                        // An unknown leaf count (4) leaves kol_petel at 0, which also drops the
-                        // quantity suffix from the hardware text.
-                        if (doorInfo.Polotna == 2 | doorInfo.Polotna == 3) doorInfo.kol_petel = 4;
-                        if (doorInfo.Polotna == 1) doorInfo.kol_petel = 2;
-
-                        // Every Th_ parameter listed below must exist on the door instance.
-                        // Lengths are written in internal feet.
-                        doc.GetElement(elem).LookupParameter("Th_Описание двери")
-                            .Set(doorInfo.Opisanie);
-                        doc.GetElement(elem).LookupParameter("Th_Проблемы анализа дверей")
-                            .Set(doorInfo.Problems);
-                        doc.GetElement(elem).LookupParameter("Th_EIWS-XX").Set(doorInfo.EIWS);
-                        doc.GetElement(elem).LookupParameter("Th_Ширина проема").Set(doorInfo.ProemWidth);
-                        doc.GetElement(elem).LookupParameter("Th_Высота проема").Set(doorInfo.ProemHeight);
-                        // The area text is in metres. Example: 2.953 ft × 6.890 ft gives
-                        // "0.9*2.1=1.89 м²".
-                        doc.GetElement(elem).LookupParameter("Th_Площадь строительного проема").
-                            Set(Math.Round(doorInfo.ProemWidth * 0.3048, 2) + "*" + Math.Round(doorInfo.ProemHeight * 0.3048, 2) + "=" +
-                                Math.Round(doorInfo.ProemWidth * 0.3048 * doorInfo.ProemHeight * 0.3048, 2) + " м²");
-                        doc.GetElement(elem).LookupParameter("Th_Толщина стены").Set(doorInfo.WallWidth);
-                        doc.GetElement(elem).LookupParameter("Th_Количество доборов")
-                            .Set(doorInfo.kol_doborov);
-                        doc.GetElement(elem).LookupParameter("Th_Количество наличников")
-                            .Set(doorInfo.kol_nalichnikov);
-                        doc.GetElement(elem).LookupParameter("Th_Тип наличника").Set(doorInfo.Nalichnik);
-                        doc.GetElement(elem).LookupParameter("Th_Тип добора").Set(doorInfo.dobor);
-                        doc.GetElement(elem).LookupParameter("Th_Отделка дверного откоса")
-                            .Set(doorInfo.obrabotka_otkosov);
-                        string dop = "Ручка дверная - 2 шт., накладка на цилиндр, " + doorInfo.cilinder + ", " + doorInfo.mechanism + ", " + doorInfo.petli;
-                        if (doorInfo.kol_petel > 0) dop = dop + " - " + doorInfo.kol_petel + " шт.";
-                        doc.GetElement(elem).LookupParameter("Th_Дополнительные элементы двери").Set(dop);
-
-                        // The entity is replaced on every run with this door's freshly built
-                        // record.
-                        XmlSerializer serializer1 = new XmlSerializer(typeof(DoorInfo));
-                        StringWriter writer = new StringWriter();
-                        serializer1.Serialize(writer, doorInfo);
-                        string valueToSave = writer.ToString();
-                        Field fieldToSave = drSchema.GetField("dr_spisok_dannih");
-                        Entity entityToSave = new Entity(drSchema);
-                        entityToSave.Set(fieldToSave, valueToSave);
-                        doc.GetElement(elem).SetEntity(entityToSave);
-                        if (progressBar1.Value < progressBar1.Maximum - 1) { progressBar1.Value++; UpdateProgress("Анализ дверей", "Обработано дверей: " + progressBar1.Value); }
-
-                        trans1.Commit();
+                        doorInfo.WallWidth = unionWidth;
+                        trans1.Start();
                     }
+                    else
+                    {
+                        doorInfo.WallWidth = (wall as Wall).Width;
+                    }
+
+                    // On a rerun, the material, the fire-threshold, wet, glazing and hardware
+                    // flags, and the note come from the stored record rather than from this
+                    // analysis. Rating, EIWS, size and wall width are always recomputed.
+                    if (OldData)
+                    {
+                        doorInfo.Material = info.Material;
+                        if (info.Ognestoykost > 0) doorInfo.Opisanie += "противопожарный, " + info.EIWS;
+                        doorInfo.SPorogom = info.SPorogom;
+                        doorInfo.Vlagostoykost = info.Vlagostoykost;
+                        doorInfo.Osteklennost = info.Osteklennost;
+                        doorInfo.Dovodchik = info.Dovodchik;
+                        doorInfo.UplotneniyaVPritvorah = info.UplotneniyaVPritvorah;
+                        doorInfo.Antipanika = info.Antipanika;
+                        doorInfo.Primechanie = info.Primechanie;
+                    }
+
+                    doorInfo.Opisanie = "Дверной блок ";
+                    if (doorInfo.Polotna == 1) doorInfo.Opisanie += "однопольный, ";
+                    if (doorInfo.Polotna == 2) doorInfo.Opisanie += "двупольный, ";
+                    if (doorInfo.Polotna == 3) doorInfo.Opisanie += "полуторный, ";
+                    if (doorInfo.LeftRight == 1) doorInfo.Opisanie += "левый, ";
+                    if (doorInfo.LeftRight == 2) doorInfo.Opisanie += "правый, ";
+                    if (doorInfo.OutInner == 1) doorInfo.Opisanie += "наружный, ";
+                    if (doorInfo.OutInner == 2) doorInfo.Opisanie += "внутренний, ";
+                    if (doorInfo.Material != null) doorInfo.Opisanie += doorInfo.Material + ", ";
+                    if (doorInfo.Ognestoykost > 0)
+                        doorInfo.Opisanie += "противопожарный, " + doorInfo.EIWS + ", ";
+                    if (doorInfo.SPorogom) doorInfo.Opisanie += "с порогом, ";
+                    if (doorInfo.Vlagostoykost) doorInfo.Opisanie += "влагостойкий, ";
+                    if (doorInfo.Osteklennost) doorInfo.Opisanie += "остекленный, ";
+                    if (doorInfo.Dovodchik) doorInfo.Opisanie += "с доводчиком, ";
+                    if (doorInfo.UplotneniyaVPritvorah) doorInfo.Opisanie += "с уплотнением в притворах, ";
+                    if (doorInfo.Antipanika) doorInfo.Opisanie += "оборудован системой антипаника";
+                    if (doorInfo.Primechanie != null) doorInfo.Opisanie += ", " + doorInfo.Primechanie;
+                    // Thresholds are in feet: 200/304.8 + 50/304.8 is 250 mm, and 50/304.8 +
+                    // 75/304.8 is 125 mm. Above 250 mm the door gets casings outside and a
+                    // reveal finish inside. From 125 to 250 mm it gets casings on both sides
+                    // plus 3 extensions. At 125 mm or less it gets casings only.
+                    if (doorInfo.Ognestoykost == 0)
+                    {
+                        if (doorInfo.WallWidth > 200 / 304.8 + 50 / 304.8)
+                        {
+                            doorInfo.Nalichnik = Zalvovik.Settings.Default.dv_nalichnik;
+                            doorInfo.obrabotka_otkosov = "Наличники снаружи, внутри отделка откоса";
+                            doorInfo.kol_nalichnikov = 3;
+                        }
+
+                        if (doorInfo.WallWidth <= 200 / 304.8 + 50 / 304.8 &
+                            doorInfo.WallWidth > 50 / 304.8 + 75 / 304.8)
+                        {
+                            doorInfo.Nalichnik = Zalvovik.Settings.Default.dv_nalichnik;
+                            doorInfo.dobor = Zalvovik.Settings.Default.dv_dobor;
+                            doorInfo.obrabotka_otkosov = "Наличники снаружи и внутри, доборы";
+                            // The casing count depends on the height-to-wall ratio. Example: a
+                            // 2100 mm opening in a 200 mm wall gives 10.5, so 5 casings.
+                            if ((doorInfo.ProemHeight / doorInfo.WallWidth) > 0.5)
+                                doorInfo.kol_nalichnikov = 5;
+                            else
+                                doorInfo.kol_nalichnikov = 6;
+                            doorInfo.kol_doborov = 3;
+                        }
+
+                        if (doorInfo.WallWidth <= 50 / 304.8 + 75 / 304.8)
+                        {
+                            doorInfo.Nalichnik = Zalvovik.Settings.Default.dv_nalichnik;
+                            doorInfo.obrabotka_otkosov = "Наличники снаружи и внутри";
+                            if ((doorInfo.ProemHeight / doorInfo.WallWidth) > 0.5)
+                                doorInfo.kol_nalichnikov = 5;
+                            else
+                                doorInfo.kol_nalichnikov = 6;
+                        }
+                    }
+                    else
+                    {
+                        if (doorInfo.WallWidth > 200 / 304.8 + 50 / 304.8)
+                        {
+                            doorInfo.Nalichnik = "Наличник в комплекте двери";
+                            doorInfo.obrabotka_otkosov = "Наличники снаружи, внутри отделка откоса";
+                            doorInfo.kol_nalichnikov = 3;
+                        }
+
+                        if (doorInfo.WallWidth <= 200 / 304.8 + 50 / 304.8 &
+                            doorInfo.WallWidth > 50 / 304.8 + 75 / 304.8)
+                        {
+                            doorInfo.Nalichnik = "Наличник в комплекте двери";
+                            doorInfo.dobor = "Добор в комплекте двери";
+                            doorInfo.obrabotka_otkosov = "Наличники снаружи и внутри, доборы";
+                            if ((doorInfo.ProemHeight / doorInfo.WallWidth) > 0.5)
+                                doorInfo.kol_nalichnikov = 5;
+                            else
+                                doorInfo.kol_nalichnikov = 6;
+                            doorInfo.kol_doborov = 3;
+                        }
+
+                        if (doorInfo.WallWidth <= 50 / 304.8 + 75 / 304.8)
+                        {
+                            doorInfo.Nalichnik = "Наличник в комплекте двери";
+                            doorInfo.obrabotka_otkosov = "Наличники снаружи и внутри";
+                            if ((doorInfo.ProemHeight / doorInfo.WallWidth) > 0.5)
+                                doorInfo.kol_nalichnikov = 5;
+                            else
+                                doorInfo.kol_nalichnikov = 6;
+                        }
+                    }
+
+                    doorInfo.mechanism = Zalvovik.Settings.Default.dv_mechanism;
+                    doorInfo.cilinder = Zalvovik.Settings.Default.dv_cilinder;
+                    if (doorInfo.Ognestoykost > 0) doorInfo.petli = "Петли в комплекте двери";
+                    else doorInfo.petli = Zalvovik.Settings.Default.dv_petli;
+                    // An unknown leaf count (4) leaves kol_petel at 0, which also drops the
+                    // quantity suffix from the hardware text.
+                    if (doorInfo.Polotna == 2 | doorInfo.Polotna == 3) doorInfo.kol_petel = 4;
+                    if (doorInfo.Polotna == 1) doorInfo.kol_petel = 2;
+
+                    // Every Th_ parameter listed below must exist on the door instance.
+                    // Lengths are written in internal feet.
+                    doc.GetElement(elem).LookupParameter("Th_Описание двери")
+                        .Set(doorInfo.Opisanie);
+                    doc.GetElement(elem).LookupParameter("Th_Проблемы анализа дверей")
+                        .Set(doorInfo.Problems);
+                    doc.GetElement(elem).LookupParameter("Th_EIWS-XX").Set(doorInfo.EIWS);
+                    doc.GetElement(elem).LookupParameter("Th_Ширина проема").Set(doorInfo.ProemWidth);
+                    doc.GetElement(elem).LookupParameter("Th_Высота проема").Set(doorInfo.ProemHeight);
+                    // The area text is in metres. Example: 2.953 ft × 6.890 ft gives
+                    // "0.9*2.1=1.89 м²".
+                    doc.GetElement(elem).LookupParameter("Th_Площадь строительного проема").
+                        Set(Math.Round(doorInfo.ProemWidth * 0.3048, 2) + "*" + Math.Round(doorInfo.ProemHeight * 0.3048, 2) + "=" +
+                            Math.Round(doorInfo.ProemWidth * 0.3048 * doorInfo.ProemHeight * 0.3048, 2) + " м²");
+                    doc.GetElement(elem).LookupParameter("Th_Толщина стены").Set(doorInfo.WallWidth);
+                    doc.GetElement(elem).LookupParameter("Th_Количество доборов")
+                        .Set(doorInfo.kol_doborov);
+                    doc.GetElement(elem).LookupParameter("Th_Количество наличников")
+                        .Set(doorInfo.kol_nalichnikov);
+                    doc.GetElement(elem).LookupParameter("Th_Тип наличника").Set(doorInfo.Nalichnik);
+                    doc.GetElement(elem).LookupParameter("Th_Тип добора").Set(doorInfo.dobor);
+                    doc.GetElement(elem).LookupParameter("Th_Отделка дверного откоса")
+                        .Set(doorInfo.obrabotka_otkosov);
+                    string dop = "Ручка дверная - 2 шт., накладка на цилиндр, " + doorInfo.cilinder + ", " + doorInfo.mechanism + ", " + doorInfo.petli;
+                    if (doorInfo.kol_petel > 0) dop = dop + " - " + doorInfo.kol_petel + " шт.";
+                    doc.GetElement(elem).LookupParameter("Th_Дополнительные элементы двери").Set(dop);
+
+                    // The entity is replaced on every run with this door's freshly built
+                    // record.
+                    XmlSerializer serializer1 = new XmlSerializer(typeof(DoorInfo));
+                    StringWriter writer = new StringWriter();
+                    serializer1.Serialize(writer, doorInfo);
+                    string valueToSave = writer.ToString();
+                    Field fieldToSave = drSchema.GetField("dr_spisok_dannih");
+                    Entity entityToSave = new Entity(drSchema);
+                    entityToSave.Set(fieldToSave, valueToSave);
+                    doc.GetElement(elem).SetEntity(entityToSave);
+                    if (progressBar1.Value < progressBar1.Maximum - 1) { progressBar1.Value++; UpdateProgress("Анализ дверей", "Обработано дверей: " + progressBar1.Value); }
+
+                    trans1.Commit();
                 }
 
                 stopWatch.Stop();
