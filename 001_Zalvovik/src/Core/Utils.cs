@@ -325,12 +325,12 @@ namespace Core
             return Math.Round(pounds * 0.092903, 1);
         }
         /// <summary>
-        /// Rounds to the nearest half, with midpoints going away from zero: 2.3 gives 2.5, and 2.25
-        /// gives 2.5.
+        /// Rounds to the nearest multiple of the fraction, with midpoints going away from zero: with
+        /// 0.5, 2.3 gives 2.5, and 2.25 gives 2.5.
         /// </summary>
         public static double RoundToFraction(double value, double fraction)
         {
-            return Math.Round(value * 2, MidpointRounding.AwayFromZero) / 2;
+            return Math.Round(value / fraction, MidpointRounding.AwayFromZero) * fraction;
         }
     }
 }

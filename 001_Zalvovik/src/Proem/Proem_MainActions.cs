@@ -518,6 +518,7 @@ public class Proem_MainActions
                     GeometryElement geomElem2 = familyInstance.get_Geometry(new Options());
                     foreach (GeometryObject geomObj in geomElem2)
                     {
+                        if (null == (geomObj as Solid)) continue;
                         foreach (Edge edge in (geomObj as Solid).Edges)
                         {
                             listOfWall2.Add(edge.AsCurve());
@@ -543,7 +544,17 @@ public class Proem_MainActions
                 }
                 catch
                 {
+                    // As in ProcessElement, an element that could not be measured gets failure
+                    // text for its levels and no type mark.
                     transaction?.RollBack();
+                    using (Transaction t = new Transaction(doc, "Ведомость проемов"))
+                    {
+                        _ = t.Start();
+                        SetMarksAsUnknown(doc, drid, variant);
+                        _ = t.Commit();
+                    }
+                    stepProgress?.Invoke();
+                    continue;
                 }
                 finally
                 {
@@ -620,8 +631,8 @@ public class Proem_MainActions
                         doc.GetElement(drid).LookupParameter("Th_Высота проема окна").Set(oriHeight);
                     }
                     // Same classifier formula as ProcessElement. Example: 0, 2100, 900 gives
-                    // 21,900,000.
-                    double complex1 = minZ * 100000 + maxZ * 10000 + (Math.Round(oriW * 304.8, 0)) * 1000;
+                    // 210,000,900.
+                    double complex1 = minZ * 10000000000 + maxZ * 100000 + Math.Round(oriW * 304.8, 0);
                     if (!complex.Contains(complex1))
                         complex.Add(complex1);
                     try
