@@ -23,6 +23,7 @@ internal sealed class Building
         WallType = S.Add(new WallType("Стена 200", Mm(200)));
         Settings.Default.phasename = New.Name;
         Settings.Default.fl_finish = "Отделка пола";
+        Settings.Default.base_finish = "Отделка основания";
         Settings.Default.calc_room_wall = true;
         Settings.Default.fop_copy_path8 = Repo.TempDir();
         Entitl.CreateSHP.CreateSharedParameters(S.CommandData, S.App, S.Doc);

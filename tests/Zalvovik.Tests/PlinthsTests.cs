@@ -12,6 +12,7 @@ public class PlinthsTests
     {
         var b = new Building();
         const string boards = "Плинтус МДФ (l=2,50)";
+        Settings.Default.base_finish = "Отделка плинтуса";
         var office = b.PlacedRoom("Кабинет", "101", P(0, 0), P(4000, 3000));
         // An L: 5 m along the wall with the door, a 2.5 m square notch out of its far corner.
         var hall = b.Room("Холл", "102");
@@ -23,10 +24,13 @@ public class PlinthsTests
         var door = b.Door(b.DoorType("Дверь однопольная", "900x2100"), b.Wall(P(6000, -100), P(11000, -100)), 2500);
         door.FromRoom = hall;
         foreach (var room in new[] { office, hall })
-            room.get_Parameter(BuiltInParameter.ROOM_FINISH_BASE).Init(boards);
-        // A room without a plinth finish, left over with a length from an earlier count.
+            room.AddParameter("Отделка плинтуса", SpecTypeId.String.Text, boards);
+        // A room without a plinth finish, left over with a length from an earlier count, and one
+        // that lacks the finish parameter.
         var store = b.PlacedRoom("Кладовая", "103", P(0, 4000), P(2000, 6000));
+        store.AddParameter("Отделка плинтуса", SpecTypeId.String.Text, null);
         store.LookupParameter("Th_Длина плинтуса").Init(Mm(8000));
+        var porch = b.PlacedRoom("Тамбур", "104", P(3000, 4000), P(5000, 6000));
 
         var settings = new PlintusMainSettings(b.S.CommandData);
         Assert.Equal(2.5, settings.MainList.Single(row => row.Otdelka == boards).Dlina);
@@ -41,6 +45,7 @@ public class PlinthsTests
         // 20 m less the 0.9 m doorway; the 5 m wall takes two boards and one connector.
         Assert.Equal((19100.0, "5 1 2 1"), (Length(hall), Counts(hall)));
         Assert.Equal((0.0, "0 0 0 0"), (Length(store), Counts(store)));
+        Assert.Equal((0.0, "0 0 0 0"), (Length(porch), Counts(porch)));
         Assert.EndsWith(" Cпецификация плинтусов", b.Doc.ActiveView.Name);
     }
 }

@@ -182,8 +182,8 @@ namespace plintus
                     // match.
                     foreach (PlintusCalculateSettings plintusSet in plintusMainSettings.MainList)
                     {
-                        if (room.LookupParameter(Settings.Default.base_finish).AsString() == null
-                            | room.LookupParameter(Settings.Default.base_finish).AsString() == plintusSet.Otdelka)
+                        if (room.LookupParameter(Settings.Default.base_finish)?.AsString() == null
+                            | room.LookupParameter(Settings.Default.base_finish)?.AsString() == plintusSet.Otdelka)
                         {
                             if (plintusSet.Do == false)
                             {
@@ -493,7 +493,7 @@ namespace plintus
                             // The first MainList entry that fits decides the connector setting and
                             // the board length. A blank or null finish matches only the entry
                             // named "Отделка не назначена". When nothing matches, do1 stays false.
-                            if (((room.LookupParameter(Settings.Default.base_finish).AsString() == " " || room.LookupParameter(Settings.Default.base_finish).AsString() == null)
+                            if (((room.LookupParameter(Settings.Default.base_finish)?.AsString() == " " || room.LookupParameter(Settings.Default.base_finish)?.AsString() == null)
                                 & plintusMainSettings.MainList[i].Otdelka == "Отделка не назначена"))       //Если отделка отсутсвует и ее НЕ назначили - используем базовые настройки.
                             {
                                 do1 = plintusMainSettings.MainList[i].CalculateSoed;
@@ -504,7 +504,7 @@ namespace plintus
                             }
                             else
                             {
-                                if (room.LookupParameter(Settings.Default.base_finish).AsString() == plintusMainSettings.MainList[i].Otdelka)   //Если отделка совпадает с той что в списке в окне плагина
+                                if (room.LookupParameter(Settings.Default.base_finish)?.AsString() == plintusMainSettings.MainList[i].Otdelka)   //Если отделка совпадает с той что в списке в окне плагина
                                 {
                                     do1 = plintusMainSettings.MainList[i].CalculateSoed;     //расчитывать ли длину плинтуса в соответсвии с настройкой, выбранной в окне плагина, 
                                     PlintusLenght = plintusMainSettings.MainList[i].Dlina * 3.2808398950131;       //а в случае их отсрусвия, смотреть следующие отделки, и если для них также данные па-                        

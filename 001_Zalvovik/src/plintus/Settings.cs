@@ -229,9 +229,9 @@ public class PlintusMainSettings : INotifyPropertyChanged{
         else {
             List<string> plintusDataValues = [];
             foreach (Room element in Rooms) {
-                // A null value or a single space counts as no finish and is replaced by the
-                // placeholder text.
-                if (element.LookupParameter(Zalvovik.Settings.Default.base_finish).AsString() == null || element.LookupParameter(Zalvovik.Settings.Default.base_finish).AsString() == " ") {
+                // A missing parameter, a null value or a single space counts as no finish and is
+                // replaced by the placeholder text.
+                if (element.LookupParameter(Zalvovik.Settings.Default.base_finish)?.AsString() == null || element.LookupParameter(Zalvovik.Settings.Default.base_finish).AsString() == " ") {
                     plintusDataValues.Add("Отделка не назначена");
                 }
                 else plintusDataValues.Add(element.LookupParameter(Zalvovik.Settings.Default.base_finish).AsString());
