@@ -32,6 +32,8 @@ public class FinishAreasTests
             var apronType = new FamilySymbol(B.S.Add(new Family(BuiltInCategory.OST_GenericModel, "Фартук кухонный")), "Фартук 600");
             apronType.get_Parameter(BuiltInParameter.ALL_MODEL_TYPE_COMMENTS).Init("Фартук");
             B.S.Add(new FamilyInstance(apronType, bathWall, B.Level1)).AddParameter("Площадь", SpecTypeId.Area, SquareMetres(2));
+            // An apron stood on the floor, on no wall.
+            B.S.Add(new FamilyInstance(apronType, null, B.Level1)).AddParameter("Площадь", SpecTypeId.Area, SquareMetres(5));
 
             var slopes = SharedParameters(("Площадь откосов двери", "3e5a3fa2-5a4e-4b8e-9d7e-0f1a2b3c4d5e"), ("Площадь откосов окна", "4f6b4fb3-6b5f-4c9f-8e8f-1a2b3c4d5e6f"));
             var wall = B.Wall(P(0, 0), P(4000, 0));

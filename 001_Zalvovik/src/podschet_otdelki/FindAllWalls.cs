@@ -62,7 +62,8 @@ namespace podschet_otdelki
                     var sampleItem = (FamilyInstance)e;
                     try
                     {
-                        if (sampleItem.Symbol.get_Parameter(BuiltInParameter.ALL_MODEL_TYPE_COMMENTS).AsString() != "Фартук")
+                        // An apron counts with the wall it is placed on; one without a host wall is left out.
+                        if (sampleItem.Symbol.get_Parameter(BuiltInParameter.ALL_MODEL_TYPE_COMMENTS).AsString() != "Фартук" || sampleItem.Host == null)
                         {
                             continue;
                         }
